@@ -1,8 +1,7 @@
 // Stand-in for the Hyper-V WMI provider (root\virtualization\v2): the methods of Msvm_VirtualSystemManagementService
 // (import of system and snapshot definitions as a planned system, its validation and realization, changes of system
-// and resource settings, destruction, export), of Msvm_VirtualSystemSnapshotService (DestroySnapshot), of
-// Msvm_VirtualSystemReferencePointService (DestroyReferencePoint) and Msvm_ConcreteJob.GetErrorEx, which gives the
-// Msvm_Error instances a job recorded (a validation's findings or a failure).
+// and resource settings, destruction, export), of Msvm_VirtualSystemSnapshotService (DestroySnapshot) and
+// Msvm_ConcreteJob.GetErrorEx, which gives the Msvm_Error instances a job recorded (a validation's findings or a failure).
 //
 // A system (Msvm_ComputerSystem, or Msvm_PlannedComputerSystem before it is realized; keys CreationClassName, Name =
 // its GUID) owns, through these associations, the objects that it is made of:
@@ -46,7 +45,7 @@ namespace System.Management
     {
         const string Vsms = "Msvm_VirtualSystemManagementService", Vssd = "Msvm_VirtualSystemSettingData", Component = "Msvm_VirtualSystemSettingDataComponent";
         const string Sasd = "Msvm_StorageAllocationSettingData", Rasd = "Msvm_ResourceAllocationSettingData", Epasd = "Msvm_EthernetPortAllocationSettingData";
-        const string Vhd = "Microsoft:Hyper-V:Virtual Hard Disk";
+        const string VhdSubType = "Microsoft:Hyper-V:Virtual Hard Disk";
 
         /// <summary>Definition file element -> VSSD property.</summary>
         static readonly string[][] FileProperties = { new[] { "name", "ElementName" }, new[] { "type", "VirtualSystemType" }, new[] { "version", "Version" },
@@ -89,7 +88,8 @@ namespace System.Management
             foreach (XElement point in config.Elements("reference_point"))
             {
                 string pointId = fresh ? NewId() : (string)point.Attribute("id");
-                ManagementObject rp = Setting(call, "Msvm_VirtualSystemReferencePoint", "Microsoft:" + pointId, "ConfigurationID", pointId, "VirtualSystemIdentifier", id);
+                ManagementObject rp = Setting(call, "Msvm_VirtualSystemReferencePoint", "Microsoft:" + pointId, "ElementName", pointId, "VirtualSystemIdentifier", id,
+                    "ResilientChangeTrackingIdentifiers", new string[0], "VirtualDiskIdentifiers", new string[0]);
                 Link(call, "Msvm_ReferencePointOfVirtualSystem", "Antecedent", system, "Dependent", rp);
             }
             foreach (string snapshotId in config.Elements("snapshots").Elements("list").Elements().Where(e => e.Name.LocalName != "size").Select(e => e.Value.Trim()))
@@ -114,7 +114,7 @@ namespace System.Management
             string folder = call["SnapshotFolder"] as string;
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
                 return 32779;
-            List<string> have = Related(call, system, Vssd, "Msvm_SnapshotOfVirtualSystem").Select(s => (string)s["ConfigurationID"]).ToList();
+            List<string> have = Related(system, Vssd, "Msvm_SnapshotOfVirtualSystem").Select(s => (string)s["ConfigurationID"]).ToList();
             List<ManagementObject> imported = new List<ManagementObject>();
             foreach (string file in Directory.GetFiles(folder).Where(f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".vmcx", StringComparison.OrdinalIgnoreCase)))
             {
@@ -155,7 +155,7 @@ namespace System.Management
             system["CreationClassName"] = "Msvm_ComputerSystem";
             system["EnabledState"] = (ushort)3;
             system.Put();
-            foreach (ManagementObject link in call.Query("REFERENCES OF {" + planned + "}"))
+            foreach (ManagementObject link in planned.GetRelationships(null))
             {
                 call.Delete(link);
                 foreach (PropertyData p in link.Props.Where(p => p.Type == CimType.Reference && IsPath(p.Value, planned)))
@@ -163,7 +163,7 @@ namespace System.Management
                 link.Put();
             }
             call.Delete(planned);
-            ManagementObject settings = Related(call, system, Vssd, "Msvm_SettingsDefineState").First();
+            ManagementObject settings = Related(system, Vssd, "Msvm_SettingsDefineState").First();
             settings["VirtualSystemType"] = "Microsoft:Hyper-V:System:Realized";
             settings.Put();
             call.Out["ResultingSystem"] = system.ToString();
@@ -181,7 +181,7 @@ namespace System.Management
             if (!Exists(call, settings))
                 return 32773;
             settings.Put();
-            foreach (ManagementObject system in Value(settings, "ElementName") == null ? new List<ManagementObject>() : Related(call, settings, null, "Msvm_SettingsDefineState"))
+            foreach (ManagementObject system in Value(settings, "ElementName") == null ? new List<ManagementObject>() : Related(settings, null, "Msvm_SettingsDefineState"))
             {
                 system["ElementName"] = settings["ElementName"];
                 system.Put();
@@ -224,10 +224,10 @@ namespace System.Management
             if (options == null || Convert.ToBoolean(Value(options, "CreateVmExportSubdirectory")))
                 folder = folder.TrimEnd('\\') + @"\" + system["ElementName"];
             List<ManagementObject> snapshots = options != null && Convert.ToInt32(Value(options, "CopySnapshotConfiguration")) == 1 ? new List<ManagementObject>()
-                : Related(call, system, Vssd, "Msvm_SnapshotOfVirtualSystem");
-            Write(folder + @"\Virtual Machines\" + system["Name"] + ".xml", Definition(call, Related(call, system, Vssd, "Msvm_SettingsDefineState").First(), snapshots));
+                : Related(system, Vssd, "Msvm_SnapshotOfVirtualSystem");
+            Write(folder + @"\Virtual Machines\" + system["Name"] + ".xml", Definition(Related(system, Vssd, "Msvm_SettingsDefineState").First(), snapshots));
             foreach (ManagementObject snapshot in snapshots)
-                Write(folder + @"\Snapshots\" + snapshot["ConfigurationID"] + ".xml", Definition(call, snapshot, null));
+                Write(folder + @"\Snapshots\" + snapshot["ConfigurationID"] + ".xml", Definition(snapshot, null));
             return call.Job(system);
         }
 
@@ -236,14 +236,6 @@ namespace System.Management
         static uint DestroySnapshot(MethodCall call)
         {
             Remove(call, call.Object(call["AffectedSnapshot"]));
-            return call.Job();
-        }
-
-        /// <summary>Removes AffectedReferencePoint: a job.</summary>
-        [WmiMethod("Msvm_VirtualSystemReferencePointService", "DestroyReferencePoint")]
-        static uint DestroyReferencePoint(MethodCall call)
-        {
-            Remove(call, call.Object(call["AffectedReferencePoint"]));
             return call.Job();
         }
 
@@ -288,9 +280,9 @@ namespace System.Management
         static List<ManagementBaseObject> Problems(MethodCall call, ManagementObject system)
         {
             List<ManagementBaseObject> errors = new List<ManagementBaseObject>();
-            foreach (ManagementObject r in Related(call, Related(call, system, Vssd, "Msvm_SettingsDefineState").First(), null, Component))
+            foreach (ManagementObject r in Related(Related(system, Vssd, "Msvm_SettingsDefineState").First(), null, Component))
             {
-                if (Cim.Same(r.ClassName, Sasd) && Cim.Same((string)Value(r, "ResourceSubType"), Vhd))
+                if (Cim.Same(r.ClassName, Sasd) && Cim.Same((string)Value(r, "ResourceSubType"), VhdSubType))
                     foreach (string file in ((string[])Value(r, "HostResource") ?? new string[0]).Where(f => !File.Exists(f)))
                         errors.Add(Error("40010", string.Format("'{0}' failed to find virtual hard disk '{1}'.", system["ElementName"], file), r));
                 string[] switches = (string[])Value(r, "HostResource");
@@ -300,26 +292,13 @@ namespace System.Management
             return errors;
         }
 
-        /// <summary>
-        /// Removes the object, every instance that refers to it (associations), and what it owns through them
-        /// (<see cref="Owned"/>), and so on down.
-        /// </summary>
-        static void Remove(MethodCall call, ManagementObject root)
+        /// <summary>Destroys the object and what it owns through its associations (<see cref="Owned"/>), and so on down.</summary>
+        static void Remove(MethodCall call, ManagementObject o)
         {
-            Queue<string> todo = new Queue<string>(new[] { root.ToString() });
-            while (todo.Count > 0)
-            {
-                string path = todo.Dequeue();
-                if (!Exists(call, path))
-                    continue;
-                foreach (ManagementObject link in call.Query("REFERENCES OF {" + path + "}"))
-                {
-                    foreach (string[] own in Owned.Where(o => Cim.Same(o[0], link.ClassName) && IsPath(Value(link, o[1]), path)))
-                        todo.Enqueue((string)link[own[2]]);
-                    call.Delete(link);
-                }
-                call.Delete(call.Object(path));
-            }
+            foreach (ManagementObject link in o.GetRelationships(null))
+                foreach (string[] own in Owned.Where(a => Cim.Same(a[0], link.ClassName) && IsPath(Value(link, a[1]), o)))
+                    Remove(call, call.Object(link[own[2]]));
+            Destroy(call, o);
         }
 
         /// <summary>Imports a snapshot's definition as a snapshot (VSSD) of the system.</summary>
@@ -357,7 +336,7 @@ namespace System.Management
                         ManagementObject drive = Resource(call, settings, Rasd, 17, "Microsoft:Hyper-V:Synthetic Disk Drive", "ElementName", "Hard Drive",
                             "Parent", controller.ToString(), "AddressOnParent", (string)d.Attribute("location") ?? "0");
                         if (!string.IsNullOrEmpty((string)d.Attribute("path")))
-                            Resource(call, settings, Sasd, 31, Vhd, "ElementName", "Hard Disk Image", "Parent", drive.ToString(), "HostResource", new[] { (string)d.Attribute("path") });
+                            Resource(call, settings, Sasd, 31, VhdSubType, "ElementName", "Hard Disk Image", "Parent", drive.ToString(), "HostResource", new[] { (string)d.Attribute("path") });
                     }
                 }
             foreach (XElement a in config.Elements("adapter"))
@@ -371,14 +350,14 @@ namespace System.Management
         }
 
         /// <summary>The definition file's content for a VSSD: its settings, resources and (for a system's own) the given snapshots.</summary>
-        static XElement Definition(MethodCall call, ManagementObject settings, List<ManagementObject> snapshots)
+        static XElement Definition(ManagementObject settings, List<ManagementObject> snapshots)
         {
             XElement properties = new XElement("properties", new XElement("global_id", settings["VirtualSystemIdentifier"]));
             if (snapshots == null)
                 properties.Add(new XElement("snapshot_id", settings["ConfigurationID"]));
             properties.Add(FileProperties.Select(p => new XElement(p[0], Value(settings, p[1]))));
             XElement config = new XElement("configuration", properties);
-            List<ManagementObject> parts = Related(call, settings, null, Component);
+            List<ManagementObject> parts = Related(settings, null, Component);
             Func<ManagementObject, int> type = r => Convert.ToInt32(Value(r, "ResourceType"));
             foreach (ManagementObject controller in parts.Where(r => type(r) == 5 || type(r) == 6))
                 config.Add(new XElement("controller", new XAttribute("type", type(controller) == 5 ? "IDE" : "SCSI"),
@@ -430,21 +409,6 @@ namespace System.Management
                 o[(string)values[i]] = values[i + 1];
             o.Put();
             return o;
-        }
-
-        /// <summary>An association instance whose two references (its keys) name the objects.</summary>
-        static void Link(MethodCall call, string className, string role1, ManagementBaseObject end1, string role2, ManagementBaseObject end2)
-        {
-            ManagementObject link = call.New(className);
-            link.Props.Add(new PropertyData(role1, CimType.Reference, false, end1.ToString(), true));
-            link.Props.Add(new PropertyData(role2, CimType.Reference, false, end2.ToString(), true));
-            link.Put();
-        }
-
-        /// <summary>The objects (of the class, or any) associated with o through the association class.</summary>
-        static List<ManagementObject> Related(MethodCall call, ManagementObject o, string resultClass, string assocClass)
-        {
-            return call.Query("ASSOCIATORS OF {" + o + "} WHERE AssocClass = " + assocClass + (resultClass == null ? "" : " ResultClass = " + resultClass)).Cast<ManagementObject>().ToList();
         }
 
         static bool Exists(MethodCall call, object path)

@@ -555,10 +555,10 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 {
                     List<HypervVm> targetEntries = ownerVmlist[strOwnerNode];
                     string scopePath = @"\\" + strOwnerNode + @"\root\virtualization\v2";
-                    ObjHypervBrowse dataProvider = new ObjHypervBrowse();
+                    HypervDataProvider dataProvider = new HypervDataProvider();
                     dataProvider.scope = dataProvider.GetWmiConnection(scopePath);
 
-                    dataProvider.GetVMProperties(ref targetEntries, getdetails, skipSavedStateData, false);
+                    if (getdetails) targetEntries = dataProvider.QueryVmsFullEx(scopePath, targetEntries, skipSavedStateData, false);
                     foreach (HypervVm v in targetEntries)
                     {
                         targetVmList.Add(v);

@@ -31,7 +31,6 @@ namespace RENRILIO.FENDABEX.HypervProxy
         private const string hyperRoleName = "Hyper-V";
         private const string hyperAdvanceRoleName = "Hyper-V";
         // PowerShell Interface
-        private HypervPSRestore HypervPSRestoreInterface { get; set; }
         private HypervPSRestore hypervPSRestoreInterface;
 
         private bool fix_up_errors = false;

@@ -49,6 +49,7 @@ namespace RENRILIO.FENDABEX.Common
                 if (File.Exists(map.RenamedVhdFilePath))
                 {
                     File.Delete(map.RenamedVhdFilePath);
+                    Logging.LogCreate().Info(String.Format("Pre-restore VHD file {0} has been deleted.", map.RenamedVhdFilePath));
                 }
             }
         }
@@ -63,6 +64,7 @@ namespace RENRILIO.FENDABEX.Common
                 if (File.Exists(map.RenamedVhdFilePath))
                 {
                     File.Move(map.RenamedVhdFilePath, map.OriginalVhdFilePath);
+                    Logging.LogCreate().Info(String.Format("Pre-restore VHD file {0} has been renamed back to {1}.", map.RenamedVhdFilePath, map.OriginalVhdFilePath));
                 }
             }
         }

@@ -162,9 +162,8 @@ namespace RENRILIO.FENDABEX.FileServer
 
             Logging.LogCreate().Info(String.Format("Get the files and folders under the share or path {0}", shareName));
 
-            // Only backslash is a separator here, so a path using forward slashes would keep its
-            // directory part in the name.
-            char[] delimiter = new char[] { '\\' };
+            // Backslash and forward slash both separate the parts of a listed path.
+            char[] delimiter = new char[] { '\\', '/' };
             try
             {
                 Logging.LogCreate().Debug("Start getting directories.");
@@ -174,7 +173,7 @@ namespace RENRILIO.FENDABEX.FileServer
                 Logging.LogCreate().Debug("Finished getting directories");
                 foreach (string s in dirs)
                 {
-                    // The last non-empty segment after splitting on backslashes is the bare name;
+                    // The last non-empty segment after splitting on the separators is the bare name;
                     // for "\\srv\share\dir" this gives "dir".
                     string[] folder = s.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
                     if (folder.Length > 0)

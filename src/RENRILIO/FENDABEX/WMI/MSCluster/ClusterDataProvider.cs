@@ -6,10 +6,6 @@ using RENRILIO.FENDABEX.WMI.Virtualization;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System;
-using System.Configuration;
-using System.ServiceProcess;
-using System.Security.Principal;
-using System.Security.AccessControl;
 
 namespace RENRILIO.FENDABEX.WMI.MSCluster
 {
@@ -704,13 +700,12 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 foreach (ManagementObject mgmtObj in mmgtCollection)
                 {
                     cluster_file_server.Name = (mgmtObj["Name"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Name"].ToString();
-                    // The Major >= 6 && Minor >= x tests only pass for 6.x versions with that
-                    // minor number or higher. For example, 10.0 fails Minor >= 1, so the type and
-                    // owner fields keep their defaults there.
-                    if (OS.Version.Major >= 6 && OS.Version.Minor >= 1) // WS2008R2
+                    // The type is read from 6.1 on and the owner node from 6.2 on; later versions
+                    // such as 10.0 pass both tests.
+                    if (OS.Version >= new Version(6, 1)) // WS2008R2
                     {
                         cluster_file_server.Type = (mgmtObj["GroupType"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["GroupType"].ToString();
-                        if ( OS.Version.Major >= 6 && OS.Version.Minor >= 2) // 2012 for now since that`s all that that the new Garladex Fileshare plugin works with
+                        if ( OS.Version >= new Version(6, 2)) // 2012 for now since that`s all that that the new Garladex Fileshare plugin works with
                         {
                             cluster_file_server.OwnerNode = (mgmtObj["OwnerNode"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerNode"].ToString();
                         }
@@ -2313,7 +2308,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                         // These fields exist on 6.1 and later. Older systems are given GroupType
                         // 100 (file server) so that later file-server handling still applies to
                         // them.
-                        if (OS.Version.Major >= 6 && OS.Version.Minor >= 1) // i.e. Windows 2008R2, 2012, 2012R2, and 2016
+                        if (OS.Version >= new Version(6, 1)) // i.e. Windows 2008R2, 2012, 2012R2, and 2016
                         {
                             clusterServiceTemp.DefaultOwner = (clusterService["DefaultOwner"] == null) ? 0 : Convert.ToUInt64(clusterService["DefaultOwner"]);
                             clusterServiceTemp.GroupType = clusterService["GroupType"] == null ? (ulong) 0 : Convert.ToUInt64(clusterService["GroupType"]);
@@ -2329,7 +2324,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                             Logging.LogCreate().Debug(string.Format("Is installed in {0}, was set to {1}", MethodBase.GetCurrentMethod().Name, clusterServiceTemp.IsInstalled.ToString()));
                            
                             
-                            if ( OS.Version.Major >= 6 && OS.Version.Minor >= 2) // 2012 for now since that`s all that that the new Garladex Fileshare plugin works with
+                            if ( OS.Version >= new Version(6, 2)) // 2012 for now since that`s all that that the new Garladex Fileshare plugin works with
                             {
                                 clusterServiceTemp.Id = (clusterService["Id"] == null) ? ClusterConstants.NotAvailableStringConst : (string)clusterService["Id"];
 
@@ -2951,10 +2946,10 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                     
                     tmpCluster_file_server.Name = (mgmtObj["Name"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Name"].ToString();
                     
-                    if (OS.Version.Major >= 6 && OS.Version.Minor >= 1) // WS2008R2
+                    if (OS.Version >= new Version(6, 1)) // WS2008R2
                     {
                         tmpCluster_file_server.Type = (mgmtObj["GroupType"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["GroupType"].ToString();
-                        if (OS.Version.Major >= 6 && OS.Version.Minor >= 2) // 2012 for now since that`s all that that the new Garladex Fileshare plugin works with
+                        if (OS.Version >= new Version(6, 2)) // 2012 for now since that`s all that that the new Garladex Fileshare plugin works with
                         {
                             tmpCluster_file_server.OwnerNode = (mgmtObj["OwnerNode"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerNode"].ToString();
                         }

@@ -37,14 +37,14 @@ namespace RENRILIO.FENDABEX.Common
     {
         public string VmName { get; set; }
         public string VmGuid { get; set; }
-        public List<VhdPrerestoreMapping> PrerestoreMapping { get; set; }
+        public List<VhdPrerestoreMapping> PrerestoreMapping { get; set; } = new List<VhdPrerestoreMapping>();
 
         /// <summary>
         /// After a good restore: deletes the renamed disks.
         /// </summary>
         public void RemoveTempVhdFiles()
         {
-            foreach (VhdPrerestoreMapping map in PrerestoreMapping ?? new List<VhdPrerestoreMapping>())
+            foreach (VhdPrerestoreMapping map in PrerestoreMapping)
             {
                 if (File.Exists(map.RenamedVhdFilePath))
                 {
@@ -59,7 +59,7 @@ namespace RENRILIO.FENDABEX.Common
         /// </summary>
         public void RenameTempVhdFiles()
         {
-            foreach (VhdPrerestoreMapping map in PrerestoreMapping ?? new List<VhdPrerestoreMapping>())
+            foreach (VhdPrerestoreMapping map in PrerestoreMapping)
             {
                 if (File.Exists(map.RenamedVhdFilePath))
                 {

@@ -13,7 +13,6 @@ using RENRILIO.FENDABEX.Common;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using RENRILIO.FENDABEX.XML.Serialization;
 using RENRILIO.FENDABEX.PowerShell.HypervProxy;
-using RENRILIO.FENDABEX.PowerShell.Scripts;
 
 namespace WinClusterSvc
 {

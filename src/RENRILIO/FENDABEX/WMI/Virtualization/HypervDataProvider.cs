@@ -1,6 +1,5 @@
 using RENRILIO.FENDABEX.Common;
 using RENRILIO.FENDABEX.HypervProxy.Common;
-using RENRILIO.FENDABEX.WinClusterSvcLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,16 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using RENRILIO.FENDABEX.Common;
-using RENRILIO.FENDABEX.Common.ClusterHelper;
-using RENRILIO.FENDABEX.Common.FaultInjection;
-using RENRILIO.FENDABEX.Common.Utilities;
 using RENRILIO.FENDABEX.HypervProxy.Common;
-using RENRILIO.FENDABEX.HypervProxy.ETW;
 using RENRILIO.FENDABEX.PowerShell.HypervProxy;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using System.Management;
 using System.Management.Automation;
-using RENRILIO.FENDABEX.Common.I18N;
 
 namespace RENRILIO.FENDABEX.HypervProxy
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using RENRILIO.FENDABEX.Common;
 using RENRILIO.FENDABEX.WMI.Virtualization;
-using Patterns.Collections;
 using System.Management;
 using RENRILIO.FENDABEX.HypervProxy.Common;
 using System.IO;

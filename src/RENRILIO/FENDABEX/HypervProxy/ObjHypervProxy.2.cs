@@ -5,11 +5,8 @@ using System.Xml;
 using System.Collections.Generic;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using RENRILIO.FENDABEX.Common;
-using RENRILIO.FENDABEX.Common.Config;
 using RENRILIO.FENDABEX.XML.Serialization;
 using RENRILIO.FENDABEX.WMI.CIMv2;
-using RENRILIO.FENDABEX.WMI.HypervG2Snapshot;
-using RENRILIO.FENDABEX.WMI.HypervRPSnapshot;
 using RENRILIO.FENDABEX.PowerShell.HypervProxy;
 using System.Management.Automation;
 using RENRILIO.FENDABEX.WMI;
@@ -17,8 +14,6 @@ using System.Collections.ObjectModel;
 using System.Management;
 using RENRILIO.FENDABEX.WMI.MSCluster;
 using System.Security.Principal;
-using RENRILIO.FENDABEX.WMI.MSVM.Subsystem;
-using RENRILIO.FENDABEX.WMI.HypervG2OnlineBackup;
 
 
 namespace RENRILIO.FENDABEX.HypervProxy

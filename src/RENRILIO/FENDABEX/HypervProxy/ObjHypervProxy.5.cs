@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using RENRILIO.FENDABEX.Common;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using RENRILIO.FENDABEX.XML.Serialization;
-using HypervProxy;
 using File = System.IO.File;
 using System.IO;
 

@@ -11,13 +11,9 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Collections.ObjectModel;
 
-using RENRILIO.Security.NEO.GLLanguageWrapper.WindowsUtilLib;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using RENRILIO.FENDABEX.Common;
-using RENRILIO.FENDABEX.PowerShell.Hyperv;
 using RENRILIO.FENDABEX.PowerShell.FailOverClusters;
-using RENRILIO.CBS.Common;
-using RENRILIO.CBS.Common.Comm.XML.Proto;
 using RENRILIO.FENDABEX.HypervProxy.Common;
 using RENRILIO.FENDABEX.PowerShell.HypervProxy;
 

@@ -47,7 +47,9 @@ namespace WinClusterSvc.Tests
                 Assert.Equal(new[] { "8.2+", "8.0-8.1" }, vms.ConvertAll(vm => vm.VMVersion));
             }
 
-            HypervVm clustered = Assert.Single(Browse("CLUSTER1"));
+            List<HypervVm> clusterVms = Browse("CLUSTER1");
+            Assert.Equal(new[] { "VM3", "VM4", "VM5" }, clusterVms.ConvertAll(vm => vm.VmName));
+            HypervVm clustered = clusterVms[0];
             Assert.Equal(new[] { "VM3", VM3, "NODE1", "Virtual Machine VM3", "8.2+", @"\ClusterStorage\Volume1\VM3" },
                 new[] { clustered.VmName, clustered.VmGuidName, clustered.OwnerNodeName, clustered.CsvResourceName, clustered.VMVersion, clustered.ExternalDataRoot });
             Assert.Equal(@"\ClusterStorage\Volume1\VM3\Virtual Hard Disks\VM3.vhdx", Assert.Single(clustered.VhdList).VhdFilePath);

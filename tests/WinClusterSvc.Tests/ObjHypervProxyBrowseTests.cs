@@ -1,25 +1,25 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Management;
 using RENRILIO.FENDABEX.HypervProxy;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using RENRILIO.FENDABEX.XML.Serialization;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace WinClusterSvc.Tests
 {
+    /// <summary>The browse and backup-preparation jobs of ObjHypervProxy, as the service starts it.</summary>
     public class ObjHypervProxyBrowseTests : IDisposable
     {
-        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02", VM3 = "8C3F5E74-1D9F-4A42-8E63-2F4A7B9C3D03";
+        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02", VM3 = "8C3F5E74-1D9F-4A42-8E63-2F4A7B9C3D03",
+            VM4 = "9D4A6F85-2EA0-4B53-9F74-3A5B8C0D4E04", VM5 = "AE5B7096-3FB1-4C64-A085-4B6C9D1E5F05", VM9 = "00000000-0000-0000-0000-000000000009";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();
         private readonly string log;
-        private readonly ITestOutputHelper output;
 
-        public ObjHypervProxyBrowseTests(ITestOutputHelper output)
+        public ObjHypervProxyBrowseTests()
         {
-            this.output = output;
             log = Path.Combine(repository.Folder, "proxy.log");
             ConfigData.ConfigInit();
             ConfigData.SetWMIStringlocale();
@@ -30,41 +30,155 @@ namespace WinClusterSvc.Tests
             repository.Dispose();
         }
 
+        // VM-list XML of (name, GUID, owner node) triples.
         private static string Vms(params string[] nameGuidOwner)
         {
             List<HypervVm> vms = new List<HypervVm>();
             for (int i = 0; i < nameGuidOwner.Length; i += 3)
+            {
                 vms.Add(new HypervVm { VmName = nameGuidOwner[i], VmGuidName = nameGuidOwner[i + 1], OwnerNodeName = nameGuidOwner[i + 2] });
+            }
             return XMLSerialization.SerializeHypervVMList(vms);
         }
 
-        private void Show(string what, bool ret, params string[] outs)
+        private static List<string> Guids(string xml)
         {
-            output.WriteLine("==== " + what + " -> " + ret);
-            foreach (string o in outs) output.WriteLine(o);
+            return XMLSerialization.DeserializeHyperVVms(xml).ConvertAll(vm => vm.VmGuidName);
         }
 
         [Fact]
-        public void Explore()
+        public void GetObjInfoNamesTheObject()
         {
-            string x, y;
-            Show("GetObjInfo", true, proxy.GetObjInfo());
-            Show("GetClusterVMs", proxy.GetClusterVMs("CLUSTER1", "", true, VmBrowseType.ShowAll, "", out x, log, true, false), x);
-            foreach (VmBrowseType t in Enum.GetValues(typeof(VmBrowseType)))
-                Show("GetProxyVmsForBrowse " + t, proxy.GetProxyVmsForBrowse("CLUSTER1", t, log, out x, true), x);
-            Show("GetTargetVMsForRCT NODE1", proxy.GetTargetVMsForRCT("NODE1", true, VmBrowseType.ShowAll, Vms("VM1", VM1, "NODE1"), out x, log, true, false, out y), x, y);
-            Show("GetWMINameSpace", true, proxy.GetWMINameSpace("NODE1"));
-            Show("GetTargetVMsForRCT CLUSTER1", proxy.GetTargetVMsForRCT("CLUSTER1", true, VmBrowseType.ShowAll, "", out x, log, true, false, out y), x, y);
-            Show("GetWMINameSpace", true, proxy.GetWMINameSpace("NODE1"));
-            Show("PrepareVmsForBackup", proxy.PrepareVmsForBackup("CLUSTER1", "", true, log, out x, true, false), x);
-            Show("SetIncrementalFlagForCluster", proxy.SetIncrementalFlagForCluster(Vms("VM1", VM1, "NODE1"), out x, true, log, true), x);
-            Show("GetIncrementalFlagForCluster", proxy.GetIncrementalFlagForCluster(Vms("VM1", VM1, "NODE1"), out x, log, true), x);
-            Show("ResetIncrementalFlag", proxy.ResetIncrementalFlag(Vms("VM1", VM1, "NODE1"), log, out x, true), x);
-            Show("CheckifClientinstalled", proxy.CheckifClientinstalled("NODE1", log, true));
-            Show("CheckifClientinstalled NODE2", proxy.CheckifClientinstalled("NODE2", log, true));
-            Show("ChangeCSVOwnership", proxy.ChangeCSVOwnership("NODE2", log, "Cluster Disk 1", true));
-            Show("GetDefaultRestorePath", proxy.GetDefaultRestorePath(Vms("VM1", VM1, "NODE1"), out x), x);
-            output.WriteLine(File.Exists(log) ? File.ReadAllText(log).Substring(0, 0) : "no log");
+            Assert.Equal("Object Info: RENRILIO.FENDABEX.HypervProxy.ObjHypervProxy", proxy.GetObjInfo());
+        }
+
+        [Fact]
+        public void GetClusterVMsGivesTheClusterVMsWithDetailsFromTheirOwners()
+        {
+            string xml;
+            Assert.True(proxy.GetClusterVMs("CLUSTER1", "", true, VmBrowseType.ShowAll, "", out xml, log, true, false));
+            List<HypervVm> vms = XMLSerialization.DeserializeHyperVVms(xml);
+            Assert.Equal(new[] { VM3, VM4, VM5 }, vms.ConvertAll(vm => vm.VmGuidName));
+            Assert.Equal(new[] { "VM3", "NODE1", "vm3.corp.example", @"\ClusterStorage\Volume1\VM3\Virtual Machines\" + VM3 + ".vmcx" },
+                new[] { vms[0].VmName, vms[0].OwnerNodeName, vms[0].FQDN, vms[0].ConfigXmlFile });
+            Assert.Equal(new ulong[] { 85899345920, 53687091200, 32212254720 }, vms.ConvertAll(vm => vm.VhdList[0].Size));
+            Assert.Equal(new[] { "Local", "CSV", "SMB" }, vms.ConvertAll(vm => vm.VMStorage));
+
+            Assert.True(proxy.GetClusterVMs("CLUSTER1", "NODE2", false, VmBrowseType.ShowSMB, "", out xml, log, false, false));
+            Assert.Equal(new[] { VM5 }, Guids(xml));
+            Assert.False(proxy.GetClusterVMs("CLUSTER1", "NODE9", false, VmBrowseType.ShowAll, "", out xml, log, false, false));
+            Assert.Equal("", xml);
+        }
+
+        [Fact]
+        public void GetProxyVmsForBrowseFiltersTheClusterVMsByStorage()
+        {
+            string xml;
+            Assert.True(proxy.GetProxyVmsForBrowse("CLUSTER1", VmBrowseType.ShowAll, log, out xml, true));
+            Assert.Equal(new[] { VM3, VM4, VM5 }, Guids(xml));
+            Assert.True(proxy.GetProxyVmsForBrowse("CLUSTER1", VmBrowseType.ShowCSV, log, out xml, true));
+            HypervVm csv = Assert.Single(XMLSerialization.DeserializeHyperVVms(xml));
+            Assert.Equal(new[] { VM4, "VM4", "NODE2", "Virtual Machine VM4" }, new[] { csv.VmGuidName, csv.CsvGroupName, csv.OwnerNodeName, csv.CsvResourceName });
+            Assert.True(proxy.GetProxyVmsForBrowse("CLUSTER1", VmBrowseType.ShowSMB, log, out xml, true));
+            Assert.Equal(new[] { VM5 }, Guids(xml));
+
+            // Without the failover cluster's WMI namespace this machine is no cluster node.
+            using (Repository standalone = new Repository())
+            {
+                File.WriteAllText(standalone.File, File.ReadAllText(standalone.File).Replace(@"""root\MSCluster""", @"""root\NoCluster"""));
+                Assert.False(proxy.GetProxyVmsForBrowse("CLUSTER1", VmBrowseType.ShowAll, log, out xml, true));
+                Assert.Equal("", xml);
+            }
+        }
+
+        [Fact]
+        public void GetTargetVMsForRCTQueriesTheRequestedVMsOnTheirOwnersAndPicksTheWmiNamespace()
+        {
+            string xml, merging;
+            Assert.True(proxy.GetTargetVMsForRCT("NODE1", true, VmBrowseType.ShowAll, Vms("", VM1, "", "VM2", "", "", "VM9", VM9, "NODE1"), out xml, log, true, false, out merging));
+            List<HypervVm> vms = XMLSerialization.DeserializeHyperVVms(xml);
+            Assert.Equal(new[] { VM1, VM2 }, vms.ConvertAll(vm => vm.VmGuidName));
+            Assert.Equal(new[] { "VM1", "NODE1", "vm1.corp.example", @"\srv\vms\VM1\Virtual Machines\" + VM1 + ".vmcx", "false" },
+                new[] { vms[0].VmName, vms[0].OwnerNodeName, vms[0].FQDN, vms[0].ConfigXmlFile, merging });
+            Assert.Equal(2, vms[0].VmVhdMapList.Count);
+            Assert.Equal(@"\\NODE1\root\virtualization\v2", proxy.GetWMINameSpace("NODE1"));
+
+            Assert.True(proxy.GetTargetVMsForRCT("CLUSTER1", true, VmBrowseType.ShowCSV, "", out xml, log, false, false, out merging));
+            HypervVm vm4 = Assert.Single(XMLSerialization.DeserializeHyperVVms(xml));
+            Assert.Equal(new[] { VM4, "NODE2", @"C:\ClusterStorage\Volume1\VM4", "8.2+" }, new[] { vm4.VmGuidName, vm4.OwnerNodeName, vm4.ExternalDataRoot, vm4.VMVersion });
+            Assert.Equal(@"\\CLUSTER1\root\HyperVCluster\v2", proxy.GetWMINameSpace("NODE2"));
+
+            Assert.False(proxy.GetTargetVMsForRCT("NODE9", true, VmBrowseType.ShowAll, "", out xml, log, false, false, out merging));
+            Assert.False(proxy.GetTargetVMsForRCT("NODE1", true, VmBrowseType.ShowAll, Vms("VM9", VM9, "NODE1"), out xml, log, false, false, out merging));
+            Assert.Equal("", xml);
+        }
+
+        [Fact]
+        public void PrepareVmsForBackupSetsTheFlagOfTheRequestedClusterVMs()
+        {
+            string xml;
+            Assert.True(proxy.PrepareVmsForBackup("CLUSTER1", Vms("VM4", VM4, "", "VM9", VM9, ""), true, log, out xml, true, false));
+            HypervVm vm4 = Assert.Single(XMLSerialization.DeserializeHyperVVms(xml));
+            Assert.Equal(new[] { VM4, "NODE2", "VM4", @"C:\ClusterStorage\Volume1\VM4\Virtual Machines\" + VM4 + ".vmcx" },
+                new[] { vm4.VmGuidName, vm4.OwnerNodeName, vm4.CsvGroupName, vm4.ConfigXmlFile });
+            Assert.True(vm4.EnableIncremental);
+            Assert.Equal(53687091200UL, vm4.VhdList[0].Size);
+            Assert.True(proxy.GetIncrementalFlagForCluster(Vms("VM4", VM4, "NODE2"), out xml, log, false));
+            Assert.True(XMLSerialization.DeserializeHyperVVms(xml)[0].EnableIncremental);
+
+            Assert.True(proxy.PrepareVmsForBackup("CLUSTER1", "", false, log, out xml, false, false));
+            Assert.Equal(new[] { VM3, VM4, VM5 }, Guids(xml));
+            Assert.True(XMLSerialization.DeserializeHyperVVms(xml).TrueForAll(vm => !vm.EnableIncremental));
+        }
+
+        [Fact]
+        public void IncrementalFlagIsSetReadAndResetOnEachOwnerNode()
+        {
+            string xml;
+            string vms = Vms("VM1", VM1, "NODE1", "VM4", VM4, "NODE2", "VM9", VM9, "NODE9");
+            Assert.True(proxy.SetIncrementalFlagForCluster(vms, out xml, true, log, true));
+            Assert.Equal(new[] { VM1, VM4 }, Guids(xml));
+            Assert.True(XMLSerialization.DeserializeHyperVVms(xml).TrueForAll(vm => vm.EnableIncremental));
+
+            Assert.True(proxy.GetIncrementalFlagForCluster(Vms("VM1", VM1, "NODE1", "VM2", VM2, "NODE1", "VM4", VM4, "NODE2", "VM9", VM9, "NODE1"), out xml, log, true));
+            Assert.Equal(new[] { true, false, true }, XMLSerialization.DeserializeHyperVVms(xml).ConvertAll(vm => vm.EnableIncremental));
+
+            Assert.True(proxy.ResetIncrementalFlag(vms, log, out xml, true));
+            Assert.Equal(new[] { VM1, VM4 }, Guids(xml));
+            Assert.True(proxy.GetIncrementalFlagForCluster(vms, out xml, log, true));
+            Assert.Equal(new[] { false, false }, XMLSerialization.DeserializeHyperVVms(xml).ConvertAll(vm => vm.EnableIncremental));
+        }
+
+        [Fact]
+        public void CheckifClientinstalledWantsTheClientAndItsHypervPlugin()
+        {
+            Assert.True(proxy.CheckifClientinstalled("NODE1", log, true));
+            Assert.False(proxy.CheckifClientinstalled("NODE2", log, true));
+        }
+
+        [Fact]
+        public void ChangeCSVOwnershipMovesTheVolumeToTheNode()
+        {
+            Assert.True(proxy.ChangeCSVOwnership("NODE2", log, "Cluster Disk 1", true));
+            using (ManagementObject csv = new ManagementObject(@"\\NODE1\root\MSCluster:MSCluster_ClusterSharedVolume.Name=""Cluster Disk 1"""))
+            {
+                Assert.Equal("NODE2", csv["OwnerNode"]);
+            }
+            Assert.False(proxy.ChangeCSVOwnership("NODE2", log, "Cluster Disk 9", true));
+        }
+
+        [Fact]
+        public void GetDefaultRestorePathGivesEachVMItsRestoreHostsDefaults()
+        {
+            string xml;
+            Assert.True(proxy.GetDefaultRestorePath(Vms("VM1", VM1, "NODE1", "VM4", VM4, "NODE2", "VM9", VM9, "NODE9"), out xml));
+            List<HypervVm> vms = XMLSerialization.DeserializeHyperVVms(xml);
+            Assert.Equal(new[] { VM1, VM9, VM4 }, vms.ConvertAll(vm => vm.VmGuidName));
+            Assert.Equal(new[] { @"\srv\vms", @"\srv\vms", @"C:\ClusterStorage\Volume1" }, vms.ConvertAll(vm => vm.ExternalDataRoot));
+            Assert.Equal(@"C:\ClusterStorage\Volume1\Virtual Hard Disks", vms[2].BaseVhdRoot);
+
+            Assert.True(proxy.GetDefaultRestorePath(Vms(), out xml));
+            Assert.Equal("", xml);
         }
     }
 }

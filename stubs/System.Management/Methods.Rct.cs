@@ -1,7 +1,8 @@
 // Stand-in for the Hyper-V WMI provider (root\virtualization\v2, root\HyperVCluster\v2): the methods behind resilient
 // change tracking (RCT) backups. VM collections (Msvm_CollectionManagementService), collection checkpoints and
 // reference points (Msvm_CollectionSnapshotService, Msvm_CollectionReferencePointService,
-// Msvm_VirtualSystemReferencePointService) and virtual disk data (Msvm_ImageManagementService). They make and remove:
+// Msvm_VirtualSystemReferencePointService) and changed disk extents (Msvm_ImageManagementService GetVirtualDiskChanges;
+// GetVirtualHardDiskSettingData is in Methods.Virtualization.cs). They make and remove:
 //   Msvm_VirtualSystemCollection (InstanceID "Microsoft:<CollectionID>", CollectionID, ElementName, Type)
 //     Msvm_CollectedVirtualSystems (Collection, Member: a Msvm_ComputerSystem)
 //     Msvm_SnapshotOfVirtualSystemCollection (Antecedent: the VM collection, Dependent: a Msvm_SnapshotCollection)
@@ -158,17 +159,6 @@ namespace System.Management
         {
             Destroy(call, call.Object(call["AffectedReferencePoint"]));
             return call.Job();
-        }
-
-        /// <summary>SettingData: the CIM-XML text of the file's Msvm_VirtualHardDiskSettingData; 32779 (file not found) without one.</summary>
-        [WmiMethod("Msvm_ImageManagementService", "GetVirtualHardDiskSettingData")]
-        static uint GetVirtualHardDiskSettingData(MethodCall call)
-        {
-            ManagementBaseObject vhd = Vhd(call, (string)call["Path"]);
-            if (vhd == null)
-                return 32779;
-            call.Out["SettingData"] = vhd.GetText(TextFormat.CimDtd20);
-            return 0;
         }
 
         /// <summary>The extents changed since LimitId, within ByteOffset and ByteLength; 32779 for an unknown file.</summary>

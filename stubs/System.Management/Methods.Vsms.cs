@@ -361,7 +361,7 @@ namespace System.Management
             Func<ManagementObject, int> type = r => Convert.ToInt32(Value(r, "ResourceType"));
             foreach (ManagementObject controller in parts.Where(r => type(r) == 5 || type(r) == 6))
                 config.Add(new XElement("controller", new XAttribute("type", type(controller) == 5 ? "IDE" : "SCSI"),
-                    parts.Where(d => type(d) == 17 && IsPath(Value(d, "Parent"), controller)).Select(d => new XElement("drive", new XAttribute("location", Value(d, "AddressOnParent") ?? "0"),
+                    parts.Where(d => Cim.Same(d.ClassName, Rasd) && IsPath(Value(d, "Parent"), controller)).Select(d => new XElement("drive", new XAttribute("location", Value(d, "AddressOnParent") ?? "0"),
                         new XAttribute("path", parts.Where(k => Cim.Same(k.ClassName, Sasd) && IsPath(Value(k, "Parent"), d)).Select(k => ((string[])Value(k, "HostResource") ?? new string[0]).FirstOrDefault()).FirstOrDefault() ?? "")))));
             foreach (ManagementObject port in parts.Where(r => Cim.Same(r.ClassName, Epasd)))
                 config.Add(new XElement("adapter", new XAttribute("name", Value(port, "ElementName") ?? ""),

@@ -62,25 +62,25 @@ namespace WinClusterSvc
         public bool GetFilesOrFoldersByShare(string shareName, string logFileName, out string filesOrFolders, bool debug)
         {
             return CallComMethod("GetFilesOrFoldersByShare", logFileName, debug, out filesOrFolders,
-                () => XMLSerialization.Serialize(FileServerBrowse.GetFilesOrFoldersByShare(shareName)));
+                () => XMLSerialization.SerializeFileOrFolderList(FileServerBrowse.GetFilesOrFoldersByShare(shareName)));
         }
 
         public bool GetOnlyFileServers(string clusterName, string logFileName, out string fileServers, bool debug)
         {
             return CallComMethod("GetOnlyFileServers", logFileName, debug, out fileServers,
-                () => XMLSerialization.Serialize(FileServerBrowse.GetOnlyFileServers(clusterName)));
+                () => XMLSerialization.SerializeFileServerList(FileServerBrowse.GetOnlyFileServers(clusterName)));
         }
 
         public bool GetFileServersByCluster(string clusterName, string logFileName, out string fileServers, bool debug)
         {
             return CallComMethod("GetFileServersByCluster", logFileName, debug, out fileServers,
-                () => XMLSerialization.Serialize(FileServerBrowse.GetFileServersByCluster(clusterName)));
+                () => XMLSerialization.SerializeFileServerList(FileServerBrowse.GetFileServersByCluster(clusterName)));
         }
 
         public bool GetFileServersByHost(string hostName, string logFileName, out string fileServers, bool debug)
         {
             return CallComMethod("GetFileServersByHost", logFileName, debug, out fileServers,
-                () => XMLSerialization.Serialize(FileServerBrowse.GetFileServersByHost(hostName)));
+                () => XMLSerialization.SerializeFileServerList(FileServerBrowse.GetFileServersByHost(hostName)));
         }
 
         /// <summary>
@@ -89,13 +89,13 @@ namespace WinClusterSvc
         public bool GetFileSharesByHost(string fileServerName, string hostName, string logFileName, out string fileShares, bool debug)
         {
             return CallComMethod("GetFileSharesByHost", logFileName, debug, out fileShares,
-                () => XMLSerialization.Serialize(FileServerBrowse.GetFileShares(fileServerName, hostName)));
+                () => XMLSerialization.SerializeFileShareList(FileServerBrowse.GetFileShares(fileServerName, hostName)));
         }
 
         public bool GetFileShares(string fileServerName, string logFileName, out string fileShares, bool debug)
         {
             return CallComMethod("GetFileShares", logFileName, debug, out fileShares,
-                () => XMLSerialization.Serialize(FileServerBrowse.GetFileShares(fileServerName)));
+                () => XMLSerialization.SerializeFileShareList(FileServerBrowse.GetFileShares(fileServerName)));
         }
         #endregion
 

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using RENRILIO.FENDABEX.WMI.Virtualization;
 
 namespace RENRILIO.FENDABEX.HypervProxy
 {

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 using RENRILIO.FENDABEX.Common;
+using RENRILIO.FENDABEX.FileServer;
 using RENRILIO.FENDABEX.WMI.Virtualization;
+using FileShare = RENRILIO.FENDABEX.FileServer.FileShare;
 
 namespace RENRILIO.FENDABEX.XML.Serialization
 {
@@ -76,6 +78,21 @@ namespace RENRILIO.FENDABEX.XML.Serialization
         public static List<VhdInfo> DeserializeVhdInfoList(string xml)
         {
             return Deserialize<List<VhdInfo>>(xml);
+        }
+
+        public static string SerializeFileServerList(List<ClusterFileServer> fileServers)
+        {
+            return Serialize(fileServers);
+        }
+
+        public static string SerializeFileShareList(List<FileShare> fileShares)
+        {
+            return Serialize(fileShares);
+        }
+
+        public static string SerializeFileOrFolderList(List<FileOrFolder> filesOrFolders)
+        {
+            return Serialize(filesOrFolders);
         }
 
         private static string Serialize<T>(T value)

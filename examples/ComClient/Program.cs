@@ -11,7 +11,7 @@ namespace ComClient
     /// <summary>
     /// The COM client's part: starts the service in this process as the service host does, creates
     /// the object of a CLSID through the COM runtime and calls one of its interface methods.
-    /// Usage: ComClient CLSID Method [argument | @file]...   (the method's inputs in order; @file reads one from a file)
+    /// Usage: ComClient CLSID [Method [argument | @file]...]   (the method's inputs in order; @file reads one from a file)
     /// </summary>
     public static class Program
     {
@@ -27,27 +27,24 @@ namespace ComClient
 
         public static int Main(string[] args)
         {
-            if (args.Length < 2)
+            if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: ComClient CLSID Method [argument | @file]...");
+                Console.Error.WriteLine("usage: ComClient CLSID [Method [argument | @file]...]");
                 return 2;
             }
             ServiceBase service = StartService();
             try
             {
                 object obj = CreateObject(new Guid(args[0]));
-                MethodInfo method = obj.GetType().GetInterfaces().Select(i => i.GetMethod(args[1])).FirstOrDefault(m => m != null);
-                if (method == null)
-                    throw new MissingMethodException(obj.GetType().Name, args[1]);
-                ParameterInfo[] parameters = method.GetParameters();
-                object[] values = new object[parameters.Length];
-                int next = 2;
-                foreach (ParameterInfo p in parameters.Where(p => !p.IsOut))
-                    values[p.Position] = Parse(args[next++], p.ParameterType);
-                Console.WriteLine("return: {0}", method.Invoke(obj, values));
-                foreach (ParameterInfo p in parameters.Where(p => p.IsOut))
-                    Console.WriteLine("{0}: {1}", p.Name, values[p.Position]);
+                Console.WriteLine("created: {0}", obj.GetType().FullName);
+                if (args.Length > 1)
+                    CallMethod(obj, args[1], args.Skip(2).ToArray());
                 return 0;
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("error 0x{0:X8}: {1}", e.HResult, e.Message);
+                return 1;
             }
             finally
             {
@@ -55,10 +52,28 @@ namespace ComClient
             }
         }
 
+        /// <summary>
+        /// Calls the object's interface method with the inputs in order, then prints the return value and each out-parameter.
+        /// </summary>
+        private static void CallMethod(object obj, string name, string[] inputs)
+        {
+            MethodInfo method = obj.GetType().GetInterfaces().Select(i => i.GetMethod(name)).FirstOrDefault(m => m != null);
+            if (method == null)
+                throw new MissingMethodException(obj.GetType().Name, name);
+            ParameterInfo[] parameters = method.GetParameters();
+            object[] values = new object[parameters.Length];
+            int next = 0;
+            foreach (ParameterInfo p in parameters.Where(p => !p.IsOut))
+                values[p.Position] = Parse(inputs[next++], p.ParameterType);
+            Console.WriteLine("return: {0}", method.Invoke(obj, values));
+            foreach (ParameterInfo p in parameters.Where(p => p.IsOut))
+                Console.WriteLine("{0}: {1}", p.Name, values[p.Position]);
+        }
+
         /// <summary>Creates the service and calls its OnStart, as mono-service does.</summary>
         public static ServiceBase StartService()
         {
-            ServiceBase service = (ServiceBase)Activator.CreateInstance(Type.GetType("WinClusterSvc.WinClusterSvc, WinClusterSvc", true));
+            ServiceBase service = new WinClusterSvc.WinClusterSvc();
             Call(service, "OnStart", (object)new string[0]);
             return service;
         }

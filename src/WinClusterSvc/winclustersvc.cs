@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using RENRILIO.FENDABEX.Common;
-using RENRILIO.FENDABEX.Hyperv.Logging;
 
 namespace WinClusterSvc
 {

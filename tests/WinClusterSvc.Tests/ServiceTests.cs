@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using Microsoft.Win32;
+using RENRILIO.FENDABEX.HypervProxy;
 using Xunit;
 using static ComClient.Program;
 
@@ -21,28 +24,22 @@ namespace WinClusterSvc.Tests
             Assert.Equal(REGDB_E_CLASSNOTREG, Assert.Throws<COMException>(() => CreateObject(new Guid(clsid))).ErrorCode);
         }
 
-        private static int Register(string clsid, IClassFactory factory)
-        {
-            Guid guid = new Guid(clsid);
-            int cookie;
-            Assert.Equal(0, WinClusterSvcComNative.CoRegisterClassObject(ref guid, factory, CLSCTX.LOCAL_SERVER, REGCLS.MULTIPLEUSE | REGCLS.SUSPENDED, out cookie));
-            return cookie;
-        }
-
         [Fact]
-        public void RegisteredClassObjectsCreateTheirObjectsOnceResumed()
+        public void StartedServiceServesItsFourObjectsUntilStopped()
         {
-            int[] cookies = { Register(ObjTest.ClassId, new ObjTestClassFactory()), Register(ObjFileServerBrowse.ClassId, new ObjFileServerBrowseClassFactory()),
-                Register(ObjHypervBrowse.ClassId, new ObjHypervBrowseClassFactory()) };
-            AssertNotRegistered(ObjTest.ClassId);
-            Assert.Equal(0, WinClusterSvcComNative.CoResumeClassObjects());
+            ServiceBase service = StartService();
+            try
+            {
+                Assert.IsType<ObjTest>(CreateObject(new Guid(ObjTest.ClassId)));
+                Assert.IsType<ObjFileServerBrowse>(CreateObject(new Guid(ObjFileServerBrowse.ClassId)));
+                Assert.IsType<ObjHypervProxy>(CreateObject(new Guid(ObjHypervProxy.ClassId)));
+                Assert.IsType<ObjHypervBrowse>(CreateObject(new Guid(ObjHypervBrowse.ClassId)));
+            }
+            finally
+            {
+                StopService(service);
+            }
 
-            Assert.IsType<ObjTest>(CreateObject(new Guid(ObjTest.ClassId)));
-            Assert.IsType<ObjFileServerBrowse>(CreateObject(new Guid(ObjFileServerBrowse.ClassId)));
-            Assert.IsType<ObjHypervBrowse>(CreateObject(new Guid(ObjHypervBrowse.ClassId)));
-
-            foreach (int cookie in cookies)
-                Assert.Equal(0, WinClusterSvcComNative.CoRevokeClassObject(cookie));
             AssertNotRegistered(ObjHypervBrowse.ClassId);
         }
 
@@ -61,6 +58,20 @@ namespace WinClusterSvc.Tests
             Assert.Contains(@"<Shares Name=""Data"" Path=""\srv\fs1\data"" Description=""FS1 data"" />", xml);
             Assert.False(new ObjFileServerBrowse().GetFileServersByHost("NODE9", "", out xml, false));
             Assert.Equal(string.Empty, xml);
+        }
+
+        [Fact]
+        public void RegasmHooksServeTheClassFromTheServiceAndUndoIt()
+        {
+            string appId = @"AppID\{a6aee876-296d-4b92-85e5-02481a586484}";
+            ObjFileServerBrowse.Register(typeof(ObjFileServerBrowse));
+            using (RegistryKey clsid = Registry.ClassesRoot.OpenSubKey(@"CLSID\{a6aee876-296d-4b92-85e5-02481a586481}"))
+                Assert.Equal("{a6aee876-296d-4b92-85e5-02481a586484}", clsid.GetValue("AppID"));
+            using (RegistryKey service = Registry.ClassesRoot.OpenSubKey(appId))
+                Assert.Equal("WinClusterSvc", service.GetValue("LocalService"));
+
+            ObjFileServerBrowse.Unregister(typeof(ObjFileServerBrowse));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(appId));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Management;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using RENRILIO.FENDABEX.Common;
 using RENRILIO.FENDABEX.HypervProxy;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using RENRILIO.FENDABEX.XML.Serialization;
@@ -18,6 +19,7 @@ namespace WinClusterSvc.Tests
     /// </summary>
     public class RestoreTests : IDisposable
     {
+        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02";
         private const string VMR = "C0FFEE00-1D2E-4F30-8A41-5B6C7D8E9F10", UserSnapshot = "C0FFEE01-1D2E-4F30-8A41-5B6C7D8E9F10", RecoverySnapshot = "C0FFEE02-1D2E-4F30-8A41-5B6C7D8E9F10";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();
@@ -49,9 +51,9 @@ namespace WinClusterSvc.Tests
             return F(relative);
         }
 
-        // The VM VMR restored under VMR\: its configuration file (disk VMR.vhdx, a user snapshot with disk VMR-S1.avhdx and a
-        // recovery snapshot) and the files it names.
-        private string RestoredVm(string configName)
+        // The VM VMR restored under VMR\: its configuration file VMR\Virtual Machines\configName (disk VMR.vhdx, a user snapshot
+        // with disk VMR-S1.avhdx and a recovery snapshot, their files in VMR\snapshotFolder) and the files it names.
+        private string RestoredVm(string configName, string snapshotFolder = "Snapshots")
         {
             Touch(@"VMR\Virtual Hard Disks\VMR.vhdx");
             Touch(@"VMR\Virtual Hard Disks\VMR-S1.avhdx");
@@ -63,8 +65,8 @@ namespace WinClusterSvc.Tests
                 new XElement("reference_point", new XAttribute("id", "C0FFEE03-1D2E-4F30-8A41-5B6C7D8E9F10")),
                 snapshotId != null ? null : new XElement("snapshots", new XElement("list", new XElement("size", new XAttribute("type", "integer"), 2),
                     new XElement("item0", UserSnapshot), new XElement("item1", RecoverySnapshot))));
-            config("Microsoft:Hyper-V:Snapshot:Realized", UserSnapshot, F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx")).Save(Touch(@"VMR\Snapshots\" + UserSnapshot + ".xml"));
-            config("Microsoft:Hyper-V:Snapshot:Recovery", RecoverySnapshot, F(@"VMR\Virtual Hard Disks\VMR.vhdx")).Save(Touch(@"VMR\Snapshots\" + RecoverySnapshot + ".xml"));
+            config("Microsoft:Hyper-V:Snapshot:Realized", UserSnapshot, F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx")).Save(Touch(@"VMR\" + snapshotFolder + @"\" + UserSnapshot + ".xml"));
+            config("Microsoft:Hyper-V:Snapshot:Recovery", RecoverySnapshot, F(@"VMR\Virtual Hard Disks\VMR.vhdx")).Save(Touch(@"VMR\" + snapshotFolder + @"\" + RecoverySnapshot + ".xml"));
             string file = Touch(@"VMR\Virtual Machines\" + configName);
             config("Microsoft:Hyper-V:System:Realized", null, F(@"VMR\Virtual Hard Disks\VMR.vhdx")).Save(file);
             return file;
@@ -72,7 +74,16 @@ namespace WinClusterSvc.Tests
 
         private static string Vms(string name, string guid)
         {
-            return XMLSerialization.SerializeHypervVMList(new List<HypervVm> { new HypervVm { VmName = name, VmGuidName = guid, OwnerNodeName = "NODE1" } });
+            return Vms(new HypervVm { VmName = name, VmGuidName = guid });
+        }
+
+        private static string Vms(params HypervVm[] vms)
+        {
+            foreach (HypervVm vm in vms)
+            {
+                vm.OwnerNodeName = "NODE1";
+            }
+            return XMLSerialization.SerializeHypervVMList(vms.ToList());
         }
 
         private static string Xml<T>(T value)
@@ -95,6 +106,31 @@ namespace WinClusterSvc.Tests
         private List<ManagementObject> Query(string wql)
         {
             return new ManagementObjectSearcher(node1, new ObjectQuery(wql)).Get().Cast<ManagementObject>().ToList();
+        }
+
+        private ManagementObject Vm(string guid)
+        {
+            return Query("SELECT * FROM Msvm_ComputerSystem WHERE Name = '" + guid + "'").SingleOrDefault();
+        }
+
+        // The files of the VM's virtual hard disks; with files given, its disks are first pointed to them.
+        private List<string> Disks(string guid, params string[] files)
+        {
+            ManagementObject settings = Query("ASSOCIATORS OF {" + Vm(guid).Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SettingsDefineState").Single();
+            List<ManagementObject> disks = Query("ASSOCIATORS OF {" + settings.Path.Path + "} WHERE ResultClass = Msvm_StorageAllocationSettingData AssocClass = Msvm_VirtualSystemSettingDataComponent");
+            for (int i = 0; i < files.Length; i++)
+            {
+                disks[i]["HostResource"] = new[] { files[i] };
+                disks[i].Put();
+            }
+            return disks.ConvertAll(d => ((string[])d["HostResource"])[0]);
+        }
+
+        // The types of the VM's snapshots.
+        private List<string> Snapshots(string guid)
+        {
+            return Query("ASSOCIATORS OF {" + Vm(guid).Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SnapshotOfVirtualSystem")
+                .ConvertAll(s => (string)s["VirtualSystemType"]);
         }
 
         // What a configuration file names: [configuration root, snapshot root, first disk, listed snapshots...].
@@ -130,6 +166,104 @@ namespace WinClusterSvc.Tests
             Assert.False(proxy.ModifyConfigFile(log, "NODE1", F(@"VMR\Virtual Machines\missing.xml"), F(@"plan\Virtual Machines"), F(@"VMR\Snapshots"), F("export2"),
                 Map(F(@"VMR\Virtual Hard Disks\VMR.vhdx"), F(@"restored\VMR.vhdx")), "", Vms("VMR", VMR), false, true, "", ""));
             Assert.False(Directory.Exists(F("export2")));
+        }
+        [Fact]
+        public void PreRestoreRemovesTheTargetVMAndRenamesItsDisks()
+        {
+            string disk = Touch(@"VM1\VM1.vhdx"), data = Touch(@"VM1\VM1-data.vhdx");
+            Disks(VM1, disk, data);
+            string interop, status;
+            Assert.True(proxy.PreRestore(true, Vms("VM1", VM1), log, out interop, out status, true));
+            Assert.Null(Vm(VM1));
+            List<VhdPrerestoreMapping> renamed = XMLSerialization.DeserializeHyperVInteropInfo(interop).GetVhdList(VM1).PrerestoreMapping;
+            Assert.Equal(new[] { disk, data }, renamed.ConvertAll(m => m.OriginalVhdFilePath));
+            Assert.All(renamed, m => Assert.Matches(@"\\prerestore_[^\\]+_VM1(-data)?\.vhdx$", m.RenamedVhdFilePath));
+            Assert.Equal(new[] { false, false, true, true }, new[] { disk, data }.Concat(renamed.Select(m => m.RenamedVhdFilePath)).Select(File.Exists));
+
+            Assert.False(proxy.PreRestore(false, Vms("VM2", VM2), log, out interop, out status, true));
+            Assert.Equal("32768", XDocument.Parse(status).Root.Element("StatusCode").Value);
+            Assert.NotNull(Vm(VM2));
+        }
+
+        [Fact]
+        public void PostRestoreImportsTheVMsAndCleansUp()
+        {
+            string good = RestoredVm(VMR + ".xml"), renamed = Touch(@"VM1\prerestore_x_VM1.vhdx"), failedRenamed = Touch(@"VM2\prerestore_y_VM2.vhdx");
+            XElement broken = XDocument.Load(good).Root;
+            broken.Element("properties").Element("global_id").Value = VM2.Replace("7B", "7C");
+            broken.Element("properties").Element("name").Value = "VMX";
+            broken.Element("snapshots").Remove();
+            broken.Descendants("drive").Single().Attribute("path").Value = F(@"VMX\missing.vhdx");
+            broken.Save(Touch(@"VMX\Virtual Machines\VMX.xml"));
+            HypervSvcInterop interop = new HypervSvcInterop { RenamedVhdList = new List<PreReleaseVhdInfo> {
+                new PreReleaseVhdInfo { VmGuid = VMR, PrerestoreMapping = new List<VhdPrerestoreMapping> { new VhdPrerestoreMapping { OriginalVhdFilePath = F(@"VM1\VM1.vhdx"), RenamedVhdFilePath = renamed } } },
+                new PreReleaseVhdInfo { VmGuid = VM2.Replace("7B", "7C"), PrerestoreMapping = new List<VhdPrerestoreMapping> { new VhdPrerestoreMapping { OriginalVhdFilePath = F(@"VM2\VM2.vhdx"), RenamedVhdFilePath = failedRenamed } } } } };
+            string failed;
+            Assert.True(proxy.PostRestore(Vms(new HypervVm { VmName = "VMR", VmGuidName = VMR, ConfigXmlFile = good }, new HypervVm { VmName = "VMX", VmGuidName = VM2.Replace("7B", "7C"), ConfigXmlFile = F(@"VMX\Virtual Machines\VMX.xml") }),
+                XMLSerialization.SerializeHypervInterop(interop), log, out failed, true));
+            Assert.Equal(new[] { "VMX" }, XMLSerialization.DeserializeHyperVVms(failed).ConvertAll(vm => vm.VmName));
+            Assert.Equal(new[] { F(@"VMR\Virtual Hard Disks\VMR.vhdx") }, Disks(VMR));
+            Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(VMR));
+            Assert.Equal(new[] { false, true, false }, new[] { renamed, F(@"VM2\VM2.vhdx"), failedRenamed }.Select(File.Exists));
+            Assert.Single(new ManagementObjectSearcher(@"\\NODE1\root\MSCluster", "SELECT * FROM MSCluster_ResourceGroup WHERE Name = 'VMR'").Get().Cast<ManagementObject>());
+            Assert.Null(Vm(VM2.Replace("7B", "7C")));
+            Assert.Empty(Query("SELECT * FROM Msvm_PlannedComputerSystem"));
+        }
+
+        [Fact]
+        public void MergeVHDsMergesEachChildIntoItsBaseDisk()
+        {
+            string baseDisk = Touch(@"VM1\VM1.vhdx"), child = Touch(@"VM1\VM1_1.avhdx");
+            Disks(VM1, child, Touch(@"VM1\VM1-data.vhdx"));
+            foreach (ManagementObject vhd in Query("SELECT * FROM Msvm_VirtualHardDiskSettingData").Where(v => ((string)v["Path"]).StartsWith(@"\srv\vms\VM1\")))
+            {
+                bool isChild = ((string)vhd["Path"]).EndsWith("-data.vhdx");
+                vhd["Path"] = isChild ? child : baseDisk;
+                vhd["ParentPath"] = isChild ? baseDisk : "";
+                vhd.Put();
+            }
+            HypervVm vm1 = new HypervVm { VmName = "VM1", VmGuidName = VM1 }, vm2 = new HypervVm { VmName = "VM2", VmGuidName = VM2 };
+            vm1.VmIncrInfo.AvhdFileList.Add(new ChildVhdFile { File = child });
+            vm2.VmIncrInfo.AvhdFileList.Add(new ChildVhdFile { File = F(@"VM2\VM2_1.avhdx") });
+            string failed;
+            Assert.True(proxy.MergeVHDs("NODE1", Vms(vm1), log, out failed, true));
+            Assert.Equal("", failed);
+            Assert.Equal(baseDisk, Disks(VM1)[0]);
+            Assert.False(File.Exists(child));
+            Assert.Equal(@"VM1\VM1.vhdxVM1\VM1_1.avhdx", File.ReadAllText(baseDisk));
+
+            proxy.MergeVHDs("NODE1", Vms(vm2), log, out failed, true);
+            Assert.Equal(new[] { VM2 }, XMLSerialization.DeserializeHyperVVms(failed).ConvertAll(vm => vm.VmGuidName).Distinct());
+        }
+
+        [Fact]
+        public void ImportVmForRCTRestoreRealizesTheVMUnderItsName()
+        {
+            string config = RestoredVm("exported.vmcx", "Virtual Machines");
+            string[] runtime = { Touch(@"VMR\Virtual Machines\exported.vmrs"), Touch(@"VMR\Virtual Machines\exported.vmgs") };
+            string restored = Touch(@"restored\VMR.vhdx");
+            string disks = Xml(new List<VhdInfo> { new VhdInfo { VhdControllerNumber = "0", VhdControllerType = "SCSI Controller", VhdControllerAddress = "0", VhdFilePath = restored } });
+            string group = "C0FFEE09-1D2E-4F30-8A41-5B6C7D8E9F10";
+            Assert.True(proxy.ImportVmForRCTRestore(log, "NODE1", config, F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"), disks, Vms("VMR-restored", VMR), "RestoreGroup", group, false, "", "", true));
+            Assert.Equal("VMR-restored", Vm(VMR)["ElementName"]);
+            Assert.Equal(new[] { restored }, Disks(VMR));
+            Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(VMR));
+            Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemReferencePoint"));
+            Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemCollection WHERE ElementName = 'RestoreGroup'"));
+            Assert.Empty(Directory.GetFiles(F(@"VMR\Virtual Machines"), VMR + ".*"));
+            Assert.False(File.Exists(config) || runtime.Any(File.Exists));
+
+            config = RestoredVm("exported.vmcx", "Virtual Machines");
+            Assert.False(proxy.ImportVmForRCTRestore(log, "NODE1", config, F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"), disks, Vms("VMR-again", VMR), "RestoreGroup", group, false, "", "", true));
+
+            config = RestoredVm("exported.vmcx", "Virtual Machines");
+            Assert.True(proxy.ImportVmForRCTRestore(log, "NODE1", config, F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"), disks, Vms("VMR-copy", VMR), "RestoreGroup", group, true,
+                Map(F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx"), F(@"restored\VMR-S1.avhdx")), UserSnapshot, true));
+            ManagementObject copy = Query("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = 'VMR-copy'").Single();
+            ManagementObject snapshot = Query("ASSOCIATORS OF {" + copy.Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SnapshotOfVirtualSystem").Single();
+            Assert.Equal(new[] { F(@"restored\VMR-S1.avhdx") }, Query("ASSOCIATORS OF {" + snapshot.Path.Path + "} WHERE ResultClass = Msvm_StorageAllocationSettingData AssocClass = Msvm_VirtualSystemSettingDataComponent")
+                .ConvertAll(d => ((string[])d["HostResource"])[0]));
+            Assert.True(File.Exists(config));
         }
     }
 }

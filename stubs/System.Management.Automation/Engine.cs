@@ -168,7 +168,7 @@ namespace System.Management.Automation
         private static List<Stage> ParsePipeline(string text, ref int pos)
         {
             List<Stage> pipeline = new List<Stage>();
-            do
+            while (true)
             {
                 SkipBlanks(text, ref pos);
                 Stage stage;
@@ -187,9 +187,9 @@ namespace System.Management.Automation
                 }
                 pipeline.Add(stage);
                 SkipBlanks(text, ref pos);
+                if (pos == text.Length || text[pos] != '|') return pipeline;
+                pos++;
             }
-            while (pos < text.Length && text[pos] == '|' && ++pos > 0);
-            return pipeline;
         }
 
         private static Stage ParseExpression(string text, ref int pos)

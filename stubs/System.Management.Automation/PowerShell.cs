@@ -25,8 +25,6 @@ namespace System.Management.Automation
 
         public PSDataStreams Streams { get; private set; }
 
-        public bool HadErrors { get { return Streams.Error.Count > 0; } }
-
         public PowerShell AddScript(string script)
         {
             scripts.Add(script);
@@ -72,15 +70,9 @@ namespace System.Management.Automation
         public ErrorRecord(Exception exception, string errorId, ErrorCategory errorCategory, object targetObject)
         {
             Exception = exception;
-            FullyQualifiedErrorId = errorId;
-            TargetObject = targetObject;
         }
 
         public Exception Exception { get; private set; }
-
-        public string FullyQualifiedErrorId { get; private set; }
-
-        public object TargetObject { get; private set; }
 
         public override string ToString()
         {
@@ -123,21 +115,13 @@ namespace System.Management.Automation.Runspaces
     }
 
     /// <summary>The session that commands run in.</summary>
-    public class Runspace : IDisposable
+    public class Runspace
     {
         internal Runspace()
         {
         }
 
         public void Open()
-        {
-        }
-
-        public void Close()
-        {
-        }
-
-        public void Dispose()
         {
         }
     }

@@ -16,6 +16,7 @@ namespace System.Management.Automation
                 Query(Connect(c["ComputerName"], c["Namespace"] ?? @"root\cimv2"),
                       "SELECT " + (c["Property"] ?? "*") + " FROM " + c["Class"] + (c.Has("Filter") ? " WHERE " + c["Filter"] : string.Empty))
                 .Select(m => new PSObject(m)));
+            AddHyperVCommands();
             AddClusterCommands();
         }
 
@@ -33,6 +34,79 @@ namespace System.Management.Automation
             {
                 return searcher.Get().Cast<ManagementObject>().ToList();
             }
+        }
+
+        /// <summary>The objects associated with mo through assocClass.</summary>
+        private static List<ManagementObject> Related(ManagementObject mo, string resultClass, string assocClass)
+        {
+            return mo.GetRelated(resultClass, assocClass, null, null, null, null, false, null).Cast<ManagementObject>().ToList();
+        }
+
+        /// <summary>The first instance of a service class in the namespace that holds mo.</summary>
+        private static ManagementObject Service(ManagementObject mo, string serviceClass)
+        {
+            return Query(Connect((string)mo["__SERVER"], (string)mo["__NAMESPACE"]), "SELECT * FROM " + serviceClass).First();
+        }
+
+        /// <summary>
+        /// Invokes a method; a return value other than 0, or 4096 with a job that did not complete, is an
+        /// error.
+        /// </summary>
+        private static ManagementBaseObject Call(ManagementObject target, string method, params object[] nameValuePairs)
+        {
+            ManagementBaseObject inParams = target.GetMethodParameters(method);
+            for (int i = 0; i < nameValuePairs.Length; i += 2)
+            {
+                inParams[(string)nameValuePairs[i]] = nameValuePairs[i + 1];
+            }
+            ManagementBaseObject outParams = target.InvokeMethod(method, inParams, null);
+            uint result = Convert.ToUInt32(outParams["ReturnValue"]);
+            if (result == 4096)
+            {
+                ManagementObject job = new ManagementObject((string)outParams["Job"]);
+                if (Convert.ToUInt16(job["JobState"]) != 7)
+                {
+                    throw new InvalidOperationException(string.Format("{0} failed: {1}", method, job["ErrorDescription"]));
+                }
+            }
+            else if (result != 0)
+            {
+                throw new InvalidOperationException(string.Format("{0} failed with return value {1}.", method, result));
+            }
+            return outParams;
+        }
+
+        /// <summary>The object a method made: its out-parameter, or the job's affected element of that class.</summary>
+        private static ManagementObject Produced(ManagementBaseObject outParams, string outName, string resultClass)
+        {
+            if (Convert.ToUInt32(outParams["ReturnValue"]) == 0)
+            {
+                return new ManagementObject((string)outParams[outName]);
+            }
+            return Related(new ManagementObject((string)outParams["Job"]), resultClass, "Msvm_AffectedJobElement").First();
+        }
+
+        /// <summary>Deletes mo and its links of the association class.</summary>
+        private static void Remove(ManagementObject mo, string assocClass)
+        {
+            foreach (ManagementObject link in mo.GetRelationships(assocClass))
+            {
+                link.Delete();
+            }
+            mo.Delete();
+        }
+
+        /// <summary>Whether an object path (full or relative) names mo.</summary>
+        private static bool IsPathOf(object path, ManagementBaseObject mo)
+        {
+            return path != null && path.ToString().EndsWith((string)mo["__RELPATH"], StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>A property's value, or null when the object lacks the property.</summary>
+        private static object Value(ManagementBaseObject mo, string name)
+        {
+            PropertyData property = mo.Properties.Cast<PropertyData>().FirstOrDefault(p => Same(p.Name, name));
+            return property == null ? null : property.Value;
         }
 
         private static bool Same(object a, string b)

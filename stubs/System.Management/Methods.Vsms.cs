@@ -71,14 +71,14 @@ namespace System.Management
                 return 32773;
             bool fresh = Convert.ToBoolean(call["GenerateNewSystemIdentifier"] ?? false);
             string id = fresh ? NewId() : (string)config.Element("properties").Element("global_id");
-            if (call.Query("SELECT Name FROM Msvm_ComputerSystem").Cast<ManagementBaseObject>().Concat(call.Query("SELECT Name FROM Msvm_PlannedComputerSystem").Cast<ManagementBaseObject>())
-                .Any(s => Cim.Same((string)s["Name"], id)))
+            if (new[] { "Msvm_ComputerSystem", "Msvm_PlannedComputerSystem" }.Any(c => call.Query("SELECT Name FROM " + c + " WHERE Name = '" + id + "'").Count > 0))
                 return 32775;
             ManagementObject system = call.New("Msvm_PlannedComputerSystem", "CreationClassName", "Name");
             system["CreationClassName"] = "Msvm_PlannedComputerSystem";
             system["Name"] = id;
             system["ElementName"] = (string)config.Element("properties").Element("name") ?? "";
             system["EnabledState"] = (ushort)3;
+            system["Description"] = "Microsoft Planned Virtual Machine";
             system.Put();
             ManagementObject settings = Define(call, config, id, id, "Microsoft:Hyper-V:System:Planned");
             Link(call, "Msvm_SettingsDefineState", "ManagedElement", system, "SettingData", settings);
@@ -95,7 +95,7 @@ namespace System.Management
             foreach (string snapshotId in config.Elements("snapshots").Elements("list").Elements().Where(e => e.Name.LocalName != "size").Select(e => e.Value.Trim()))
             {
                 string found = string.IsNullOrEmpty(folder) || !Directory.Exists(folder) ? null
-                    : Directory.GetFiles(folder, snapshotId + ".*").FirstOrDefault(f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".vmcx", StringComparison.OrdinalIgnoreCase));
+                    : Directory.GetFiles(folder, snapshotId + ".*").FirstOrDefault(IsDefinition);
                 XElement snapshot = (found == null ? null : Load(found)) ?? new XElement("configuration", new XElement("properties", new XElement("type", "Microsoft:Hyper-V:Snapshot:Missing")));
                 ImportSnapshot(call, system, snapshot, fresh ? NewId() : snapshotId);
             }
@@ -116,7 +116,7 @@ namespace System.Management
                 return 32779;
             List<string> have = Related(system, Vssd, "Msvm_SnapshotOfVirtualSystem").Select(s => (string)s["ConfigurationID"]).ToList();
             List<ManagementObject> imported = new List<ManagementObject>();
-            foreach (string file in Directory.GetFiles(folder).Where(f => f.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".vmcx", StringComparison.OrdinalIgnoreCase)))
+            foreach (string file in Directory.GetFiles(folder).Where(IsDefinition))
             {
                 XElement snapshot = Load(file);
                 string id = snapshot == null ? null : (string)snapshot.Element("properties").Element("snapshot_id");
@@ -153,7 +153,7 @@ namespace System.Management
             foreach (PropertyData p in planned.Props)
                 system.Props.Add(new PropertyData(p.Name, p.Type, p.IsArray, p.Value, p.IsKey));
             system["CreationClassName"] = "Msvm_ComputerSystem";
-            system["EnabledState"] = (ushort)3;
+            system["Description"] = "Microsoft Virtual Machine";
             system.Put();
             foreach (ManagementObject link in planned.GetRelationships(null))
             {
@@ -282,11 +282,11 @@ namespace System.Management
             List<ManagementBaseObject> errors = new List<ManagementBaseObject>();
             foreach (ManagementObject r in Related(Related(system, Vssd, "Msvm_SettingsDefineState").First(), null, Component))
             {
+                string[] host = (string[])Value(r, "HostResource") ?? new string[0];
                 if (Cim.Same(r.ClassName, Sasd) && Cim.Same((string)Value(r, "ResourceSubType"), VhdSubType))
-                    foreach (string file in ((string[])Value(r, "HostResource") ?? new string[0]).Where(f => !File.Exists(f)))
+                    foreach (string file in host.Where(f => !File.Exists(f)))
                         errors.Add(Error("40010", string.Format("'{0}' failed to find virtual hard disk '{1}'.", system["ElementName"], file), r));
-                string[] switches = (string[])Value(r, "HostResource");
-                if (Cim.Same(r.ClassName, Epasd) && Convert.ToInt32(Value(r, "EnabledState")) == 2 && (switches == null || switches.Length == 0 || !Exists(call, switches[0])))
+                if (Cim.Same(r.ClassName, Epasd) && Convert.ToInt32(Value(r, "EnabledState")) == 2 && !(host.Length > 0 && Exists(call, host[0])))
                     errors.Add(Error("33012", string.Format("'{0}' could not find Ethernet switch '{1}'.", system["ElementName"], Value(r, "LastKnownSwitchName")), r));
             }
             return errors;
@@ -370,6 +370,11 @@ namespace System.Management
                 config.Add(new XElement("snapshots", new XElement("list", new XElement("size", new XAttribute("type", "integer"), snapshots.Count),
                     snapshots.Select((s, i) => new XElement("item" + i, s["ConfigurationID"])))));
             return config;
+        }
+
+        static bool IsDefinition(string file)
+        {
+            return file.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".vmcx", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>The definition file's configuration element, or null for a file that is not one.</summary>

@@ -434,6 +434,14 @@ namespace System.Management
             return Path;
         }
 
+        /// <summary>Removes the instance from the repository; a missing instance fails with NotFound.</summary>
+        public void Delete()
+        {
+            Ensure();
+            lock (Repository.Sync)
+                Resolve().Remove(RelPath);
+        }
+
         public ManagementObjectCollection GetRelated(string relatedClass)
         {
             return GetRelated(relatedClass, null, null, null, null, null, false, null);
@@ -479,10 +487,20 @@ namespace System.Management
         {
         }
 
-        /// <summary>A new instance of the class, written to the repository by Put.</summary>
+        /// <summary>
+        /// A new instance of the class, written to the repository by Put, with the key properties (null until set) that the
+        /// class's instances in the repository have.
+        /// </summary>
         public ManagementObject CreateInstance()
         {
-            return new ManagementObject { ClassName = ClassName, Server = Server, Namespace = Namespace };
+            ManagementObject o = new ManagementObject { ClassName = ClassName, Server = Server, Namespace = Namespace };
+            lock (Repository.Sync)
+            {
+                ManagementObject first = Wql.Run(Resolve(), "SELECT * FROM " + ClassName).Cast<ManagementObject>().FirstOrDefault();
+                if (first != null)
+                    o.Props.AddRange(first.Props.Where(p => p.IsKey).Select(p => new PropertyData(p.Name, p.Type, p.IsArray, null, true)));
+            }
+            return o;
         }
     }
 }

@@ -211,6 +211,21 @@ namespace WinClusterSvc.Tests
         }
 
         [Fact]
+        public void PostRestoreDisconnectsAnAdapterWhoseSwitchTheHostLacks()
+        {
+            string config = RestoredVm(VMR + ".xml");
+            XElement definition = XDocument.Load(config).Root;
+            definition.Element("adapter").Attribute("switch").Value = "Lab";
+            definition.Save(config);
+            string failed;
+            Assert.True(proxy.PostRestore(Vms(new HypervVm { VmName = "VMR", VmGuidName = VMR, ConfigXmlFile = config }), "<HypervSvcInterop/>", log, out failed, true));
+            Assert.Equal("", failed);
+            ManagementObject settings = Query("ASSOCIATORS OF {" + Vm(VMR).Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SettingsDefineState").Single();
+            ManagementObject adapter = Query("ASSOCIATORS OF {" + settings.Path.Path + "} WHERE ResultClass = Msvm_EthernetPortAllocationSettingData AssocClass = Msvm_VirtualSystemSettingDataComponent").Single();
+            Assert.Equal(3, Convert.ToInt32(adapter["EnabledState"]));
+        }
+
+        [Fact]
         public void MergeVHDsMergesEachChildIntoItsBaseDisk()
         {
             string baseDisk = Touch(@"VM1\VM1.vhdx"), child = Touch(@"VM1\VM1_1.avhdx");

@@ -20,7 +20,7 @@ namespace WinClusterSvc.Tests
     public class RestoreTests : IDisposable
     {
         private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02";
-        private const string VMR = "C0FFEE00-1D2E-4F30-8A41-5B6C7D8E9F10", UserSnapshot = "C0FFEE01-1D2E-4F30-8A41-5B6C7D8E9F10", RecoverySnapshot = "C0FFEE02-1D2E-4F30-8A41-5B6C7D8E9F10";
+        private const string VMX = "C0FFEE04-1D2E-4F30-8A41-5B6C7D8E9F10", VMR = "C0FFEE00-1D2E-4F30-8A41-5B6C7D8E9F10", UserSnapshot = "C0FFEE01-1D2E-4F30-8A41-5B6C7D8E9F10", RecoverySnapshot = "C0FFEE02-1D2E-4F30-8A41-5B6C7D8E9F10";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();
         private readonly ManagementScope node1 = new ManagementScope(@"\\NODE1\root\virtualization\v2");
@@ -113,11 +113,22 @@ namespace WinClusterSvc.Tests
             return Query("SELECT * FROM Msvm_ComputerSystem WHERE Name = '" + guid + "'").SingleOrDefault();
         }
 
+        // The objects of the class associated with o through the association class.
+        private List<ManagementObject> Related(ManagementObject o, string resultClass, string assocClass)
+        {
+            return Query("ASSOCIATORS OF {" + o.Path.Path + "} WHERE ResultClass = " + resultClass + " AssocClass = " + assocClass);
+        }
+
+        // The resources of the class that the VM's own settings (or a snapshot's: settings given) hold.
+        private List<ManagementObject> Resources(string guid, string resultClass, ManagementObject settings = null)
+        {
+            return Related(settings ?? Related(Vm(guid), "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState").Single(), resultClass, "Msvm_VirtualSystemSettingDataComponent");
+        }
+
         // The files of the VM's virtual hard disks; with files given, its disks are first pointed to them.
         private List<string> Disks(string guid, params string[] files)
         {
-            ManagementObject settings = Query("ASSOCIATORS OF {" + Vm(guid).Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SettingsDefineState").Single();
-            List<ManagementObject> disks = Query("ASSOCIATORS OF {" + settings.Path.Path + "} WHERE ResultClass = Msvm_StorageAllocationSettingData AssocClass = Msvm_VirtualSystemSettingDataComponent");
+            List<ManagementObject> disks = Resources(guid, "Msvm_StorageAllocationSettingData");
             for (int i = 0; i < files.Length; i++)
             {
                 disks[i]["HostResource"] = new[] { files[i] };
@@ -126,11 +137,9 @@ namespace WinClusterSvc.Tests
             return disks.ConvertAll(d => ((string[])d["HostResource"])[0]);
         }
 
-        // The types of the VM's snapshots.
-        private List<string> Snapshots(string guid)
+        private List<ManagementObject> Snapshots(ManagementObject vm)
         {
-            return Query("ASSOCIATORS OF {" + Vm(guid).Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SnapshotOfVirtualSystem")
-                .ConvertAll(s => (string)s["VirtualSystemType"]);
+            return Related(vm, "Msvm_VirtualSystemSettingData", "Msvm_SnapshotOfVirtualSystem");
         }
 
         // What a configuration file names: [configuration root, snapshot root, first disk, listed snapshots...].
@@ -167,6 +176,7 @@ namespace WinClusterSvc.Tests
                 Map(F(@"VMR\Virtual Hard Disks\VMR.vhdx"), F(@"restored\VMR.vhdx")), "", Vms("VMR", VMR), false, true, "", ""));
             Assert.False(Directory.Exists(F("export2")));
         }
+
         [Fact]
         public void PreRestoreRemovesTheTargetVMAndRenamesItsDisks()
         {
@@ -190,23 +200,23 @@ namespace WinClusterSvc.Tests
         {
             string good = RestoredVm(VMR + ".xml"), renamed = Touch(@"VM1\prerestore_x_VM1.vhdx"), failedRenamed = Touch(@"VM2\prerestore_y_VM2.vhdx");
             XElement broken = XDocument.Load(good).Root;
-            broken.Element("properties").Element("global_id").Value = VM2.Replace("7B", "7C");
+            broken.Element("properties").Element("global_id").Value = VMX;
             broken.Element("properties").Element("name").Value = "VMX";
             broken.Element("snapshots").Remove();
             broken.Descendants("drive").Single().Attribute("path").Value = F(@"VMX\missing.vhdx");
             broken.Save(Touch(@"VMX\Virtual Machines\VMX.xml"));
-            HypervSvcInterop interop = new HypervSvcInterop { RenamedVhdList = new List<PreReleaseVhdInfo> {
-                new PreReleaseVhdInfo { VmGuid = VMR, PrerestoreMapping = new List<VhdPrerestoreMapping> { new VhdPrerestoreMapping { OriginalVhdFilePath = F(@"VM1\VM1.vhdx"), RenamedVhdFilePath = renamed } } },
-                new PreReleaseVhdInfo { VmGuid = VM2.Replace("7B", "7C"), PrerestoreMapping = new List<VhdPrerestoreMapping> { new VhdPrerestoreMapping { OriginalVhdFilePath = F(@"VM2\VM2.vhdx"), RenamedVhdFilePath = failedRenamed } } } } };
+            Func<string, string, string, PreReleaseVhdInfo> vhds = (guid, original, renamedTo) => new PreReleaseVhdInfo { VmGuid = guid,
+                PrerestoreMapping = new List<VhdPrerestoreMapping> { new VhdPrerestoreMapping { OriginalVhdFilePath = original, RenamedVhdFilePath = renamedTo } } };
+            HypervSvcInterop interop = new HypervSvcInterop { RenamedVhdList = new List<PreReleaseVhdInfo> { vhds(VMR, F(@"VM1\VM1.vhdx"), renamed), vhds(VMX, F(@"VM2\VM2.vhdx"), failedRenamed) } };
             string failed;
-            Assert.True(proxy.PostRestore(Vms(new HypervVm { VmName = "VMR", VmGuidName = VMR, ConfigXmlFile = good }, new HypervVm { VmName = "VMX", VmGuidName = VM2.Replace("7B", "7C"), ConfigXmlFile = F(@"VMX\Virtual Machines\VMX.xml") }),
+            Assert.True(proxy.PostRestore(Vms(new HypervVm { VmName = "VMR", VmGuidName = VMR, ConfigXmlFile = good }, new HypervVm { VmName = "VMX", VmGuidName = VMX, ConfigXmlFile = F(@"VMX\Virtual Machines\VMX.xml") }),
                 XMLSerialization.SerializeHypervInterop(interop), log, out failed, true));
             Assert.Equal(new[] { "VMX" }, XMLSerialization.DeserializeHyperVVms(failed).ConvertAll(vm => vm.VmName));
             Assert.Equal(new[] { F(@"VMR\Virtual Hard Disks\VMR.vhdx") }, Disks(VMR));
-            Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(VMR));
+            Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(Vm(VMR)).ConvertAll(v => (string)v["VirtualSystemType"]));
             Assert.Equal(new[] { false, true, false }, new[] { renamed, F(@"VM2\VM2.vhdx"), failedRenamed }.Select(File.Exists));
             Assert.Single(new ManagementObjectSearcher(@"\\NODE1\root\MSCluster", "SELECT * FROM MSCluster_ResourceGroup WHERE Name = 'VMR'").Get().Cast<ManagementObject>());
-            Assert.Null(Vm(VM2.Replace("7B", "7C")));
+            Assert.Null(Vm(VMX));
             Assert.Empty(Query("SELECT * FROM Msvm_PlannedComputerSystem"));
         }
 
@@ -220,9 +230,7 @@ namespace WinClusterSvc.Tests
             string failed;
             Assert.True(proxy.PostRestore(Vms(new HypervVm { VmName = "VMR", VmGuidName = VMR, ConfigXmlFile = config }), "<HypervSvcInterop/>", log, out failed, true));
             Assert.Equal("", failed);
-            ManagementObject settings = Query("ASSOCIATORS OF {" + Vm(VMR).Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SettingsDefineState").Single();
-            ManagementObject adapter = Query("ASSOCIATORS OF {" + settings.Path.Path + "} WHERE ResultClass = Msvm_EthernetPortAllocationSettingData AssocClass = Msvm_VirtualSystemSettingDataComponent").Single();
-            Assert.Equal(3, Convert.ToInt32(adapter["EnabledState"]));
+            Assert.Equal(3, Convert.ToInt32(Resources(VMR, "Msvm_EthernetPortAllocationSettingData").Single()["EnabledState"]));
         }
 
         [Fact]
@@ -262,7 +270,7 @@ namespace WinClusterSvc.Tests
             Assert.True(proxy.ImportVmForRCTRestore(log, "NODE1", config, F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"), disks, Vms("VMR-restored", VMR), "RestoreGroup", group, false, "", "", true));
             Assert.Equal("VMR-restored", Vm(VMR)["ElementName"]);
             Assert.Equal(new[] { restored }, Disks(VMR));
-            Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(VMR));
+            Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(Vm(VMR)).ConvertAll(v => (string)v["VirtualSystemType"]));
             Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemReferencePoint"));
             Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemCollection WHERE ElementName = 'RestoreGroup'"));
             Assert.Empty(Directory.GetFiles(F(@"VMR\Virtual Machines"), VMR + ".*"));
@@ -274,10 +282,8 @@ namespace WinClusterSvc.Tests
             config = RestoredVm("exported.vmcx", "Virtual Machines");
             Assert.True(proxy.ImportVmForRCTRestore(log, "NODE1", config, F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"), disks, Vms("VMR-copy", VMR), "RestoreGroup", group, true,
                 Map(F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx"), F(@"restored\VMR-S1.avhdx")), UserSnapshot, true));
-            ManagementObject copy = Query("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = 'VMR-copy'").Single();
-            ManagementObject snapshot = Query("ASSOCIATORS OF {" + copy.Path.Path + "} WHERE ResultClass = Msvm_VirtualSystemSettingData AssocClass = Msvm_SnapshotOfVirtualSystem").Single();
-            Assert.Equal(new[] { F(@"restored\VMR-S1.avhdx") }, Query("ASSOCIATORS OF {" + snapshot.Path.Path + "} WHERE ResultClass = Msvm_StorageAllocationSettingData AssocClass = Msvm_VirtualSystemSettingDataComponent")
-                .ConvertAll(d => ((string[])d["HostResource"])[0]));
+            ManagementObject snapshot = Snapshots(Query("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = 'VMR-copy'").Single()).Single();
+            Assert.Equal(F(@"restored\VMR-S1.avhdx"), ((string[])Resources(null, "Msvm_StorageAllocationSettingData", snapshot).Single()["HostResource"])[0]);
             Assert.True(File.Exists(config));
         }
     }

@@ -99,7 +99,7 @@ namespace System.Management
         }
 
         /// <summary>
-        /// Ends the call as a job: writes a finished Msvm_ConcreteJob (JobState 7, ErrorCode 0, ElementName the method)
+        /// Ends the call as a job: writes a finished Msvm_ConcreteJob (JobState 7, ErrorCode 0, no ErrorDescription, ElementName the method)
         /// and one Msvm_AffectedJobElement (AffectedElement, AffectingElement) per affected object, sets the out-parameter
         /// Job to the job's path and returns 4096 (job started), the handler's ReturnValue.
         /// </summary>
@@ -110,6 +110,7 @@ namespace System.Management
             job["ElementName"] = Method;
             job["JobState"] = (ushort)7;
             job["ErrorCode"] = (ushort)0;
+            job["ErrorDescription"] = null;
             job["PercentComplete"] = (ushort)100;
             job.Put();
             foreach (ManagementBaseObject a in affected)

@@ -52,11 +52,11 @@ namespace WinClusterSvc.Tests
             return xml;
         }
 
-        // A job's result as the client passes it on: it keeps the owner node and the VM group of its own list.
-        private static string Client(string xml, string group)
+        // A job's result as the client passes it on: with the owner node and, when the result lacks it, the VM group of its own list.
+        private static string Client(string xml, string group = null)
         {
             List<HypervVm> vms = Vms(xml);
-            vms.ForEach(vm => { vm.OwnerNodeName = "NODE1"; vm.VmGroupName = group; });
+            vms.ForEach(vm => { vm.OwnerNodeName = "NODE1"; vm.VmGroupName = group ?? vm.VmGroupName; });
             return XMLSerialization.SerializeHypervVMList(vms);
         }
 
@@ -120,31 +120,30 @@ namespace WinClusterSvc.Tests
         [Fact]
         public void CreateRefPointTurnsTheCheckpointIntoReferencePointsWithNewRctIds()
         {
-            List<HypervVm> checkpoint = Vms(Checkpoint(Targets("full"), 1, "full"));
-            string xml;
-            Assert.True(proxy.RCTAdvanceCreateRefPoint(Client(XMLSerialization.SerializeHypervVMList(checkpoint), checkpoint[0].VmGroupName), log, out xml, true, true));
+            string checkpoint = Checkpoint(Targets("full"), 1, "full"), xml;
+            HypervVm vm1 = Vms(checkpoint)[0];
+            Assert.True(proxy.RCTAdvanceCreateRefPoint(Client(checkpoint), log, out xml, true, true));
             List<HypervVm> vms = Vms(xml);
             Assert.True(vms.TrueForAll(vm => vm.ChkPointStatus == HypervVmCheckpointStatus.Passed_chkpoint && vm.SnapshotCollectionPath == ""));
-            Assert.Equal(checkpoint[0].VmGroupName, new ManagementObject(vms[0].RctCollectionPath)["ElementName"]);
+            Assert.Equal(vm1.VmGroupName, new ManagementObject(vms[0].RctCollectionPath)["ElementName"]);
             Assert.Equal(vms[0].RctCollectionPath, vms[1].RctCollectionPath);
             Assert.Equal(new[] { Disk1 + "=rctX:" + Disk1 + ":00000004", Disk2 + "=rctX:" + Disk2 + ":00000004" }, vms[0].RctIdsMap.Select(r => r.Key + "=" + r.Value));
             Assert.Equal(new[] { Disk3 + "=rctX:" + Disk3 + ":00000001" }, vms[1].RctIdsMap.Select(r => r.Key + "=" + r.Value));
             // The checkpoints are gone; each VM keeps the new reference point, VM1 also the last one.
-            Assert.Null(Snapshot(checkpoint[0].RecoverySnapshotId));
-            Assert.Empty(Query("SELECT * FROM Msvm_SnapshotCollection WHERE ElementName = '" + checkpoint[0].VmGroupName + "'"));
+            Assert.Null(Snapshot(vm1.RecoverySnapshotId));
+            Assert.Empty(Query("SELECT * FROM Msvm_SnapshotCollection WHERE ElementName = '" + vm1.VmGroupName + "'"));
             Assert.Equal(new[] { 2, 1 }, new[] { VM1, VM2 }.Select(vm => Query("SELECT * FROM Msvm_VirtualSystemReferencePoint WHERE VirtualSystemIdentifier = '" + vm + "'").Count));
         }
 
         [Fact]
         public void DestroyRefPointAndBackupCleanupRemoveTheReferencePointCollectionAndTheGroup()
         {
-            List<HypervVm> checkpoint = Vms(Checkpoint(Targets("full"), 1, "full"));
-            string group = checkpoint[0].VmGroupName, refPoint, xml;
-            Assert.True(proxy.RCTAdvanceCreateRefPoint(Client(XMLSerialization.SerializeHypervVMList(checkpoint), group), log, out refPoint, true, true));
-            string rctCollection = XMLSerialization.DeserializeHyperVVms(refPoint)[0].RctCollectionPath;
+            string checkpoint = Checkpoint(Targets("full"), 1, "full"), group = Vms(checkpoint)[0].VmGroupName, refPoint, xml;
+            Assert.True(proxy.RCTAdvanceCreateRefPoint(Client(checkpoint), log, out refPoint, true, true));
+            string rctCollection = Vms(refPoint)[0].RctCollectionPath;
 
             Assert.True(proxy.RCTDestroyRefPoint(Client(refPoint, group), log, true, out xml));
-            Assert.True(XMLSerialization.DeserializeHyperVVms(xml).TrueForAll(vm => vm.RctCollectionPath == "" && vm.ChkPointStatus == HypervVmCheckpointStatus.Passed_chkpoint));
+            Assert.True(Vms(xml).TrueForAll(vm => vm.RctCollectionPath == "" && vm.ChkPointStatus == HypervVmCheckpointStatus.Passed_chkpoint));
             Assert.Throws<ManagementException>(() => new ManagementObject(rctCollection)["ElementName"]);
             Assert.Equal(3, Query("SELECT * FROM Msvm_VirtualSystemReferencePoint").Count);
 
@@ -156,11 +155,10 @@ namespace WinClusterSvc.Tests
         [Fact]
         public void DestroySnapshotAndGroupCleanupUndoABackupThatStoppedAfterTheCheckpoint()
         {
-            List<HypervVm> checkpoint = Vms(Checkpoint(Targets("full"), 2, "full"));
-            string group = checkpoint[0].VmGroupName, xml;
-            Assert.True(proxy.RctDestroySnapshotForVMCollection(Client(XMLSerialization.SerializeHypervVMList(checkpoint), group), log, true, out xml));
-            Assert.True(XMLSerialization.DeserializeHyperVVms(xml).TrueForAll(vm => vm.SnapshotCollectionPath == "" && vm.RecoverySnapshotId == ""));
-            Assert.Null(Snapshot(checkpoint[0].RecoverySnapshotId));
+            string checkpoint = Checkpoint(Targets("full"), 2, "full"), group = Vms(checkpoint)[0].VmGroupName, xml;
+            Assert.True(proxy.RctDestroySnapshotForVMCollection(Client(checkpoint), log, true, out xml));
+            Assert.True(Vms(xml).TrueForAll(vm => vm.SnapshotCollectionPath == "" && vm.RecoverySnapshotId == ""));
+            Assert.Null(Snapshot(Vms(checkpoint)[0].RecoverySnapshotId));
             Assert.Empty(Query("SELECT * FROM Msvm_SnapshotCollection WHERE ElementName = '" + group + "'"));
 
             Assert.True(proxy.RctVMGroupCleanup(log, true, Client(xml, group)));
@@ -181,8 +179,7 @@ namespace WinClusterSvc.Tests
         [Fact]
         public void DestroyRctIdsRemovesTheReferencePointsThatTheRctIdsName()
         {
-            List<HypervVm> checkpoint = Vms(Checkpoint(Targets("incremental"), 2, "incremental"));
-            string input = Client(XMLSerialization.SerializeHypervVMList(checkpoint), checkpoint[0].VmGroupName), xml;
+            string input = Client(Checkpoint(Targets("incremental"), 2, "incremental")), xml;
             Assert.True(proxy.RCTDestroyRctIds(input, log, true, out xml));
             Assert.Equal(input, xml);
             Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemReferencePoint"));

@@ -11,6 +11,8 @@ namespace System.Management.Automation
         {
             Add("Get-Cluster", "Name", c =>
                 Query(ClusterScope(c["Name"]), "SELECT * FROM MSCluster_Cluster").Select(m => new PSObject(m, "Name", m["Name"])));
+            Add("Get-ClusterNode", "Cluster", c =>
+                Query(ClusterScope(c["Cluster"]), "SELECT * FROM MSCluster_Node").Select(m => new PSObject(m, "Name", m["Name"])));
         }
 
         /// <summary>

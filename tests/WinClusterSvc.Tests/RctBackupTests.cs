@@ -167,13 +167,19 @@ namespace WinClusterSvc.Tests
         }
 
         [Fact]
-        public void CleanupStaleSnapshotEntriesRemovesTheBackupGroupsLeftOnAHost()
+        public void CleanupStaleSnapshotEntriesRemovesTheBackupGroupsLeftOnAHostOrTheCluster()
         {
             Assert.True(proxy.RCTCleanupStaleSnapshotEntries("NODE1", false, log, true));
             Assert.Equal(new[] { "Web Farm" }, Query("SELECT * FROM Msvm_VirtualSystemCollection").Select(g => (string)g["ElementName"]));
             Assert.Single(Query("SELECT * FROM Msvm_CollectedVirtualSystems"));
             Assert.Empty(Query("SELECT * FROM Msvm_SnapshotCollection"));
             Assert.Null(Snapshot("3C2B1A09-8F7E-4D6C-9B5A-0F1E2D3C4B03"));
+
+            // On the cluster both nodes work on the cluster's namespace (GetWMINameSpace) at once; the result is that of the last to end.
+            proxy.RCTCleanupStaleSnapshotEntries("CLUSTER1", true, log, true);
+            Assert.Equal(@"\\CLUSTER1\root\HyperVCluster\v2", proxy.GetWMINameSpace("NODE2"));
+            foreach (string cls in new[] { "Msvm_VirtualSystemCollection", "Msvm_CollectedVirtualSystems", "Msvm_SnapshotCollection", "Msvm_VirtualSystemSettingData" })
+                Assert.Empty(Query("SELECT * FROM " + cls, @"\\CLUSTER1\root\HyperVCluster\v2"));
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace System.Management
         [WmiMethod("Msvm_CollectionManagementService", "DefineCollection")]
         static uint DefineCollection(MethodCall call)
         {
-            ManagementObject collection = NewCollection(call, "Msvm_VirtualSystemCollection", call["CollectionID"] as string, (string)call["Name"]);
+            ManagementObject collection = NewCollection(call, "Msvm_VirtualSystemCollection", (string)call["Name"]);
             collection["Type"] = Convert.ToUInt16(call["Type"] ?? 0);
             collection.Put();
             call.Out["DefinedCollection"] = collection.ToString();
@@ -76,7 +76,7 @@ namespace System.Management
             List<ManagementObject> vms = Related(group, "Msvm_ComputerSystem", "Msvm_CollectedVirtualSystems");
             if (vms.Count == 0)
                 return 32775;
-            ManagementObject snapshots = NewCollection(call, "Msvm_SnapshotCollection", null, (string)group["ElementName"]);
+            ManagementObject snapshots = NewCollection(call, "Msvm_SnapshotCollection", (string)group["ElementName"]);
             snapshots.Put();
             Link(call, "Msvm_SnapshotOfVirtualSystemCollection", "Antecedent", group, "Dependent", snapshots);
             List<ManagementBaseObject> made = new List<ManagementBaseObject> { snapshots };
@@ -103,7 +103,7 @@ namespace System.Management
         static uint ConvertToReferencePoint(MethodCall call)
         {
             ManagementObject snapshots = call.Object(call["AffectedSnapshotCollection"]);
-            ManagementObject points = NewCollection(call, "Msvm_ReferencePointCollection", null, (string)snapshots["ElementName"]);
+            ManagementObject points = NewCollection(call, "Msvm_ReferencePointCollection", (string)snapshots["ElementName"]);
             points.Put();
             List<ManagementBaseObject> made = new List<ManagementBaseObject> { points };
             foreach (ManagementObject snapshot in Related(snapshots, "Msvm_VirtualSystemSettingData", "Msvm_CollectedSnapshots"))
@@ -187,10 +187,10 @@ namespace System.Management
             return 0;
         }
 
-        /// <summary>A new collection of the class with the id (a new one when null) and name; Put() writes it.</summary>
-        static ManagementObject NewCollection(MethodCall call, string className, string id, string name)
+        /// <summary>A new collection of the class with a new id and the name; Put() writes it.</summary>
+        static ManagementObject NewCollection(MethodCall call, string className, string name)
         {
-            id = id ?? Guid.NewGuid().ToString().ToUpperInvariant();
+            string id = Guid.NewGuid().ToString().ToUpperInvariant();
             ManagementObject collection = call.New(className, "InstanceID");
             collection["InstanceID"] = "Microsoft:" + id;
             collection["CollectionID"] = id;

@@ -281,22 +281,21 @@ namespace System.Management.Automation
             if (c.Has("Copy"))
             {
                 ManagementObject settings = Settings(planned);
-                foreach (ManagementObject disk in Components(settings, "Msvm_StorageAllocationSettingData"))
+                string folder = c["VhdDestinationPath"];
+                foreach (ManagementObject disk in folder == null ? new List<ManagementObject>() : Components(settings, "Msvm_StorageAllocationSettingData"))
                 {
-                    string[] files = (string[])disk["HostResource"];
-                    for (int i = 0; i < files.Length && c.Has("VhdDestinationPath"); i++)
+                    Directory.CreateDirectory(folder);
+                    disk["HostResource"] = ((string[])disk["HostResource"]).Select(file =>
                     {
-                        string copy = c["VhdDestinationPath"].TrimEnd('\\') + @"\" + files[i].Substring(files[i].LastIndexOf('\\') + 1);
-                        Directory.CreateDirectory(c["VhdDestinationPath"]);
-                        File.Copy(files[i], copy, true);
-                        files[i] = copy;
-                    }
-                    disk["HostResource"] = files;
+                        string copy = folder.TrimEnd('\\') + @"\" + file.Substring(file.LastIndexOf('\\') + 1);
+                        File.Copy(file, copy, true);
+                        return copy;
+                    }).ToArray();
                     disk.Put();
                 }
                 foreach (string[] root in new[] { new[] { "ConfigurationDataRoot", "VirtualMachinePath" }, new[] { "SnapshotDataRoot", "SnapshotFilePath" }, new[] { "SwapFileDataRoot", "SmartPagingFilePath" } })
                 {
-                    settings[root[0]] = c[root[1]] ?? settings[root[0]];
+                    settings[root[0]] = c[root[1]] ?? Value(settings, root[0]);
                 }
                 settings.Put();
             }

@@ -17,7 +17,7 @@ namespace System.Management.Automation
                     throw new ArgumentException(string.Format("Cannot bind parameter 'GroupType': '{0}' is not a supported group type.", c["GroupType"]));
                 }
                 ManagementObject service = Query(Connect(c["ComputerName"], VirtualizationNamespace), "SELECT * FROM Msvm_CollectionManagementService").First();
-                ManagementBaseObject outParams = Call(service, "DefineCollection", "Name", c["Name"], "Id", c["Id"] ?? Guid.NewGuid().ToString(), "Type", (ushort)0);
+                ManagementBaseObject outParams = Call(service, "DefineCollection", "Name", c["Name"], "Id", c["Id"], "Type", (ushort)0);
                 return new[] { GroupObject(Produced(outParams, "DefinedCollection", "Msvm_VirtualSystemCollection")) };
             });
             Add("Add-VMGroupMember", "Name,Id,VM,ComputerName", c => ChangeMembers(c, "AddMember"));

@@ -194,10 +194,6 @@ namespace System.Management.Automation
         private static ManagementObject Create(ManagementScope scope, string className, params object[] nameValuePairs)
         {
             ManagementObject instance = Instance(scope, className, nameValuePairs);
-            if (instance.Path.Path.EndsWith("=@"))
-            {
-                throw new NotSupportedException(string.Format("The WMI stand-in gives a new {0} no key properties so far; it would overwrite another.", className));
-            }
             instance.Put();
             return instance;
         }

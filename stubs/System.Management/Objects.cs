@@ -195,7 +195,7 @@ namespace System.Management
             IsKey = isKey;
         }
 
-        internal readonly bool IsKey;
+        internal bool IsKey;
 
         public string Name { get; private set; }
         public CimType Type { get; private set; }
@@ -432,6 +432,13 @@ namespace System.Management
                 ns.Put(this);
             }
             return Path;
+        }
+
+        /// <summary>Removes the instance from the repository.</summary>
+        public void Delete()
+        {
+            lock (Repository.Sync)
+                Resolve().Remove(Rel);
         }
 
         public ManagementObjectCollection GetRelated(string relatedClass)

@@ -152,12 +152,19 @@ namespace System.Management
             return Cim.Same((string)property.Attribute("type"), "reference") && property.Attribute("value") != null;
         }
 
+        /// <summary>A property marked key="true"; in an instance with no marked key (an association), each reference.</summary>
+        internal static bool IsKey(XElement property)
+        {
+            return (string)property.Attribute("key") == "true"
+                || IsReference(property) && !property.Parent.Elements("property").Any(k => (string)k.Attribute("key") == "true");
+        }
+
         /// <summary>Whether the instance is the one that the object path names (class and key values).</summary>
         internal static bool Matches(XElement inst, ObjectPath p)
         {
             if (!Cim.Same(ClassOf(inst), p.ClassName))
                 return false;
-            List<XElement> keys = inst.Elements("property").Where(k => (string)k.Attribute("key") == "true").ToList();
+            List<XElement> keys = inst.Elements("property").Where(IsKey).ToList();
             if (keys.Count != p.Keys.Count)
                 return false;
             foreach (XElement k in keys)
@@ -217,7 +224,7 @@ namespace System.Management
                 v = p.Element("instance") == null ? null : ReadEmbedded(p.Element("instance"));
             else
                 v = p.Attribute("value") == null ? null : value((string)p.Attribute("value"));
-            return new PropertyData(NameOf(p), type, array, v, (string)p.Attribute("key") == "true");
+            return new PropertyData(NameOf(p), type, array, v, IsKey(p));
         }
 
         XElement Write(ManagementBaseObject o)
@@ -247,6 +254,11 @@ namespace System.Management
         /// </summary>
         internal void Put(ManagementBaseObject o)
         {
+            // A new object without keys takes them from an instance of its class that the namespace holds.
+            XElement like = o.Props.Any(p => p.IsKey) ? null : All.FirstOrDefault(i => Cim.Same(ClassOf(i), o.ClassName));
+            if (like != null)
+                foreach (PropertyData p in o.Props)
+                    p.IsKey = like.Elements("property").Any(k => IsKey(k) && Cim.Same(NameOf(k), p.Name));
             XElement fresh = Write(o);
             XElement old = Find(ObjectPath.Parse(o.RelPath));
             if (old == null)

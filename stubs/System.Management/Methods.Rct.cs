@@ -33,7 +33,7 @@ namespace System.Management
         [WmiMethod("Msvm_CollectionManagementService", "DefineCollection")]
         static uint DefineCollection(MethodCall call)
         {
-            ManagementObject collection = NewCollection(call, "Msvm_VirtualSystemCollection", (string)call["Name"]);
+            ManagementObject collection = NewCollection(call, "Msvm_VirtualSystemCollection", (string)call["Name"], (string)call["Id"]);
             collection["Type"] = Convert.ToUInt16(call["Type"] ?? 0);
             collection.Put();
             call.Out["DefinedCollection"] = collection.ToString();
@@ -188,9 +188,9 @@ namespace System.Management
         }
 
         /// <summary>A new collection of the class with a new id and the name; Put() writes it.</summary>
-        static ManagementObject NewCollection(MethodCall call, string className, string name)
+        static ManagementObject NewCollection(MethodCall call, string className, string name, string id = null)
         {
-            string id = Guid.NewGuid().ToString().ToUpperInvariant();
+            id = (id ?? Guid.NewGuid().ToString()).ToUpperInvariant();
             ManagementObject collection = call.New(className, "InstanceID");
             collection["InstanceID"] = "Microsoft:" + id;
             collection["CollectionID"] = id;

@@ -195,7 +195,7 @@ namespace System.Management
             IsKey = isKey;
         }
 
-        internal readonly bool IsKey;
+        internal bool IsKey;
 
         public string Name { get; private set; }
         public CimType Type { get; private set; }
@@ -434,12 +434,11 @@ namespace System.Management
             return Path;
         }
 
-        /// <summary>Removes the instance from the repository; a missing instance fails with NotFound.</summary>
+        /// <summary>Removes the instance from the repository.</summary>
         public void Delete()
         {
-            Ensure();
             lock (Repository.Sync)
-                Resolve().Remove(RelPath);
+                Resolve().Remove(Rel);
         }
 
         public ManagementObjectCollection GetRelated(string relatedClass)

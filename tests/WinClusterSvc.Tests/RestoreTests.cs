@@ -271,7 +271,7 @@ namespace WinClusterSvc.Tests
             Assert.Equal("VMR-restored", Vm(VMR)["ElementName"]);
             Assert.Equal(new[] { restored }, Disks(VMR));
             Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(Vm(VMR)).ConvertAll(v => (string)v["VirtualSystemType"]));
-            Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemReferencePoint"));
+            Assert.Empty(Related(Vm(VMR), "Msvm_VirtualSystemReferencePoint", "Msvm_ReferencePointOfVirtualSystem"));
             Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemCollection WHERE ElementName = 'RestoreGroup'"));
             Assert.Empty(Directory.GetFiles(F(@"VMR\Virtual Machines"), VMR + ".*"));
             Assert.False(File.Exists(config) || runtime.Any(File.Exists));

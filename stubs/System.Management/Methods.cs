@@ -85,7 +85,7 @@ namespace System.Management
         /// <summary>A new instance in the target's namespace with the named key properties (strings, null until set); Put() writes it.</summary>
         internal ManagementObject New(string className, params string[] keys)
         {
-            ManagementObject o = new ManagementObject { ClassName = className, Server = Target.Server, Namespace = Target.Namespace };
+            ManagementObject o = new ManagementClass(Scope, new ManagementPath(className), null).CreateInstance();
             foreach (string k in keys)
                 o.Props.Add(new PropertyData(k, CimType.String, false, null, true));
             return o;

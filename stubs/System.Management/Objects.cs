@@ -486,20 +486,10 @@ namespace System.Management
         {
         }
 
-        /// <summary>
-        /// A new instance of the class, written to the repository by Put, with the key properties (null until set) that the
-        /// class's instances in the repository have.
-        /// </summary>
+        /// <summary>A new instance of the class, written to the repository by Put.</summary>
         public ManagementObject CreateInstance()
         {
-            ManagementObject o = new ManagementObject { ClassName = ClassName, Server = Server, Namespace = Namespace };
-            lock (Repository.Sync)
-            {
-                ManagementObject first = Wql.Run(Resolve(), "SELECT * FROM " + ClassName).Cast<ManagementObject>().FirstOrDefault();
-                if (first != null)
-                    o.Props.AddRange(first.Props.Where(p => p.IsKey).Select(p => new PropertyData(p.Name, p.Type, p.IsArray, null, true)));
-            }
-            return o;
+            return new ManagementObject { ClassName = ClassName, Server = Server, Namespace = Namespace };
         }
     }
 }

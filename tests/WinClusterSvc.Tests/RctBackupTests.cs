@@ -66,7 +66,7 @@ namespace WinClusterSvc.Tests
             return XMLSerialization.DeserializeHyperVVms(xml).OrderBy(vm => vm.VmName).ToList();
         }
 
-        private static List<ManagementObject> Query(string wql, string nameSpace = @"\\NODE1\root\virtualization\v2")
+        internal static List<ManagementObject> Query(string wql, string nameSpace = @"\\NODE1\root\virtualization\v2")
         {
             return new ManagementObjectSearcher(new ManagementScope(nameSpace), new ObjectQuery(wql)).Get().Cast<ManagementObject>().ToList();
         }

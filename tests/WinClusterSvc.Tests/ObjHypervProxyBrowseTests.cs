@@ -136,6 +136,8 @@ namespace WinClusterSvc.Tests
         {
             string xml;
             string vms = Vms("VM1", VM1, "NODE1", "VM4", VM4, "NODE2", "VM9", VM9, "NODE9");
+            Assert.True(proxy.SetIncrementalFlagForCluster(Vms("VM9", VM9, "NODE1"), out xml, true, log, true));
+            Assert.Empty(Guids(xml));
             Assert.True(proxy.SetIncrementalFlagForCluster(vms, out xml, true, log, true));
             Assert.Equal(new[] { VM1, VM4 }, Guids(xml));
             Assert.True(XMLSerialization.DeserializeHyperVVms(xml).TrueForAll(vm => vm.EnableIncremental));

@@ -2689,8 +2689,8 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                     Logging.LogCreate().Error(String.Format("Failed to connect with the namespace {0}", nsName));
                     vm.EnableIncremental = false;
                     successResult = false;
-                    // This exception is caught below, and successResult is already false, so the
-                    // method returns false without propagating it.
+                    // This exception is caught below, and the method returns false without
+                    // propagating it.
                     throw new Exception(String.Format("Failed to set the incremental flag for the VM {0}", vm.VmName));
                 }
 
@@ -2753,6 +2753,7 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
             {
                 string errMsg = MethodBase.GetCurrentMethod().Name + " : " + e.Message;
                 Logging.LogCreate().Error(errMsg);
+                successResult = false;
             }
             finally
             {

@@ -50,9 +50,9 @@ namespace WinClusterSvc.Tests
             List<HypervVm> clusterVms = Browse("CLUSTER1");
             Assert.Equal(new[] { "VM3", "VM4", "VM5" }, clusterVms.ConvertAll(vm => vm.VmName));
             HypervVm clustered = clusterVms[0];
-            Assert.Equal(new[] { "VM3", VM3, "NODE1", "Virtual Machine VM3", "8.2+", @"\ClusterStorage\Volume1\VM3" },
-                new[] { clustered.VmName, clustered.VmGuidName, clustered.OwnerNodeName, clustered.CsvResourceName, clustered.VMVersion, clustered.ExternalDataRoot });
-            Assert.Equal(@"\ClusterStorage\Volume1\VM3\Virtual Hard Disks\VM3.vhdx", Assert.Single(clustered.VhdList).VhdFilePath);
+            Assert.Equal(new[] { "VM3", VM3, "NODE1", "Virtual Machine VM3", "8.2+", @"C:\ClusterStorage\Volume1\VM3", "CSV" },
+                new[] { clustered.VmName, clustered.VmGuidName, clustered.OwnerNodeName, clustered.CsvResourceName, clustered.VMVersion, clustered.ExternalDataRoot, clustered.VMStorage });
+            Assert.Equal(@"C:\ClusterStorage\Volume1\VM3\Virtual Hard Disks\VM3.vhdx", Assert.Single(clustered.VhdList).VhdFilePath);
 
             string none;
             Assert.False(new ObjHypervBrowse().GetVMsForBrowse("NODE9", "", out none, false));
@@ -75,6 +75,7 @@ namespace WinClusterSvc.Tests
         {
             Edit(@"value=""\srv\vms\VM1"" />", @"value=""C:\ClusterStorage\Volume1\VM1"" />");
             Edit(@"value=""\srv\vms\VM2"" />", @"value=""\\SOFS1\VMStore\VM2"" />");
+            Edit(@"value=""C:\ClusterStorage\Volume1\VM3"" />", @"value=""D:\VMs\VM3"" />");
 
             Assert.Equal(new[] { "CSV", "SMB" }, Browse("NODE1").ConvertAll(vm => vm.VMStorage));
             Assert.Equal("Local", Browse("CLUSTER1")[0].VMStorage);

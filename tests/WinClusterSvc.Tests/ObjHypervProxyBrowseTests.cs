@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using System.Management;
@@ -59,10 +60,10 @@ namespace WinClusterSvc.Tests
             Assert.True(proxy.GetClusterVMs("CLUSTER1", "", true, VmBrowseType.ShowAll, "", out xml, log, true, false));
             List<HypervVm> vms = XMLSerialization.DeserializeHyperVVms(xml);
             Assert.Equal(new[] { VM3, VM4, VM5 }, vms.ConvertAll(vm => vm.VmGuidName));
-            Assert.Equal(new[] { "VM3", "NODE1", "vm3.corp.example", @"\ClusterStorage\Volume1\VM3\Virtual Machines\" + VM3 + ".vmcx" },
+            Assert.Equal(new[] { "VM3", "NODE1", "vm3.corp.example", @"C:\ClusterStorage\Volume1\VM3\Virtual Machines\" + VM3 + ".vmcx" },
                 new[] { vms[0].VmName, vms[0].OwnerNodeName, vms[0].FQDN, vms[0].ConfigXmlFile });
             Assert.Equal(new ulong[] { 85899345920, 53687091200, 32212254720 }, vms.ConvertAll(vm => vm.VhdList[0].Size));
-            Assert.Equal(new[] { "Local", "CSV", "SMB" }, vms.ConvertAll(vm => vm.VMStorage));
+            Assert.Equal(new[] { "CSV", "CSV", "SMB" }, vms.ConvertAll(vm => vm.VMStorage));
 
             Assert.True(proxy.GetClusterVMs("CLUSTER1", "NODE2", false, VmBrowseType.ShowSMB, "", out xml, log, false, false));
             Assert.Equal(new[] { VM5 }, Guids(xml));
@@ -77,7 +78,8 @@ namespace WinClusterSvc.Tests
             Assert.True(proxy.GetProxyVmsForBrowse("CLUSTER1", VmBrowseType.ShowAll, log, out xml, true));
             Assert.Equal(new[] { VM3, VM4, VM5 }, Guids(xml));
             Assert.True(proxy.GetProxyVmsForBrowse("CLUSTER1", VmBrowseType.ShowCSV, log, out xml, true));
-            HypervVm csv = Assert.Single(XMLSerialization.DeserializeHyperVVms(xml));
+            Assert.Equal(new[] { VM3, VM4 }, Guids(xml));
+            HypervVm csv = XMLSerialization.DeserializeHyperVVms(xml)[1];
             Assert.Equal(new[] { VM4, "VM4", "NODE2", "Virtual Machine VM4" }, new[] { csv.VmGuidName, csv.CsvGroupName, csv.OwnerNodeName, csv.CsvResourceName });
             Assert.True(proxy.GetProxyVmsForBrowse("CLUSTER1", VmBrowseType.ShowSMB, log, out xml, true));
             Assert.Equal(new[] { VM5 }, Guids(xml));
@@ -104,7 +106,8 @@ namespace WinClusterSvc.Tests
             Assert.Equal(@"\\NODE1\root\virtualization\v2", proxy.GetWMINameSpace("NODE1"));
 
             Assert.True(proxy.GetTargetVMsForRCT("CLUSTER1", true, VmBrowseType.ShowCSV, "", out xml, log, false, false, out merging));
-            HypervVm vm4 = Assert.Single(XMLSerialization.DeserializeHyperVVms(xml));
+            HypervVm vm4 = XMLSerialization.DeserializeHyperVVms(xml).Single(vm => vm.OwnerNodeName == "NODE2");
+            Assert.Equal(new[] { VM3, VM4 }, Guids(xml).OrderBy(g => g));
             Assert.Equal(new[] { VM4, "NODE2", @"C:\ClusterStorage\Volume1\VM4", "8.2+" }, new[] { vm4.VmGuidName, vm4.OwnerNodeName, vm4.ExternalDataRoot, vm4.VMVersion });
             Assert.Equal(@"\\CLUSTER1\root\HyperVCluster\v2", proxy.GetWMINameSpace("NODE2"));
 

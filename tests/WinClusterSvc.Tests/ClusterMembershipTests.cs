@@ -157,7 +157,7 @@ namespace WinClusterSvc.Tests
             Assert.Equal(new[] { "VM3" }, HostVms("NODE1"));
             Assert.Equal(new[] { "VM1-data.vhdx", "VM1.vhdx", "VM2.vhdx" }, Directory.GetFiles(repository.Folder, "prerestore_*", SearchOption.AllDirectories)
                 .Select(f => Regex.Replace(Path.GetFileName(f), @"^prerestore_\w{8}\.\w{3}_", "")).OrderBy(n => n, StringComparer.Ordinal));
-            Assert.False(Disks.Take(3).Select(Disk).Any(File.Exists));
+            Assert.DoesNotContain(Disks.Take(3).Select(Disk), File.Exists);
         }
 
         [Fact]

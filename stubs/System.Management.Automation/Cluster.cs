@@ -12,13 +12,12 @@ namespace System.Management.Automation
         {
             Add("Get-Cluster", "Name", c =>
                 Query(ClusterScope(c["Name"]), "SELECT * FROM MSCluster_Cluster").Select(m => new PSObject(m, "Name", m["Name"])));
-            Add("Get-ClusterNode", "Name,Cluster", c =>
-                Query(ClusterScope(c["Cluster"]), "SELECT * FROM MSCluster_Node").Where(m => c["Name"] == null || Same(m["Name"], c["Name"]))
-                .Select(m => new PSObject(m, "Name", m["Name"], "State", new[] { "Up", "Down", "Paused", "Joining" }.ElementAtOrDefault(Convert.ToInt32(m["State"])) ?? "Unknown")));
-            Add("Add-ClusterVirtualMachineRole", "VMId,Name,Cluster", c => new[] { AddVMRole(ClusterScope(c["Cluster"]), new Guid(c["VMId"]).ToString(), c["Name"]) });
-            Add("Remove-ClusterGroup", "Name,VMId,RemoveResources!,Force!,Cluster", c =>
+            Add("Get-ClusterNode", "Cluster", c =>
+                Query(ClusterScope(c["Cluster"]), "SELECT * FROM MSCluster_Node").Select(m => new PSObject(m, "Name", m["Name"])));
+            Add("Add-ClusterVirtualMachineRole", "VMId,Name", c => new[] { AddVMRole(ClusterScope(null), new Guid(c["VMId"]).ToString(), c["Name"]) });
+            Add("Remove-ClusterGroup", "VMId,RemoveResources!,Force!", c =>
             {
-                ManagementScope cluster = ClusterScope(c["Cluster"]);
+                ManagementScope cluster = ClusterScope(null);
                 ManagementObject group = FindGroup(cluster, c);
                 List<ManagementObject> resources = Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource");
                 if (resources.Count > 0 && !c.Has("RemoveResources"))
@@ -35,9 +34,9 @@ namespace System.Management.Automation
                 }
                 return Nothing;
             });
-            Add("Move-ClusterVirtualMachineRole", "Name,VMId,Node,MigrationType,Cluster", c =>
+            Add("Move-ClusterVirtualMachineRole", "VMId,Node", c =>
             {
-                ManagementScope cluster = ClusterScope(c["Cluster"]);
+                ManagementScope cluster = ClusterScope(null);
                 ManagementObject group = FindGroup(cluster, c), node = FindNode(cluster, c["Node"]);
                 if (!Same(group["OwnerNode"], c["Node"]))
                 {
@@ -51,11 +50,11 @@ namespace System.Management.Automation
                         SetOwner(cluster, owned, node);
                     }
                 }
-                return new[] { new PSObject(group, "Name", group["Name"], "OwnerNode", node["Name"]) };
+                return new[] { new PSObject(group) };
             });
-            Add("Move-ClusterSharedVolume", "Name,Node,Cluster", c =>
+            Add("Move-ClusterSharedVolume", "Name,Node", c =>
             {
-                ManagementScope cluster = ClusterScope(c["Cluster"]);
+                ManagementScope cluster = ClusterScope(null);
                 ManagementObject node = FindNode(cluster, c["Node"]);
                 List<ManagementObject> volumes = Query(cluster, "SELECT * FROM MSCluster_ClusterSharedVolume").Concat(Query(cluster, "SELECT * FROM MSCluster_Resource"))
                     .Where(v => Same(v["Name"], c["Name"])).ToList();
@@ -116,8 +115,8 @@ namespace System.Management.Automation
             Call(source, "ExportSystemDefinition", "ComputerSystem", vm.Path.Path, "ExportDirectory", folder, "ExportSettingData", exportSettings.GetText(TextFormat.CimDtd20));
             string definition = Directory.GetFiles(folder, vm["Name"] + ".*", SearchOption.AllDirectories).First();
             ManagementObject target = Query(Connect(host, VirtualizationNamespace), "SELECT * FROM Msvm_VirtualSystemManagementService").First();
-            ManagementObject planned = Produced(Call(target, "ImportSystemDefinition", "SystemDefinitionFile", definition, "SnapshotFolder", folder + @"\Snapshots",
-                "GenerateNewSystemIdentifier", false), "ImportedSystem", "Msvm_PlannedComputerSystem");
+            ManagementObject planned = Produced(Call(target, "ImportSystemDefinition", "SystemDefinitionFile", definition, "SnapshotFolder", folder + @"\Snapshots"),
+                "ImportedSystem", "Msvm_PlannedComputerSystem");
             Directory.Delete(folder, true);
             ManagementObject moved = Realize(planned);
             moved["EnabledState"] = vm["EnabledState"];
@@ -138,15 +137,14 @@ namespace System.Management.Automation
                 && Value(r, "PrivateProperties") != null && Same(Value((ManagementBaseObject)r["PrivateProperties"], "VmID"), vmId));
         }
 
-        /// <summary>The group named by -Name, or the one holding the VM resource of -VMId; none is an error.</summary>
+        /// <summary>The group holding the VM resource of -VMId; none is an error.</summary>
         private static ManagementObject FindGroup(ManagementScope cluster, CommandCall c)
         {
-            ManagementObject resource = c.Has("VMId") ? VMResource(cluster, c["VMId"]) : null;
-            ManagementObject group = resource != null ? Related(resource, "MSCluster_ResourceGroup", "MSCluster_ResourceGroupToResource").FirstOrDefault()
-                : Query(cluster, "SELECT * FROM MSCluster_ResourceGroup").FirstOrDefault(g => Same(g["Name"], c["Name"]));
+            ManagementObject resource = VMResource(cluster, c["VMId"]);
+            ManagementObject group = resource == null ? null : Related(resource, "MSCluster_ResourceGroup", "MSCluster_ResourceGroupToResource").FirstOrDefault();
             if (group == null)
             {
-                throw new ArgumentException(string.Format("The cluster group '{0}' was not found.", c["Name"] ?? c["VMId"]));
+                throw new ArgumentException(string.Format("The cluster group of the virtual machine '{0}' was not found.", c["VMId"]));
             }
             return group;
         }
@@ -185,7 +183,7 @@ namespace System.Management.Automation
                     Create(cluster, "MSCluster_ResourceGroupToResource", "GroupComponent", group.Path, "PartComponent", resource.Path);
                     Create(cluster, "MSCluster_NodeToActiveResource", "GroupComponent", node.Path, "PartComponent", resource.Path);
                 }
-                return new PSObject(group, "Name", name, "OwnerNode", node["Name"], "State", running ? "Online" : "Offline", "GroupType", "VirtualMachine");
+                return new PSObject(group);
             }
             throw new ArgumentException(string.Format("No node of the cluster holds a virtual machine with ID '{0}'.", vmId));
         }

@@ -10,12 +10,12 @@ namespace System.Management.Automation
 {
     internal static partial class Engine
     {
-        private const string ImportParameters = "Path,VhdDestinationPath,VirtualMachinePath,SmartPagingFilePath,SnapshotFilePath,Copy!,GenerateNewId!,ComputerName";
+        private const string ImportParameters = "Path,VhdDestinationPath,VirtualMachinePath,SmartPagingFilePath,SnapshotFilePath,Copy!,ComputerName";
 
         private static void AddHyperVCommands()
         {
             Add("Get-VM", "Name,Id,ComputerName", c => FindVMs(c, "Msvm_ComputerSystem").Select(VMObject));
-            Add("Stop-VM", "VM,Name,ComputerName,TurnOff!,Force!", c =>
+            Add("Stop-VM", "TurnOff!,Force!", c =>
             {
                 foreach (ManagementObject vm in TargetVMs(c).Where(v => Convert.ToInt32(v["EnabledState"]) != 3))
                 {
@@ -24,7 +24,7 @@ namespace System.Management.Automation
                 }
                 return Nothing;
             });
-            Add("Remove-VM", "VM,Name,ComputerName,Force!", c =>
+            Add("Remove-VM", "Force!", c =>
             {
                 foreach (ManagementObject vm in TargetVMs(c))
                 {
@@ -32,9 +32,9 @@ namespace System.Management.Automation
                 }
                 return Nothing;
             });
-            Add("Get-VMSnapshot", "VM,SnapshotType", c => c.Objects("VM").SelectMany(o => Snapshots((ManagementObject)o.BaseObject))
+            Add("Get-VMSnapshot", "SnapshotType", c => c.Objects("VM").SelectMany(o => Snapshots((ManagementObject)o.BaseObject))
                 .Where(s => c["SnapshotType"] == null || Same(s["SnapshotType"], c["SnapshotType"])));
-            Add("Remove-VMSnapshot", "VMSnapshot,IncludeAllChildSnapshots!", c =>
+            Add("Remove-VMSnapshot", "", c =>
             {
                 foreach (PSObject snapshot in c.Objects("VMSnapshot"))
                 {
@@ -43,8 +43,8 @@ namespace System.Management.Automation
                 }
                 return Nothing;
             });
-            Add("Get-VMHardDiskDrive", "VM,VMName,ComputerName,ControllerType,ControllerNumber,ControllerLocation", c => SelectDrives(c).Select(d => d.Shown));
-            Add("Set-VMHardDiskDrive", "VMName,ComputerName,ControllerType,ControllerNumber,ControllerLocation,Path", c =>
+            Add("Get-VMHardDiskDrive", "", c => SelectDrives(c).Select(d => d.Shown));
+            Add("Set-VMHardDiskDrive", "VMName,ComputerName,ControllerNumber,ControllerLocation,Path", c =>
             {
                 foreach (Drive drive in OneDrive(c))
                 {
@@ -74,15 +74,19 @@ namespace System.Management.Automation
                 ManagementScope scope = Connect(c["ComputerName"], VirtualizationNamespace);
                 List<ManagementObject> disks = Query(scope, "SELECT * FROM Msvm_VirtualHardDiskSettingData");
                 List<ManagementObject> chain = new List<ManagementObject>();
-                for (string path = c["Path"]; !Same(path, c["DestinationPath"]); path = (string)chain.Last()["ParentPath"])
+                string path = c["Path"];
+                do
                 {
                     ManagementObject disk = disks.FirstOrDefault(d => Same(d["Path"], path));
                     if (disk == null)
                     {
-                        throw new ArgumentException(string.Format("'{0}' is not a parent of the virtual hard disk '{1}'.", c["DestinationPath"], c["Path"]));
+                        throw new ArgumentException(chain.Count == 0 ? string.Format("The virtual hard disk '{0}' was not found.", c["Path"])
+                            : string.Format("'{0}' is not a parent of the virtual hard disk '{1}'.", c["DestinationPath"], c["Path"]));
                     }
                     chain.Add(disk);
+                    path = (string)disk["ParentPath"];
                 }
+                while (!Same(path, c["DestinationPath"]));
                 chain.Reverse();
                 foreach (ManagementObject child in chain)
                 {
@@ -97,11 +101,7 @@ namespace System.Management.Automation
                 return Nothing;
             });
             Add("Import-VM", ImportParameters, c => new[] { VMObject(Realize(ImportPlanned(c))) });
-            Add("Compare-VM", ImportParameters, c =>
-            {
-                ManagementObject planned = ImportPlanned(c);
-                return new[] { new PSObject(planned, "VM", VMObject(planned), "OperationType", "ImportVirtualMachine", "Path", c["Path"]) };
-            });
+            Add("Compare-VM", ImportParameters, c => new[] { new PSObject(ImportPlanned(c)) });
             Add("Disconnect-VMNetworkAdapter", "VMName,ComputerName", c =>
             {
                 foreach (ManagementObject vm in FindVMs(c, "Msvm_ComputerSystem", "Msvm_PlannedComputerSystem"))
@@ -154,27 +154,16 @@ namespace System.Management.Automation
 
         private static PSObject VMObject(ManagementObject vm)
         {
-            ManagementObject settings = Settings(vm);
-            Guid id = new Guid((string)vm["Name"]);
-            return new PSObject(vm, "Name", vm["ElementName"], "VMName", vm["ElementName"], "Id", id, "VMId", id, "State", State(vm["EnabledState"]),
-                "ComputerName", vm["__SERVER"], "Path", Value(settings, "ConfigurationDataRoot"), "ConfigurationLocation", Value(settings, "ConfigurationDataRoot"),
-                "SnapshotFileLocation", Value(settings, "SnapshotDataRoot"), "Version", Value(settings, "Version"));
+            return new PSObject(vm, "Name", vm["ElementName"], "VMName", vm["ElementName"], "Id", new Guid((string)vm["Name"]), "State", State(vm["EnabledState"]));
         }
 
-        /// <summary>The VM state that Get-VM shows for an EnabledState.</summary>
+        /// <summary>The VM state that Get-VM shows for an EnabledState: Off, Saved, or Other.</summary>
         private static string State(object enabledState)
         {
             switch (Convert.ToInt32(enabledState))
             {
-                case 2: return "Running";
                 case 3: return "Off";
-                case 4: case 32774: return "Stopping";
                 case 6: case 32769: return "Saved";
-                case 9: case 32768: return "Paused";
-                case 10: case 32770: return "Starting";
-                case 32773: return "Saving";
-                case 32776: return "Pausing";
-                case 32777: return "Resuming";
                 default: return "Other";
             }
         }
@@ -190,18 +179,11 @@ namespace System.Management.Automation
             return Related(settings, resultClass, "Msvm_VirtualSystemSettingDataComponent");
         }
 
-        /// <summary>
-        /// The VM's checkpoints (Msvm_SnapshotOfVirtualSystem); the type is the last part of
-        /// VirtualSystemType, with "Realized" shown as "Standard".
-        /// </summary>
+        /// <summary>The VM's checkpoints (Msvm_SnapshotOfVirtualSystem); the type is the last part of VirtualSystemType.</summary>
         private static IEnumerable<PSObject> Snapshots(ManagementObject vm)
         {
             return Related(vm, "Msvm_VirtualSystemSettingData", "Msvm_SnapshotOfVirtualSystem").Select(s =>
-            {
-                string type = ((string)s["VirtualSystemType"]).Split(':').Last();
-                return new PSObject(s, "Name", s["ElementName"], "Id", new Guid(((string)s["InstanceID"]).Split(':').Last()), "VMId", new Guid((string)vm["Name"]),
-                    "VMName", vm["ElementName"], "SnapshotType", type == "Realized" ? "Standard" : type, "ComputerName", vm["__SERVER"]);
-            });
+                new PSObject(s, "VMId", new Guid((string)vm["Name"]), "SnapshotType", ((string)s["VirtualSystemType"]).Split(':').Last()));
         }
 
         /// <summary>
@@ -224,9 +206,8 @@ namespace System.Management.Automation
                 yield return new Drive
                 {
                     Resource = resource, Disk = disk,
-                    Shown = new PSObject(resource, "Name", string.Format("Hard Drive on {0} controller number {1} at location {2}", type, number, location),
-                        "Path", disk == null ? null : ((string[])disk["HostResource"]).FirstOrDefault(), "ControllerType", type, "ControllerNumber", number,
-                        "ControllerLocation", location, "VMName", vm["ElementName"], "VMId", new Guid((string)vm["Name"]), "ComputerName", vm["__SERVER"])
+                    Shown = new PSObject(resource, "Path", disk == null ? null : ((string[])disk["HostResource"]).FirstOrDefault(), "ControllerType", type,
+                        "ControllerNumber", number, "ControllerLocation", location)
                 };
             }
         }
@@ -261,14 +242,14 @@ namespace System.Management.Automation
                 return node == null ? null : node.InnerText;
             };
             return new PSObject(path, "Path", value("Path") ?? path, "ParentPath", value("ParentPath") ?? string.Empty,
-                "Size", Convert.ToUInt64(value("MaxInternalSize") ?? "0"),
-                "VhdFormat", value("Format") == "2" ? "VHD" : "VHDX", "VhdType", value("Type") == "2" ? "Fixed" : value("Type") == "4" ? "Differencing" : "Dynamic");
+                "Size", Convert.ToUInt64(value("MaxInternalSize") ?? "0"));
         }
 
         /// <summary>
         /// Import-VM and Compare-VM: imports the definition as a planned VM (snapshots from the Snapshots
-        /// folder beside the definition's folder). With -Copy the disks are copied to -VhdDestinationPath
-        /// and the data roots set to the given paths.
+        /// folder beside the definition's folder). With -Copy the disks that exist are copied to
+        /// -VhdDestinationPath (a missing one stays as it is, which validation reports) and the data roots
+        /// set to the given paths; when that fails, the planned VM is removed and the error stands.
         /// </summary>
         private static ManagementObject ImportPlanned(CommandCall c)
         {
@@ -276,28 +257,36 @@ namespace System.Management.Automation
             ManagementObject service = Query(scope, "SELECT * FROM Msvm_VirtualSystemManagementService").First();
             string definition = c["Path"];
             ManagementBaseObject outParams = Call(service, "ImportSystemDefinition", "SystemDefinitionFile", definition,
-                "SnapshotFolder", Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(definition)), "Snapshots"), "GenerateNewSystemIdentifier", c.Has("GenerateNewId"));
+                "SnapshotFolder", Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(definition)), "Snapshots"));
             ManagementObject planned = Produced(outParams, "ImportedSystem", "Msvm_PlannedComputerSystem");
             if (c.Has("Copy"))
             {
-                ManagementObject settings = Settings(planned);
-                string folder = c["VhdDestinationPath"];
-                foreach (ManagementObject disk in folder == null ? new List<ManagementObject>() : Components(settings, "Msvm_StorageAllocationSettingData"))
+                Discarding(planned, () =>
                 {
-                    Directory.CreateDirectory(folder);
-                    disk["HostResource"] = ((string[])disk["HostResource"]).Select(file =>
+                    ManagementObject settings = Settings(planned);
+                    string folder = c["VhdDestinationPath"];
+                    foreach (ManagementObject disk in folder == null ? new List<ManagementObject>() : Components(settings, "Msvm_StorageAllocationSettingData"))
                     {
-                        string copy = folder.TrimEnd('\\') + @"\" + file.Substring(file.LastIndexOf('\\') + 1);
-                        File.Copy(file, copy, true);
-                        return copy;
-                    }).ToArray();
-                    disk.Put();
-                }
-                foreach (string[] root in new[] { new[] { "ConfigurationDataRoot", "VirtualMachinePath" }, new[] { "SnapshotDataRoot", "SnapshotFilePath" }, new[] { "SwapFileDataRoot", "SmartPagingFilePath" } })
-                {
-                    settings[root[0]] = c[root[1]] ?? Value(settings, root[0]);
-                }
-                settings.Put();
+                        Directory.CreateDirectory(folder);
+                        disk["HostResource"] = ((string[])disk["HostResource"]).Select(file =>
+                        {
+                            string copy = folder.TrimEnd('\\') + @"\" + file.Substring(file.LastIndexOf('\\') + 1);
+                            if (!File.Exists(file))
+                            {
+                                return file;
+                            }
+                            File.Copy(file, copy, true);
+                            return copy;
+                        }).ToArray();
+                        disk.Put();
+                    }
+                    foreach (string[] root in new[] { new[] { "ConfigurationDataRoot", "VirtualMachinePath" }, new[] { "SnapshotDataRoot", "SnapshotFilePath" }, new[] { "SwapFileDataRoot", "SmartPagingFilePath" } })
+                    {
+                        settings[root[0]] = c[root[1]] ?? Value(settings, root[0]);
+                    }
+                    settings.Put();
+                    return planned;
+                });
             }
             return planned;
         }
@@ -305,14 +294,20 @@ namespace System.Management.Automation
         /// <summary>Realizes the planned VM; when that fails, the planned VM is removed and the error stands.</summary>
         private static ManagementObject Realize(ManagementObject planned)
         {
-            ManagementObject service = Service(planned, "Msvm_VirtualSystemManagementService");
+            return Discarding(planned, () => Produced(Call(Service(planned, "Msvm_VirtualSystemManagementService"), "RealizePlannedSystem", "PlannedSystem", planned.Path.Path),
+                "ResultingSystem", "Msvm_ComputerSystem"));
+        }
+
+        /// <summary>Runs the step on the planned VM; when it fails, the planned VM is removed and the error stands.</summary>
+        private static ManagementObject Discarding(ManagementObject planned, Func<ManagementObject> step)
+        {
             try
             {
-                return Produced(Call(service, "RealizePlannedSystem", "PlannedSystem", planned.Path.Path), "ResultingSystem", "Msvm_ComputerSystem");
+                return step();
             }
-            catch (InvalidOperationException)
+            catch (Exception)
             {
-                Call(service, "DestroySystem", "AffectedSystem", planned.Path.Path);
+                Call(Service(planned, "Msvm_VirtualSystemManagementService"), "DestroySystem", "AffectedSystem", planned.Path.Path);
                 throw;
             }
         }

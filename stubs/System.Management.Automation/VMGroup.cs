@@ -9,7 +9,7 @@ namespace System.Management.Automation
     {
         private static void AddVMGroupCommands()
         {
-            Add("Get-VMGroup", "Name,Id,ComputerName", c => FindGroups(c).Select(GroupObject));
+            Add("Get-VMGroup", "Id,ComputerName", c => FindGroups(c).Select(GroupObject));
             Add("New-VMGroup", "Name,GroupType,Id,ComputerName", c =>
             {
                 if (!Same(c["GroupType"], "VMCollectionType"))
@@ -20,7 +20,7 @@ namespace System.Management.Automation
                 ManagementBaseObject outParams = Call(service, "DefineCollection", "Name", c["Name"], "Id", c["Id"], "Type", (ushort)0);
                 return new[] { GroupObject(Produced(outParams, "DefinedCollection", "Msvm_VirtualSystemCollection")) };
             });
-            Add("Add-VMGroupMember", "Name,Id,VM,ComputerName", c => ChangeMembers(c, "AddMember"));
+            Add("Add-VMGroupMember", "Name,VM,ComputerName", c => ChangeMembers(c, "AddMember"));
             Add("Remove-VMGroupMember", "Name,Id,VM,ComputerName", c => ChangeMembers(c, "RemoveMember"));
             Add("Remove-VMGroup", "Name,Id,ComputerName,Force!", c =>
             {
@@ -47,8 +47,7 @@ namespace System.Management.Automation
 
         private static PSObject GroupObject(ManagementObject group)
         {
-            return new PSObject(group, "Name", group["ElementName"], "InstanceId", new Guid((string)group["CollectionID"]), "GroupType", "VMCollectionType",
-                "VMMembers", Related(group, "Msvm_ComputerSystem", "Msvm_CollectedVirtualSystems").Select(VMObject).ToArray(), "ComputerName", group["__SERVER"]);
+            return new PSObject(group, "InstanceId", new Guid((string)group["CollectionID"]));
         }
 
         /// <summary>Adds (AddMember) or removes (RemoveMember) each -VM in the named group.</summary>

@@ -22,7 +22,7 @@
 // The repository holds per disk file a Msvm_VirtualHardDiskSettingData (Path, VirtualDiskId, ParentPath, Format,
 // Type, MaxInternalSize ...) and, per RCT id, the changes made since then, as the stand-in's own record
 //   StandIn_VirtualDiskChanges (Path, LimitId: the RCT id, ChangedByteOffsets uint64[], ChangedByteLengths uint64[])
-// (no record: nothing changed).
+// (no record for an RCT id of the disk's reference points: nothing changed).
 using System.Collections.Generic;
 using System.Linq;
 
@@ -82,7 +82,7 @@ namespace System.Management
             List<ManagementBaseObject> made = new List<ManagementBaseObject> { snapshots };
             foreach (ManagementObject vm in vms)
             {
-                string id = Guid.NewGuid().ToString().ToUpperInvariant();
+                string id = NewId();
                 ManagementObject snapshot = call.New("Msvm_VirtualSystemSettingData", "InstanceID");
                 snapshot["InstanceID"] = "Microsoft:" + id;
                 snapshot["ConfigurationID"] = id;
@@ -161,16 +161,24 @@ namespace System.Management
             return call.Job();
         }
 
-        /// <summary>The extents changed since LimitId, within ByteOffset and ByteLength; 32779 for an unknown file.</summary>
+        /// <summary>
+        /// The extents changed since LimitId, within ByteOffset and ByteLength; 32779 for an unknown file, 32773 for an RCT
+        /// id that the disk never had (neither a record nor a reference point's id of the disk).
+        /// </summary>
         [WmiMethod("Msvm_ImageManagementService", "GetVirtualDiskChanges")]
         static uint GetVirtualDiskChanges(MethodCall call)
         {
-            string file = (string)call["Path"];
-            if (Vhd(call, file) == null)
+            string file = (string)call["Path"], limit = (string)call["LimitId"] ?? "";
+            ManagementBaseObject vhd = Vhd(call, file);
+            if (vhd == null)
                 return 32779;
             ulong start = Convert.ToUInt64(call["ByteOffset"] ?? 0), end = start + Convert.ToUInt64(call["ByteLength"] ?? 0);
             ManagementBaseObject changes = call.Query("SELECT * FROM StandIn_VirtualDiskChanges").Cast<ManagementBaseObject>()
-                .FirstOrDefault(c => Cim.Same((string)c["Path"], file) && (string)c["LimitId"] == (string)call["LimitId"]);
+                .FirstOrDefault(c => Cim.Same((string)c["Path"], file) && (string)c["LimitId"] == limit);
+            if (changes == null && !(limit.StartsWith("rctX:" + ((string)vhd["VirtualDiskId"]).Trim('{', '}') + ":", StringComparison.OrdinalIgnoreCase)
+                && call.Query("SELECT * FROM Msvm_VirtualSystemReferencePoint").Cast<ManagementBaseObject>()
+                    .Any(r => ((string[])Value(r, "ResilientChangeTrackingIdentifiers") ?? new string[0]).Contains(limit))))
+                return 32773;
             ulong[] offsets = changes == null ? new ulong[0] : (ulong[])changes["ChangedByteOffsets"], lengths = changes == null ? new ulong[0] : (ulong[])changes["ChangedByteLengths"];
             List<ulong> outOffsets = new List<ulong>(), outLengths = new List<ulong>();
             for (int i = 0; i < offsets.Length; i++)
@@ -190,7 +198,7 @@ namespace System.Management
         /// <summary>A new collection of the class with a new id and the name; Put() writes it.</summary>
         static ManagementObject NewCollection(MethodCall call, string className, string name, string id = null)
         {
-            id = (id ?? Guid.NewGuid().ToString()).ToUpperInvariant();
+            id = (id ?? NewId()).ToUpperInvariant();
             ManagementObject collection = call.New(className, "InstanceID");
             collection["InstanceID"] = "Microsoft:" + id;
             collection["CollectionID"] = id;

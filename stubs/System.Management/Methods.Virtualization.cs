@@ -1,8 +1,6 @@
 // Stand-in for the Hyper-V WMI provider's methods (root\virtualization\v2): Msvm_ImageManagementService
 // GetVirtualHardDiskSettingData, which gives the setting data that the repository holds for a VHD file
 // (Msvm_VirtualHardDiskSettingData, found by Path). (Msvm_VirtualSystemManagementService: Methods.Vsms.cs.)
-using System.Linq;
-
 namespace System.Management
 {
     internal static partial class Methods
@@ -11,8 +9,7 @@ namespace System.Management
         [WmiMethod("Msvm_ImageManagementService", "GetVirtualHardDiskSettingData")]
         static uint ImageManagementGetVirtualHardDiskSettingData(MethodCall call)
         {
-            ManagementBaseObject vhd = call.Query("SELECT * FROM Msvm_VirtualHardDiskSettingData").Cast<ManagementBaseObject>()
-                .FirstOrDefault(v => Cim.Same((string)v["Path"], (string)call["Path"]));
+            ManagementBaseObject vhd = Vhd(call, (string)call["Path"]);
             if (vhd == null)
                 return 32779;
             call.Out["SettingData"] = vhd.GetText(TextFormat.CimDtd20);

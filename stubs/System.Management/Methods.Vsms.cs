@@ -54,7 +54,7 @@ namespace System.Management
         /// <summary>Association class, owning end, owned end: what a removed object takes with it.</summary>
         static readonly string[][] Owned = { new[] { "Msvm_SettingsDefineState", "ManagedElement", "SettingData" }, new[] { "Msvm_SnapshotOfVirtualSystem", "Antecedent", "Dependent" },
             new[] { "Msvm_ReferencePointOfVirtualSystem", "Antecedent", "Dependent" }, new[] { "Msvm_SystemExportSettingData", "AffectedElement", "SettingData" },
-            new[] { Component, "GroupComponent", "PartComponent" } };
+            new[] { Component, "GroupComponent", "PartComponent" }, new[] { "Msvm_SystemDevice", "GroupComponent", "PartComponent" } };
 
         /// <summary>
         /// Imports SystemDefinitionFile (and the snapshots it lists, from SnapshotFolder) as a new planned system: a job
@@ -433,17 +433,6 @@ namespace System.Management
         static bool IsPath(object path, object o)
         {
             return path != null && Cim.Same(ObjectPath.Parse(path.ToString()).Rel(), ObjectPath.Parse(o.ToString()).Rel());
-        }
-
-        static object Value(ManagementBaseObject o, string name)
-        {
-            PropertyData p = o.Find(name);
-            return p == null ? null : p.Value;
-        }
-
-        static string NewId()
-        {
-            return Guid.NewGuid().ToString().ToUpperInvariant();
         }
     }
 }

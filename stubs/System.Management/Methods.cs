@@ -106,7 +106,7 @@ namespace System.Management
         internal uint Job(params ManagementBaseObject[] affected)
         {
             ManagementObject job = New("Msvm_ConcreteJob", "InstanceID");
-            job["InstanceID"] = Guid.NewGuid().ToString().ToUpperInvariant();
+            job["InstanceID"] = Methods.NewId();
             job["ElementName"] = Method;
             job["JobState"] = (ushort)7;
             job["ErrorCode"] = (ushort)0;
@@ -161,6 +161,18 @@ namespace System.Management
             MethodCall call = new MethodCall(target, methodName, inParams ?? new ManagementBaseObject { ClassName = "__PARAMETERS" });
             call.Out["ReturnValue"] = h(call);
             return call.Out;
+        }
+
+        /// <summary>A property's value, or null when the object lacks the property.</summary>
+        internal static object Value(ManagementBaseObject o, string name)
+        {
+            PropertyData p = o.Find(name);
+            return p == null ? null : p.Value;
+        }
+
+        internal static string NewId()
+        {
+            return Guid.NewGuid().ToString().ToUpperInvariant();
         }
     }
 }

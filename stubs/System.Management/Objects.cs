@@ -15,17 +15,17 @@ namespace System.Management
 
     public enum TextFormat
     {
-        Mof = 0, CimDtd20 = 1, WmiDtd20 = 2
+        CimDtd20 = 1, WmiDtd20 = 2
     }
 
     public enum AuthenticationLevel
     {
-        Default = 0, PacketPrivacy = 6
+        PacketPrivacy = 6
     }
 
     public enum ImpersonationLevel
     {
-        Default = 0, Impersonate = 3
+        Impersonate = 3
     }
 
     public enum ManagementStatus
@@ -297,7 +297,6 @@ namespace System.Management
                     case "__RELPATH": return Server == null ? null : RelPath;
                     case "__SERVER": return Server;
                     case "__NAMESPACE": return Namespace;
-                    case "__GENUS": return IsClass ? 1 : 2;
                 }
             }
             PropertyData p = Find(propertyName);

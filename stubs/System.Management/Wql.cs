@@ -169,7 +169,7 @@ namespace System.Management
                 }
                 else
                 {
-                    i += i + 1 < s.Length && (s.Substring(i, 2) == "!=" || s.Substring(i, 2) == "<>" || s.Substring(i, 2) == "<=" || s.Substring(i, 2) == ">=") ? 2 : 1;
+                    i += i + 1 < s.Length && s.Substring(i, 2) == "!=" ? 2 : 1;
                     Add('o', s.Substring(start, i - start));
                 }
             }
@@ -321,22 +321,17 @@ namespace System.Management
 
         Func<ManagementBaseObject, bool> And()
         {
-            Func<ManagementBaseObject, bool> l = Not();
+            Func<ManagementBaseObject, bool> l = Term();
             while (Is('i', "AND"))
             {
-                Func<ManagementBaseObject, bool> a = l, b = Not();
+                Func<ManagementBaseObject, bool> a = l, b = Term();
                 l = o => a(o) && b(o);
             }
             return l;
         }
 
-        Func<ManagementBaseObject, bool> Not()
+        Func<ManagementBaseObject, bool> Term()
         {
-            if (Is('i', "NOT"))
-            {
-                Func<ManagementBaseObject, bool> a = Not();
-                return o => !a(o);
-            }
             if (Is('o', "("))
             {
                 Func<ManagementBaseObject, bool> e = Or();
@@ -347,38 +342,22 @@ namespace System.Management
             return Comparison();
         }
 
-        static object Value(ManagementBaseObject o, string name)
-        {
-            if (name.StartsWith("__"))
-                return o.GetPropertyValue(name);
-            PropertyData p = o.Props.FirstOrDefault(x => Cim.Same(x.Name, name));
-            return p == null ? null : p.Value;
-        }
-
         Func<ManagementBaseObject, bool> Comparison()
         {
             string name = Ident();
-            if (Is('i', "IS"))
-            {
-                bool not = Is('i', "NOT");
-                if (!Is('i', "NULL"))
-                    throw Bad();
-                return o => (Value(o, name) == null) != not;
-            }
-            bool notLike = Is('i', "NOT");
             if (Is('i', "LIKE"))
             {
                 Regex like = Like(Next().Text);
-                return o => Value(o, name) is string && like.IsMatch((string)Value(o, name)) != notLike;
+                return o => Methods.Value(o, name) is string && like.IsMatch((string)Methods.Value(o, name));
             }
             Tok op = Next(), lit = Next();
-            if (op.Kind != 'o' || notLike)
+            if (op.Kind != 'o')
                 throw Bad();
             if (lit.Kind == 'i' && Cim.Same(lit.Text, "NULL"))
-                return o => (Value(o, name) == null) == (op.Text == "=");
-            if (lit.Kind == 'i' && !Cim.Same(lit.Text, "TRUE") && !Cim.Same(lit.Text, "FALSE"))
+                return o => (Methods.Value(o, name) == null) == (op.Text == "=");
+            if (lit.Kind == 'i')
                 throw Bad();
-            return o => Compare(Value(o, name), lit, op.Text);
+            return o => Compare(Methods.Value(o, name), lit, op.Text);
         }
 
         static bool Compare(object v, Tok lit, string op)
@@ -392,33 +371,21 @@ namespace System.Management
             switch (op)
             {
                 case "=": return c == 0;
-                case "!=":
-                case "<>": return c != 0;
-                case "<": return c < 0;
-                case ">": return c > 0;
-                case "<=": return c <= 0;
-                case ">=": return c >= 0;
+                case "!=": return c != 0;
             }
             throw Bad();
         }
 
-        /// <summary>A LIKE pattern (% any text, _ one character, [set]) as a case-insensitive regular expression.</summary>
+        /// <summary>A LIKE pattern (% any text, _ one character) as a case-insensitive regular expression.</summary>
         static Regex Like(string pattern)
         {
             StringBuilder rx = new StringBuilder("^");
-            for (int i = 0; i < pattern.Length; i++)
+            foreach (char ch in pattern)
             {
-                char ch = pattern[i];
-                int close = ch == '[' ? pattern.IndexOf(']', i + 1) : -1;
                 if (ch == '%')
                     rx.Append(".*");
                 else if (ch == '_')
                     rx.Append('.');
-                else if (close > i)
-                {
-                    rx.Append('[').Append(pattern.Substring(i + 1, close - i - 1).Replace("\\", "\\\\")).Append(']');
-                    i = close;
-                }
                 else
                     rx.Append(Regex.Escape(ch.ToString()));
             }

@@ -16,10 +16,8 @@ namespace WinClusterSvc.Tests
     /// them (with their drives) from Hyper-V. VM1 and VM2 are NODE1's own VMs, VM3 is a role on NODE1,
     /// VM4 and VM5 are roles on NODE2; VM9 is nowhere.
     /// </summary>
-    public class ClusterMembershipTests : IDisposable
+    public class ClusterMembershipTests : RepositoryVms, IDisposable
     {
-        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02", VM3 = "8C3F5E74-1D9F-4A42-8E63-2F4A7B9C3D03",
-            VM4 = "9D4A6F85-2EA0-4B53-9F74-3A5B8C0D4E04", VM5 = "AE5B7096-3FB1-4C64-A085-4B6C9D1E5F05", VM9 = "00000000-0000-0000-0000-000000000009";
         private static readonly string[] Disks = { @"VM1\Virtual Hard Disks\VM1.vhdx", @"VM1\Virtual Hard Disks\VM1-data.vhdx", @"VM2\Virtual Hard Disks\VM2.vhdx", @"Templates\WS2016-base.vhdx",
             @"VM4\Virtual Hard Disks\VM4.vhdx", @"VM5\Virtual Hard Disks\VM5.vhdx" };
         private readonly Repository repository = new Repository();

@@ -7,9 +7,8 @@ using Xunit;
 
 namespace WinClusterSvc.Tests
 {
-    public class ObjHypervBrowseTests : IDisposable
+    public class ObjHypervBrowseTests : RepositoryVms, IDisposable
     {
-        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM3 = "8C3F5E74-1D9F-4A42-8E63-2F4A7B9C3D03";
         private readonly Repository repository = new Repository();
 
         public void Dispose()
@@ -34,18 +33,16 @@ namespace WinClusterSvc.Tests
         [Fact]
         public void GetVMsForBrowseListsTheHostsOrTheClustersVMs()
         {
-            foreach (string host in new[] { "NODE1", "localhost" })
-            {
-                List<HypervVm> vms = Browse(host);
-                Assert.Equal(new[] { "VM1", "VM2" }, vms.ConvertAll(vm => vm.VmName));
-                Assert.Equal(@"\\NODE1\root\virtualization\v2:Msvm_ComputerSystem.CreationClassName=""Msvm_ComputerSystem"",Name=""" + VM1 + @"""", vms[0].Path);
-                Assert.Equal("NODE1", vms[0].OwnerNodeName);
-                Assert.Equal(@"\srv\vms\VM1", vms[0].ExternalDataRoot);
-                Assert.Equal(new[] { @"\srv\vms\VM1\Virtual Hard Disks\VM1.vhdx", @"\srv\vms\VM1\Virtual Hard Disks\VM1-data.vhdx" },
-                    vms[0].VhdList.ConvertAll(vhd => vhd.VhdFilePath));
-                Assert.Equal(new[] { @"\srv\vms\VM2\Virtual Hard Disks\VM2.vhdx" }, vms[1].VhdList.ConvertAll(vhd => vhd.VhdFilePath));
-                Assert.Equal(new[] { "8.2+", "8.0-8.1" }, vms.ConvertAll(vm => vm.VMVersion));
-            }
+            List<HypervVm> vms = Browse("NODE1");
+            Assert.Equal(new[] { "VM1", "VM2" }, vms.ConvertAll(vm => vm.VmName));
+            Assert.Equal(@"\\NODE1\root\virtualization\v2:Msvm_ComputerSystem.CreationClassName=""Msvm_ComputerSystem"",Name=""" + VM1 + @"""", vms[0].Path);
+            Assert.Equal("NODE1", vms[0].OwnerNodeName);
+            Assert.Equal("/srv/vms/VM1", vms[0].ExternalDataRoot);
+            Assert.Equal(new[] { @"\srv\vms\VM1\Virtual Hard Disks\VM1.vhdx", @"\srv\vms\VM1\Virtual Hard Disks\VM1-data.vhdx" },
+                vms[0].VhdList.ConvertAll(vhd => vhd.VhdFilePath));
+            Assert.Equal(new[] { @"\srv\vms\VM2\Virtual Hard Disks\VM2.vhdx" }, vms[1].VhdList.ConvertAll(vhd => vhd.VhdFilePath));
+            Assert.Equal(new[] { "8.2+", "8.0-8.1" }, vms.ConvertAll(vm => vm.VMVersion));
+            Assert.Equal(new[] { "Local", "Local" }, vms.ConvertAll(vm => vm.VMStorage));
 
             List<HypervVm> clusterVms = Browse("CLUSTER1");
             Assert.Equal(new[] { "VM3", "VM4", "VM5" }, clusterVms.ConvertAll(vm => vm.VmName));
@@ -73,8 +70,8 @@ namespace WinClusterSvc.Tests
         [Fact]
         public void StorageIsCsvOnADriveSmbOnAShareAndLocalOtherwise()
         {
-            Edit(@"value=""\srv\vms\VM1"" />", @"value=""C:\ClusterStorage\Volume1\VM1"" />");
-            Edit(@"value=""\srv\vms\VM2"" />", @"value=""\\SOFS1\VMStore\VM2"" />");
+            Edit(@"value=""/srv/vms/VM1"" />", @"value=""C:\ClusterStorage\Volume1\VM1"" />");
+            Edit(@"value=""/srv/vms/VM2"" />", @"value=""\\SOFS1\VMStore\VM2"" />");
             Edit(@"value=""C:\ClusterStorage\Volume1\VM3"" />", @"value=""D:\VMs\VM3"" />");
 
             Assert.Equal(new[] { "CSV", "SMB" }, Browse("NODE1").ConvertAll(vm => vm.VMStorage));

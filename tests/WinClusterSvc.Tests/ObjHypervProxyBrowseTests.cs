@@ -11,10 +11,8 @@ using Xunit;
 namespace WinClusterSvc.Tests
 {
     /// <summary>The browse and backup-preparation jobs of ObjHypervProxy, as the service starts it.</summary>
-    public class ObjHypervProxyBrowseTests : IDisposable
+    public class ObjHypervProxyBrowseTests : RepositoryVms, IDisposable
     {
-        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02", VM3 = "8C3F5E74-1D9F-4A42-8E63-2F4A7B9C3D03",
-            VM4 = "9D4A6F85-2EA0-4B53-9F74-3A5B8C0D4E04", VM5 = "AE5B7096-3FB1-4C64-A085-4B6C9D1E5F05", VM9 = "00000000-0000-0000-0000-000000000009";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();
         private readonly string log;
@@ -100,9 +98,12 @@ namespace WinClusterSvc.Tests
             Assert.True(proxy.GetTargetVMsForRCT("NODE1", true, VmBrowseType.ShowAll, Vms("", VM1, "", "VM2", "", "", "VM9", VM9, "NODE1"), out xml, log, true, false, out merging));
             List<HypervVm> vms = XMLSerialization.DeserializeHyperVVms(xml);
             Assert.Equal(new[] { VM1, VM2 }, vms.ConvertAll(vm => vm.VmGuidName));
-            Assert.Equal(new[] { "VM1", "NODE1", "vm1.corp.example", @"\srv\vms\VM1\Virtual Machines\" + VM1 + ".vmcx", "false" },
+            Assert.Equal(new[] { "VM1", "NODE1", "vm1.corp.example", @"/srv/vms/VM1\Virtual Machines\" + VM1 + ".vmcx", "false" },
                 new[] { vms[0].VmName, vms[0].OwnerNodeName, vms[0].FQDN, vms[0].ConfigXmlFile, merging });
             Assert.Equal(2, vms[0].VmVhdMapList.Count);
+            Assert.Equal(new[] { "Local", "Local" }, vms.ConvertAll(vm => vm.VMStorage));
+            Assert.Contains(@"/srv/vms/VM2\Snapshots\3C2B1A09-8F7E-4D6C-9B5A-0F1E2D3C4B03.vmcx", vms[1].ConfigFilesList.ConvertAll(f => f.FilePathName));
+            Assert.DoesNotContain("Error in getting the Snapshot files", File.ReadAllText(log));
             Assert.Equal(@"\\NODE1\root\virtualization\v2", proxy.GetWMINameSpace("NODE1"));
 
             Assert.True(proxy.GetTargetVMsForRCT("CLUSTER1", true, VmBrowseType.ShowCSV, "", out xml, log, false, false, out merging));

@@ -11,10 +11,9 @@ using Xunit;
 namespace WinClusterSvc.Tests
 {
     /// <summary>The resilient change tracking backup jobs of ObjHypervProxy on NODE1's VMs VM1 and VM2.</summary>
-    public class RctBackupTests : IDisposable
+    public class RctBackupTests : RepositoryVms, IDisposable
     {
-        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02", VM9 = "00000000-0000-0000-0000-000000000009",
-            Disk1 = "1E0B7C51-6A2F-4D38-8B49-5C6D7E8F9001", Disk2 = "1E0B7C51-6A2F-4D38-8B49-5C6D7E8F9002", Disk3 = "1E0B7C51-6A2F-4D38-8B49-5C6D7E8F9003",
+        private const string Disk1 = "1E0B7C51-6A2F-4D38-8B49-5C6D7E8F9001", Disk2 = "1E0B7C51-6A2F-4D38-8B49-5C6D7E8F9002", Disk3 = "1E0B7C51-6A2F-4D38-8B49-5C6D7E8F9003",
             LastPoint = "Microsoft:5F3E2D1C-4B5A-4968-8776-A5B4C3D2E101";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();

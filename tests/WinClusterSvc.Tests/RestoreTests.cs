@@ -17,9 +17,8 @@ namespace WinClusterSvc.Tests
     /// The restore jobs of ObjHypervProxy on NODE1, with VM configuration files (the WMI stand-in's format,
     /// stubs/System.Management/Methods.Vsms.cs) and VHD files made in the test's Repository folder.
     /// </summary>
-    public class RestoreTests : IDisposable
+    public class RestoreTests : RepositoryVms, IDisposable
     {
-        private const string VM1 = "6A1F3C52-9B7D-4E20-8C41-0D2E5F7A1B01", VM2 = "7B2E4D63-0C8E-4F31-9D52-1E3F6A8B2C02";
         private const string VMX = "C0FFEE04-1D2E-4F30-8A41-5B6C7D8E9F10", VMR = "C0FFEE00-1D2E-4F30-8A41-5B6C7D8E9F10", UserSnapshot = "C0FFEE01-1D2E-4F30-8A41-5B6C7D8E9F10", RecoverySnapshot = "C0FFEE02-1D2E-4F30-8A41-5B6C7D8E9F10";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();

@@ -374,7 +374,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 string vmState = string.Empty;
                 string ownerNode = string.Empty;
                 string vmId = string.Empty;
-                List<string> vhdList = null;
+                List<string> vhdList = new List<string>();
 
                 // Cluster setups with isRCTCluster use the extended lookup. Both lookups fill
                 // ownerNode, which the later PowerShell calls run against.
@@ -393,7 +393,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     succeeded = psRestore.GetVMHardDiskDrive(ownerNode, vm, out hardDiskCol);
 
                     // hardDiskCol is read even when GetVMHardDiskDrive returned false. If nothing
-                    // is found, vhdList stays null.
+                    // is found, vhdList stays empty.
                     foreach(PSObject item in hardDiskCol)
                     {
                         string path = item.Properties ["Path"].Value.ToString ();
@@ -529,8 +529,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
         {
             Logging.LogCreate().Debug(string.Format("===> GetParentVHDs"));
 
-            // Throws if vhdList is null. PurgeVM calls this only on the isRCTCluster path, after
-            // disks were collected.
+            // PurgeVM calls this only on the isRCTCluster path, after disks were collected.
             foreach (string vhdEntry in vhdList)
             {
                 string childVhd = vhdEntry;

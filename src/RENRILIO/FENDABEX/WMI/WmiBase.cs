@@ -53,11 +53,13 @@ namespace RENRILIO.FENDABEX.WMI
         }
 
         /// <summary>
-        /// Connects to a WMI namespace of the given node; null when that fails.
+        /// Connects to a WMI namespace of the given node; throws when that fails.
         /// </summary>
         public ManagementScope GetWmiConnection(string node, string nameSpace)
         {
-            return GetWmiConnection(@"\\" + node + @"\" + nameSpace);
+            ManagementScope scope = new ManagementScope(@"\\" + node + @"\" + nameSpace);
+            scope.Connect();
+            return scope;
         }
 
         /// <summary>

@@ -105,7 +105,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
 
         /// <summary>
         /// Looks the VM up by id on computerName. When it is there, state is its state as
-        /// Get-VM shows it ("Off", "Running", "Saved", ...) and vmName its name; otherwise both
+        /// Get-VM shows it ("Off", "Saved", or "Other") and vmName its name; otherwise both
         /// are the text "null".
         /// </summary>
         public bool GetVMbyGuid(string computerName, string vmGuid, out string state, out string vmName)

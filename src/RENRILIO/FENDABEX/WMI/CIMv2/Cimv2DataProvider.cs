@@ -5,6 +5,7 @@
 using System;
 using System.Management;
 using System.ServiceProcess ;
+using System.Management.Automation ;
 using System.Collections.Generic ;
 using RENRILIO.FENDABEX.Common ;
 using RENRILIO.FENDABEX.FileServer ;

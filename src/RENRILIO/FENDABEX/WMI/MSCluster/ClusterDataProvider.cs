@@ -6,6 +6,10 @@ using RENRILIO.FENDABEX.WMI.Virtualization;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System;
+using System.Configuration;
+using System.ServiceProcess;
+using System.Security.Principal;
+using System.Security.AccessControl;
 
 namespace RENRILIO.FENDABEX.WMI.MSCluster
 {

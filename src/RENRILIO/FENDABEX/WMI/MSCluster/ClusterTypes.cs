@@ -16,11 +16,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
     /// </summary>
     public enum ClusterNodeState
     {
-        Unknown = -1,
-        Up = 0,
-        Down = 1,
-        Paused = 2,
-        Joining = 3
+        Up = 0
     }
 
     /// <summary>
@@ -28,11 +24,6 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
     /// </summary>
     public enum ClusterNetworkState
     {
-        Unknown = -1,
-        Unavailable = 0,
-        Down = 1,
-        Partitioned = 2,
-        Up = 3
     }
 
     /// <summary>
@@ -40,10 +31,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
     /// </summary>
     public enum ClusterNetworkRole
     {
-        None = 0,
-        Cluster = 1,
-        Client = 2,
-        ClusterAndClient = 3
+        None = 0
     }
 
     /// <summary>

@@ -2,6 +2,8 @@
  * Module Description: This Module provides the various agent flags and values associated
  * with them.
  */
+using System;
+using System.IO;
 using RENRILIO.FENDABEX.Common;
 
 namespace RENRILIO.FENDABEX.WMI.MSCluster {

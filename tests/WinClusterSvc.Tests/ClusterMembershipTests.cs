@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using RENRILIO.FENDABEX.Common;
 using RENRILIO.FENDABEX.HypervProxy;
+using RENRILIO.FENDABEX.PowerShell.HypervProxy;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 using RENRILIO.FENDABEX.XML.Serialization;
 using Xunit;
@@ -162,14 +163,19 @@ namespace WinClusterSvc.Tests
         public void PurgeVMFromClusterExRenamesTheTopDiskOfEachChainAndHandsOnTheRenames()
         {
             string purged, status, renamed;
+            // VM1 without its drives has no disk to rename.
+            HypervPSRestore drives = new HypervPSRestore();
+            drives.HypervPSInterface();
+            Assert.True(drives.RemoveVHD("NODE1", "VM1", "SCSI", "0", "0") && drives.RemoveVHD("NODE1", "VM1", "SCSI", "0", "1"));
             Assert.True(proxy.PurgeVMFromClusterEx(Xml(Vm("VM9", VM9), Vm("VM1", VM1), Vm("VM2", VM2)), log, out purged, out status, false, out renamed, true));
             Assert.Equal(new[] { "VM9", "VM1", "VM2" }, Names(purged));
             Assert.Equal(0, StatusCode(status));
             Assert.Equal(new[] { "VM3" }, HostVms("NODE1"));
-            // One entry, named after the last VM, maps the disks of both; VM2's parent disk keeps its name.
+            // One entry, named after the last VM, maps VM2's disk; its parent disk and VM1's disks keep their names.
             PreReleaseVhdInfo vhds = Assert.Single(XMLSerialization.DeserializeHyperVInteropInfo(renamed).RenamedVhdList);
             Assert.Equal(new[] { "VM2", VM2 }, new[] { vhds.VmName, vhds.VmGuid });
-            Assert.Equal(Disks.Take(3).Select(Disk), vhds.PrerestoreMapping.Select(m => m.OriginalVhdFilePath));
+            Assert.Equal(new[] { Disk(Disks[2]) }, vhds.PrerestoreMapping.Select(m => m.OriginalVhdFilePath));
+            Assert.True(File.Exists(Disk(Disks[0])));
             Assert.True(vhds.PrerestoreMapping.TrueForAll(m => File.Exists(m.RenamedVhdFilePath) && !File.Exists(m.OriginalVhdFilePath)));
             Assert.True(File.Exists(Disk(Disks[3])));
         }

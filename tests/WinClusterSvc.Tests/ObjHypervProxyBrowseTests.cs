@@ -160,6 +160,7 @@ namespace WinClusterSvc.Tests
         {
             Assert.True(proxy.CheckifClientinstalled("NODE1", log, true));
             Assert.False(proxy.CheckifClientinstalled("NODE2", log, true));
+            Assert.False(proxy.CheckifClientinstalled("NODE9", log, true));
         }
 
         [Fact]

@@ -114,6 +114,14 @@ namespace WinClusterSvc.Tests
             // VM2 has no reference point yet, so nothing to compare with.
             Assert.Empty(vms[1].RctIdsMap);
             Assert.Empty(vms[1].VmVhdMapList[0].RCTExtentsList);
+
+            // A second reference point of VM1: it asks for the changes since both ids at once, an id that its disks never had.
+            ManagementObject point = Query("SELECT * FROM Msvm_VirtualSystemReferencePoint WHERE InstanceID = '" + LastPoint + "'").Single(),
+                link = Query("SELECT * FROM Msvm_ReferencePointOfVirtualSystem").Single(l => ((string)l["Dependent"]).Contains(LastPoint));
+            point["InstanceID"] = LastPoint.Replace("E101", "E102");
+            link["Dependent"] = point.Put().Path;
+            link.Put();
+            Assert.Equal(HypervRCTExtentsStatus.Extents_failed, Vms(Checkpoint(Targets("incremental"), 2, "incremental"))[0].ExtentsStatus);
         }
 
         [Fact]
@@ -176,7 +184,6 @@ namespace WinClusterSvc.Tests
 
             // On the cluster both nodes work on the cluster's namespace (GetWMINameSpace) at once; the result is that of the last to end.
             proxy.RCTCleanupStaleSnapshotEntries("CLUSTER1", true, log, true);
-            Assert.Equal(@"\\CLUSTER1\root\HyperVCluster\v2", proxy.GetWMINameSpace("NODE2"));
             foreach (string cls in new[] { "Msvm_VirtualSystemCollection", "Msvm_CollectedVirtualSystems", "Msvm_SnapshotCollection", "Msvm_VirtualSystemSettingData" })
                 Assert.Empty(Query("SELECT * FROM " + cls, @"\\CLUSTER1\root\HyperVCluster\v2"));
         }

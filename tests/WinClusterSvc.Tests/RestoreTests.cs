@@ -19,7 +19,8 @@ namespace WinClusterSvc.Tests
     /// </summary>
     public class RestoreTests : RepositoryVms, IDisposable
     {
-        private const string VMX = "C0FFEE04-1D2E-4F30-8A41-5B6C7D8E9F10", VMR = "C0FFEE00-1D2E-4F30-8A41-5B6C7D8E9F10", UserSnapshot = "C0FFEE01-1D2E-4F30-8A41-5B6C7D8E9F10", RecoverySnapshot = "C0FFEE02-1D2E-4F30-8A41-5B6C7D8E9F10";
+        private const string VMX = "C0FFEE04-1D2E-4F30-8A41-5B6C7D8E9F10", VMR = "C0FFEE00-1D2E-4F30-8A41-5B6C7D8E9F10", UserSnapshot = "C0FFEE01-1D2E-4F30-8A41-5B6C7D8E9F10", RecoverySnapshot = "C0FFEE02-1D2E-4F30-8A41-5B6C7D8E9F10",
+            VMY = "C0FFEE05-1D2E-4F30-8A41-5B6C7D8E9F10";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();
         private readonly ManagementScope node1 = new ManagementScope(@"\\NODE1\root\virtualization\v2");
@@ -184,6 +185,7 @@ namespace WinClusterSvc.Tests
             string interop, status;
             Assert.True(proxy.PreRestore(true, Vms("VM1", VM1), log, out interop, out status, true));
             Assert.Null(Vm(VM1));
+            Assert.Empty(Query("SELECT * FROM Msvm_KvpExchangeComponent WHERE SystemName = '" + VM1 + "'"));
             List<VhdPrerestoreMapping> renamed = XMLSerialization.DeserializeHyperVInteropInfo(interop).GetVhdList(VM1).PrerestoreMapping;
             Assert.Equal(new[] { disk, data }, renamed.ConvertAll(m => m.OriginalVhdFilePath));
             Assert.All(renamed, m => Assert.Matches(@"\\prerestore_[^\\]+_VM1(-data)?\.vhdx$", m.RenamedVhdFilePath));
@@ -216,6 +218,21 @@ namespace WinClusterSvc.Tests
             Assert.Equal(new[] { false, true, false }, new[] { renamed, F(@"VM2\VM2.vhdx"), failedRenamed }.Select(File.Exists));
             Assert.Single(new ManagementObjectSearcher(@"\\NODE1\root\MSCluster", "SELECT * FROM MSCluster_ResourceGroup WHERE Name = 'VMR'").Get().Cast<ManagementObject>());
             Assert.Null(Vm(VMX));
+            Assert.Empty(Query("SELECT * FROM Msvm_PlannedComputerSystem"));
+
+            // A redirected restore whose configuration names the original disk, which is gone: the restore map gives its copy.
+            broken.Element("properties").Element("global_id").Value = VMY;
+            broken.Element("properties").Element("name").Value = "VMY";
+            broken.Descendants("drive").Single().Attribute("path").Value = F(@"orig\VMY\VMY.vhdx");
+            broken.Save(Touch(@"VMY\Virtual Machines\VMY.xml"));
+            HypervVm vmy = new HypervVm { VmName = "VMY", VmGuidName = VMY, ConfigXmlFile = F(@"VMY\Virtual Machines\VMY.xml"), IsRedirectedRestore = true,
+                BaseVhdRoot = F("restored"), ExternalDataRoot = F("VMY"), SnapshotDataRoot = F("VMY") };
+            vmy.RestoreMapList.Add(new RestoreMap { RestoreSource = F(@"orig\VMY\VMY.vhdx"), RestoreDestination = Touch(@"restored\VMY.vhdx") });
+            Assert.True(proxy.PostRestore(Vms(vmy), "<HypervSvcInterop/>", log, out failed, true));
+            Assert.Equal("", failed);
+            Assert.Equal(new[] { F(@"restored\VMY.vhdx") }, Disks(VMY));
+            ManagementObject settings = Related(Vm(VMY), "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState").Single();
+            Assert.Equal(new[] { F("VMY"), F("VMY") }, new[] { settings["ConfigurationDataRoot"], settings["SnapshotDataRoot"] });
             Assert.Empty(Query("SELECT * FROM Msvm_PlannedComputerSystem"));
         }
 
@@ -256,6 +273,8 @@ namespace WinClusterSvc.Tests
 
             proxy.MergeVHDs("NODE1", Vms(vm2), log, out failed, true);
             Assert.Equal(new[] { VM2 }, XMLSerialization.DeserializeHyperVVms(failed).ConvertAll(vm => vm.VmGuidName).Distinct());
+            // Merge-VHD itself fails for the missing disk.
+            Assert.Contains("MergeVHDs failed for VM VM2", File.ReadAllText(log));
         }
 
         [Fact]

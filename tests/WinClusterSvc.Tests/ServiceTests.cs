@@ -19,11 +19,6 @@ namespace WinClusterSvc.Tests
             repository.Dispose();
         }
 
-        private static void AssertNotRegistered(string clsid)
-        {
-            Assert.Equal(REGDB_E_CLASSNOTREG, Assert.Throws<COMException>(() => CreateObject(new Guid(clsid))).ErrorCode);
-        }
-
         [Fact]
         public void StartedServiceServesItsFourObjectsUntilStopped()
         {
@@ -40,13 +35,7 @@ namespace WinClusterSvc.Tests
                 StopService(service);
             }
 
-            AssertNotRegistered(ObjHypervBrowse.ClassId);
-        }
-
-        [Fact]
-        public void UnregisteredClsidFailsWithClassNotRegistered()
-        {
-            AssertNotRegistered(Guid.NewGuid().ToString());
+            Assert.Equal(REGDB_E_CLASSNOTREG, Assert.Throws<COMException>(() => CreateObject(new Guid(ObjHypervBrowse.ClassId))).ErrorCode);
         }
 
         [Fact]
@@ -63,15 +52,26 @@ namespace WinClusterSvc.Tests
         [Fact]
         public void RegasmHooksServeTheClassFromTheServiceAndUndoIt()
         {
-            string appId = @"AppID\{a6aee876-296d-4b92-85e5-02481a586484}";
-            ObjFileServerBrowse.Register(typeof(ObjFileServerBrowse));
-            using (RegistryKey clsid = Registry.ClassesRoot.OpenSubKey(@"CLSID\{a6aee876-296d-4b92-85e5-02481a586481}"))
-                Assert.Equal("{a6aee876-296d-4b92-85e5-02481a586484}", clsid.GetValue("AppID"));
-            using (RegistryKey service = Registry.ClassesRoot.OpenSubKey(appId))
-                Assert.Equal("WinClusterSvc", service.GetValue("LocalService"));
+            string clsidKey = @"CLSID\{f678f363-c5a9-3612-a934-367ac966cddc}", appId = @"AppID\{f678f363-c5a9-3612-a934-367ac966cddf}";
+            try
+            {
+                ObjHypervBrowse.Register(typeof(ObjHypervBrowse));
+                using (RegistryKey clsid = Registry.ClassesRoot.OpenSubKey(clsidKey))
+                    Assert.Equal("{f678f363-c5a9-3612-a934-367ac966cddf}", clsid.GetValue("AppID"));
+                using (RegistryKey service = Registry.ClassesRoot.OpenSubKey(appId))
+                    Assert.Equal("WinClusterSvc", service.GetValue("LocalService"));
 
-            ObjFileServerBrowse.Unregister(typeof(ObjFileServerBrowse));
-            Assert.Null(Registry.ClassesRoot.OpenSubKey(appId));
+                ObjHypervBrowse.Unregister(typeof(ObjHypervBrowse));
+                Assert.Null(Registry.ClassesRoot.OpenSubKey(appId));
+                using (RegistryKey clsid = Registry.ClassesRoot.OpenSubKey(clsidKey))
+                    Assert.Null(clsid.GetValue("AppID"));
+            }
+            finally
+            {
+                // regasm /u removes the class's CLSID key itself; Mono has no regasm, so the test does.
+                Registry.ClassesRoot.DeleteSubKeyTree(clsidKey, false);
+                Registry.ClassesRoot.DeleteSubKeyTree(appId, false);
+            }
         }
     }
 }

@@ -85,7 +85,7 @@ namespace System.Management.Automation
         {
             List<ManagementObject> nodes = Query(cluster, "SELECT * FROM MSCluster_Node");
             Func<object, bool> namesNode = path => nodes.Any(n => IsPathOf(path, n));
-            if (Value(owned, "OwnerNode") != null)
+            if (Methods.Value(owned, "OwnerNode") != null)
             {
                 owned["OwnerNode"] = node["Name"];
                 owned.Put();
@@ -133,8 +133,8 @@ namespace System.Management.Automation
         /// <summary>The VM resource (type 'Virtual Machine') whose private property VmID is the VM's id, or null.</summary>
         private static ManagementObject VMResource(ManagementScope cluster, string vmId)
         {
-            return Query(cluster, "SELECT * FROM MSCluster_Resource").FirstOrDefault(r => Same(Value(r, "Type"), "Virtual Machine")
-                && Value(r, "PrivateProperties") != null && Same(Value((ManagementBaseObject)r["PrivateProperties"], "VmID"), vmId));
+            return Query(cluster, "SELECT * FROM MSCluster_Resource").FirstOrDefault(r => Same(Methods.Value(r, "Type"), "Virtual Machine")
+                && Methods.Value(r, "PrivateProperties") != null && Same(Methods.Value((ManagementBaseObject)r["PrivateProperties"], "VmID"), vmId));
         }
 
         /// <summary>The group holding the VM resource of -VMId; none is an error.</summary>
@@ -169,11 +169,11 @@ namespace System.Management.Automation
                 name = name ?? (string)vm["ElementName"];
                 bool running = Convert.ToInt32(vm["EnabledState"]) == 2;
                 Version version;
-                Version.TryParse(Convert.ToString(Value(settings, "Version")), out version);
+                Version.TryParse(Convert.ToString(Methods.Value(settings, "Version")), out version);
                 ManagementObject group = Create(cluster, "MSCluster_ResourceGroup", "Name", name, "GroupType", 111u, "State", running ? 0u : 1u, "OwnerNode", node["Name"]);
                 ManagementObject configuration = Create(cluster, "MSCluster_Resource", "Name", "Virtual Machine Configuration " + name, "Type", "Virtual Machine Configuration",
                     "OwnerGroup", name, "OwnerNode", node["Name"], "State", 2u, "PrivateProperties", Instance(cluster, "MSCluster_Property", "VmID", vm["Name"],
-                        "VmStoreRootPath", Value(settings, "ConfigurationDataRoot"), "VmVersion", version == null ? null : (object)(uint)(version.Major << 8 | version.Minor)));
+                        "VmStoreRootPath", Methods.Value(settings, "ConfigurationDataRoot"), "VmVersion", version == null ? null : (object)(uint)(version.Major << 8 | version.Minor)));
                 ManagementObject machine = Create(cluster, "MSCluster_Resource", "Name", "Virtual Machine " + name, "Type", "Virtual Machine",
                     "OwnerGroup", name, "OwnerNode", node["Name"], "State", running ? 2u : 3u, "PrivateProperties", Instance(cluster, "MSCluster_Property", "VmID", vm["Name"]));
                 Create(cluster, "MSCluster_NodeToActiveGroup", "GroupComponent", node.Path, "PartComponent", group.Path);

@@ -199,7 +199,7 @@ namespace System.Management.Automation
             foreach (ManagementObject resource in resources.Where(r => Same(r["ResourceSubType"], "Microsoft:Hyper-V:Synthetic Disk Drive")))
             {
                 ManagementObject controller = resources.First(r => IsPathOf(resource["Parent"], r));
-                int number = resources.Where(r => Same(Value(r, "ResourceType"), controller["ResourceType"].ToString())).ToList().IndexOf(controller);
+                int number = resources.Where(r => Same(Methods.Value(r, "ResourceType"), controller["ResourceType"].ToString())).ToList().IndexOf(controller);
                 ManagementObject disk = disks.FirstOrDefault(d => IsPathOf(d["Parent"], resource));
                 string type = Convert.ToInt32(controller["ResourceType"]) == 5 ? "IDE" : "SCSI";
                 int location = int.Parse((string)resource["AddressOnParent"]);
@@ -282,7 +282,7 @@ namespace System.Management.Automation
                     }
                     foreach (string[] root in new[] { new[] { "ConfigurationDataRoot", "VirtualMachinePath" }, new[] { "SnapshotDataRoot", "SnapshotFilePath" }, new[] { "SwapFileDataRoot", "SmartPagingFilePath" } })
                     {
-                        settings[root[0]] = c[root[1]] ?? Value(settings, root[0]);
+                        settings[root[0]] = c[root[1]] ?? Methods.Value(settings, root[0]);
                     }
                     settings.Put();
                     return planned;

@@ -102,13 +102,6 @@ namespace System.Management.Automation
             return path != null && path.ToString().EndsWith((string)mo["__RELPATH"], StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>A property's value, or null when the object lacks the property.</summary>
-        private static object Value(ManagementBaseObject mo, string name)
-        {
-            PropertyData property = mo.Properties.Cast<PropertyData>().FirstOrDefault(p => Same(p.Name, name));
-            return property == null ? null : property.Value;
-        }
-
         private static bool Same(object a, string b)
         {
             return string.Equals(Convert.ToString(a), b, StringComparison.OrdinalIgnoreCase);

@@ -108,7 +108,7 @@ namespace WinClusterSvc
             bool retVal = true;
             xml = string.Empty;
 
-            if (false == EnterComMethod(logFileName, methodName, debug))
+            if (false == ObjHypervBrowse.EnterComMethod(logFileName, methodName, debug))
             {
                 return false;
             }
@@ -125,50 +125,9 @@ namespace WinClusterSvc
                 Logging.LogCreate().Error(string.Format("Exception in {0} {1}", methodName, e.Message));
             }
 
-            ExitComMethod(methodName);
+            ObjHypervBrowse.ExitComMethod(methodName);
 
             return retVal;
-        }
-
-        /// <summary>
-        /// This sets up per-call logging and checks the caller. It returns false rather than
-        /// throwing, because any failure ends the COM method early.
-        /// </summary>
-        private bool EnterComMethod(string logFileName, string methodName, bool debug)
-        {
-            bool retVal = true;
-
-            try
-            {
-                Logging.LogCreate().SetAlternateLogFile(logFileName);
-                Logging.LogCreate().EnableDebugFromPlugin(debug);
-
-                Logging.LogCreate().Info(string.Format("--------------------Start [{0}] log ------------------", ClusterConstants.winClusterSvcDisplayName));
-
-                Logging.LogCreate().Debug(string.Format("==================> Com Enter {0}.", methodName));
-
-                Security.IsCallerValid();
-            }
-            catch (Exception excp)
-            {
-                Logging.LogCreate().Debug(string.Format("Error in EnterComMethod {0}", excp.Message));
-
-                Logging.LogCreate().CloseAlternateLogFile();
-
-                retVal = false;
-            }
-            return retVal;
-        }
-
-        private void ExitComMethod(string methodName)
-        {
-            Logging.LogCreate().ResetDebugFromPlugin();
-
-            Logging.LogCreate().Debug(string.Format("<=================== Com Exit {0}", methodName));
-
-            Logging.LogCreate().Info(string.Format("----------------------End [{0}] log -------------------", ClusterConstants.winClusterSvcDisplayName));
-
-            Logging.LogCreate().CloseAlternateLogFile();
         }
         #endregion
     }

@@ -411,7 +411,7 @@ namespace WinClusterSvc
         /// This sets up per-call logging and checks the caller. It returns false rather than
         /// throwing, because any failure ends the COM method early.
         /// </summary>
-        private bool EnterComMethod(string logFileName, string methodName, bool debug)
+        internal static bool EnterComMethod(string logFileName, string methodName, bool debug)
         {
             bool retVal = true;
 
@@ -437,7 +437,7 @@ namespace WinClusterSvc
             return retVal;
         }
 
-        private void ExitComMethod(string methodName)
+        internal static void ExitComMethod(string methodName)
         {
             // The debug setting is reset before the closing lines are written, so the exit markers
             // follow the default debug level.

@@ -70,7 +70,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
         /// one, so each of them is doubled, not just the ASCII quote. Example: O'Neil becomes
         /// 'O''Neil'. Null becomes '' so the command still parses.
         /// </summary>
-        private static string QuotePowerShellArgument( string value )
+        internal static string QuotePowerShellArgument( string value )
         {
             if( value == null )
             {
@@ -89,7 +89,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
             return quoted.ToString();
         }
 
-        private static ManagementObject GetImportedPvm( ManagementScope scope , ManagementBaseObject outputParameters )
+        internal static ManagementObject GetImportedPvm( ManagementScope scope , ManagementBaseObject outputParameters )
         {
             Logging.LogCreate().Debug( string.Format( "===> GetImportedPvm " ) );
 

@@ -25,12 +25,13 @@ namespace RENRILIO.FENDABEX.HypervProxy.Common
                 inParams["GenerateNewSystemIdentifier"] = generateNewId;
                 using (ManagementBaseObject outParams = vmms.InvokeMethod("ImportSystemDefinition", inParams, null))
                 {
-                    if (!WmiUtilities.ValidateOutput(scope, outParams))
+                    ManagementObject pvm = HypervAdvanceImportRestore.GetImportedPvm(scope, outParams);
+                    if (pvm == null)
                     {
                         throw new ManagementException(string.Format("Failed to import the VM definition {0}", definitionFile));
                     }
-                    Logging.LogCreate().Debug(string.Format("<=== ImportVm {0}", outParams["ImportedSystem"]));
-                    return new ManagementObject(scope, new ManagementPath((string)outParams["ImportedSystem"]), null);
+                    Logging.LogCreate().Debug(string.Format("<=== ImportVm {0}", pvm.Path.Path));
+                    return pvm;
                 }
             }
         }

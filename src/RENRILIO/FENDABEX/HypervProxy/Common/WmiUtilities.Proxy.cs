@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Management;
 using System.Xml;
+using RENRILIO.FENDABEX.WMI.CIMv2;
 
 namespace RENRILIO.FENDABEX.HypervProxy.Common
 {
@@ -32,7 +33,7 @@ namespace RENRILIO.FENDABEX.HypervProxy.Common
         /// </summary>
         internal static ManagementObject GetVmObjectcollection(string groupName, string wmiClass, ManagementScope scope)
         {
-            return FindFirst(scope, string.Format("SELECT * FROM {0} WHERE ElementName = '{1}'", wmiClass, Escape(groupName)));
+            return FindFirst(scope, string.Format("SELECT * FROM {0} WHERE ElementName = '{1}'", wmiClass, Cimv2DataProvider.EscapeWqlString(groupName)));
         }
 
         /// <summary>
@@ -48,7 +49,7 @@ namespace RENRILIO.FENDABEX.HypervProxy.Common
         /// </summary>
         internal static ManagementObject GetVirtualMachinebyId(string vmGuid, ManagementScope scope)
         {
-            return FindFirst(scope, string.Format("SELECT * FROM Msvm_ComputerSystem WHERE Name = '{0}'", Escape(vmGuid)));
+            return FindFirst(scope, string.Format("SELECT * FROM Msvm_ComputerSystem WHERE Name = '{0}'", Cimv2DataProvider.EscapeWqlString(vmGuid)));
         }
 
         /// <summary>
@@ -56,7 +57,7 @@ namespace RENRILIO.FENDABEX.HypervProxy.Common
         /// </summary>
         internal static ManagementObject GetVirtualMachine(string vmName, ManagementScope scope)
         {
-            return FindFirst(scope, string.Format("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '{0}'", Escape(vmName)));
+            return FindFirst(scope, string.Format("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '{0}'", Cimv2DataProvider.EscapeWqlString(vmName)));
         }
 
         /// <summary>
@@ -64,7 +65,7 @@ namespace RENRILIO.FENDABEX.HypervProxy.Common
         /// </summary>
         internal static ManagementObject GetPlannedVirtualMachine(string vmName, ManagementScope scope)
         {
-            return Single(scope, string.Format("SELECT * FROM Msvm_PlannedComputerSystem WHERE ElementName = '{0}'", Escape(vmName)));
+            return Single(scope, string.Format("SELECT * FROM Msvm_PlannedComputerSystem WHERE ElementName = '{0}'", Cimv2DataProvider.EscapeWqlString(vmName)));
         }
 
         /// <summary>
@@ -72,7 +73,7 @@ namespace RENRILIO.FENDABEX.HypervProxy.Common
         /// </summary>
         internal static ManagementObject GetVirtualSystemReferencePoint(string instanceId, string wmiClass, ManagementScope scope)
         {
-            return FindFirst(scope, string.Format("SELECT * FROM {0} WHERE InstanceID = '{1}'", wmiClass, Escape(instanceId)));
+            return FindFirst(scope, string.Format("SELECT * FROM {0} WHERE InstanceID = '{1}'", wmiClass, Cimv2DataProvider.EscapeWqlString(instanceId)));
         }
 
         /// <summary>
@@ -214,12 +215,6 @@ namespace RENRILIO.FENDABEX.HypervProxy.Common
             {
                 return GetFirstObjectFromCollection(found);
             }
-        }
-
-        // Escapes a value for a single-quoted WQL string literal.
-        private static string Escape(string value)
-        {
-            return value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
+using RENRILIO.FENDABEX.HypervProxy;
 using RENRILIO.FENDABEX.PowerShell.HypervProxy;
 
 namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
@@ -25,7 +26,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
         public bool MoveCSVOwnership(string owner, string csv)
         {
             Collection<PSObject> results;
-            return powerShell.Execute("MoveCSVOwnership", string.Format("Move-ClusterSharedVolume -Name {0} -Node {1}", HypervPSRestore.QuoteArgument(csv), HypervPSRestore.QuoteArgument(owner)), out results);
+            return powerShell.Execute("MoveCSVOwnership", string.Format("Move-ClusterSharedVolume -Name {0} -Node {1}", HypervAdvanceImportRestore.QuotePowerShellArgument(csv), HypervAdvanceImportRestore.QuotePowerShellArgument(owner)), out results);
         }
 
         /// <summary>
@@ -35,7 +36,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
         {
             groupId = string.Empty;
             Collection<PSObject> groups;
-            bool isSuccess = powerShell.Execute("NewVMGroup", string.Format("New-VMGroup -Name {0} -GroupType {1} -ComputerName {2}", HypervPSRestore.QuoteArgument(groupName), HypervPSRestore.QuoteArgument(vmCollType), HypervPSRestore.QuoteArgument(groupOwner)), out groups) && groups.Count == 1;
+            bool isSuccess = powerShell.Execute("NewVMGroup", string.Format("New-VMGroup -Name {0} -GroupType {1} -ComputerName {2}", HypervAdvanceImportRestore.QuotePowerShellArgument(groupName), HypervAdvanceImportRestore.QuotePowerShellArgument(vmCollType), HypervAdvanceImportRestore.QuotePowerShellArgument(groupOwner)), out groups) && groups.Count == 1;
             if (isSuccess)
             {
                 groupId = groups[0].Properties["InstanceId"].Value.ToString();
@@ -49,7 +50,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
         public bool AddVMGroupMember(string groupName, string vmObjList, string groupOwner)
         {
             Collection<PSObject> results;
-            return powerShell.Execute("AddVMGroupMember", string.Format("Add-VMGroupMember -Name {0} -VM {1} -ComputerName {2}", HypervPSRestore.QuoteArgument(groupName), vmObjList, HypervPSRestore.QuoteArgument(groupOwner)), out results);
+            return powerShell.Execute("AddVMGroupMember", string.Format("Add-VMGroupMember -Name {0} -VM {1} -ComputerName {2}", HypervAdvanceImportRestore.QuotePowerShellArgument(groupName), vmObjList, HypervAdvanceImportRestore.QuotePowerShellArgument(groupOwner)), out results);
         }
 
         /// <summary>
@@ -58,7 +59,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
         public bool RemoveVMGroupMember(string psExpression, string groupName, string groupOwner)
         {
             Collection<PSObject> results;
-            return powerShell.Execute("RemoveVMGroupMember", string.Format("Remove-VMGroupMember -Name {0} -VM {1} -ComputerName {2}", HypervPSRestore.QuoteArgument(groupName), psExpression, HypervPSRestore.QuoteArgument(groupOwner)), out results);
+            return powerShell.Execute("RemoveVMGroupMember", string.Format("Remove-VMGroupMember -Name {0} -VM {1} -ComputerName {2}", HypervAdvanceImportRestore.QuotePowerShellArgument(groupName), psExpression, HypervAdvanceImportRestore.QuotePowerShellArgument(groupOwner)), out results);
         }
 
         /// <summary>
@@ -67,7 +68,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
         public bool RemoveVMGroup(string groupName, string groupOwner)
         {
             Collection<PSObject> results;
-            return powerShell.Execute("RemoveVMGroup", string.Format("Remove-VMGroup -Name {0} -ComputerName {1} -Force", HypervPSRestore.QuoteArgument(groupName), HypervPSRestore.QuoteArgument(groupOwner)), out results);
+            return powerShell.Execute("RemoveVMGroup", string.Format("Remove-VMGroup -Name {0} -ComputerName {1} -Force", HypervAdvanceImportRestore.QuotePowerShellArgument(groupName), HypervAdvanceImportRestore.QuotePowerShellArgument(groupOwner)), out results);
         }
 
         /// <summary>
@@ -78,7 +79,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
             vhdpath = string.Empty;
             length = 0;
             Collection<PSObject> disks;
-            bool isSuccess = powerShell.Execute("GetVHDInfo", string.Format("Get-VHD -VMId {0}", HypervPSRestore.QuoteArgument(vmid)), out disks) && disks.Count > 0;
+            bool isSuccess = powerShell.Execute("GetVHDInfo", string.Format("Get-VHD -VMId {0}", HypervAdvanceImportRestore.QuotePowerShellArgument(vmid)), out disks) && disks.Count > 0;
             if (isSuccess)
             {
                 vhdpath = disks[0].Properties["Path"].Value.ToString();
@@ -93,7 +94,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
         public bool ValidateVmHostCluster(string clusterName)
         {
             Collection<PSObject> clusters;
-            return powerShell.Execute("ValidateVmHostCluster", string.Format("Get-Cluster -Name {0}", HypervPSRestore.QuoteArgument(clusterName)), out clusters) && clusters.Count == 1;
+            return powerShell.Execute("ValidateVmHostCluster", string.Format("Get-Cluster -Name {0}", HypervAdvanceImportRestore.QuotePowerShellArgument(clusterName)), out clusters) && clusters.Count == 1;
         }
 
         /// <summary>
@@ -102,7 +103,7 @@ namespace RENRILIO.FENDABEX.PowerShell.FailOverClusters
         /// </summary>
         public bool GetClusterNode(string targetName, out Collection<PSObject> nodes)
         {
-            return powerShell.Execute("GetClusterNode", string.Format("Get-ClusterNode -Cluster {0}", HypervPSRestore.QuoteArgument(targetName)), out nodes);
+            return powerShell.Execute("GetClusterNode", string.Format("Get-ClusterNode -Cluster {0}", HypervAdvanceImportRestore.QuotePowerShellArgument(targetName)), out nodes);
         }
     }
 }

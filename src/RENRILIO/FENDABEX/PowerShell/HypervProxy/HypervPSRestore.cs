@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
-using System.Text;
 using RENRILIO.FENDABEX.Common;
+using RENRILIO.FENDABEX.HypervProxy;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 
 namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
@@ -65,7 +65,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         {
             clusterName = string.Empty;
             Collection<PSObject> clusters;
-            bool isClustered = Execute("GetClusterName", "Get-Cluster -Name " + QuoteArgument(hostName), out clusters) && clusters.Count > 0;
+            bool isClustered = Execute("GetClusterName", "Get-Cluster -Name " + HypervAdvanceImportRestore.QuotePowerShellArgument(hostName), out clusters) && clusters.Count > 0;
             if (isClustered)
             {
                 clusterName = clusters[0].Properties["Name"].Value.ToString();
@@ -82,7 +82,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         {
             vmIds = new List<string>();
             Collection<PSObject> snapshots;
-            bool isSuccess = Execute("GetVMsWithRecoverySnapshots", string.Format("Get-VM -ComputerName {0} | Get-VMSnapshot -SnapshotType Recovery", QuoteArgument(computerName)), out snapshots);
+            bool isSuccess = Execute("GetVMsWithRecoverySnapshots", string.Format("Get-VM -ComputerName {0} | Get-VMSnapshot -SnapshotType Recovery", HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out snapshots);
             foreach (PSObject snapshot in snapshots)
             {
                 string vmId = snapshot.Properties["VMId"].Value.ToString().ToLower();
@@ -100,7 +100,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool RemoveVMSnapshot(string computerName, string vmGuid)
         {
             Collection<PSObject> results;
-            return Execute("RemoveVMSnapshot", string.Format("Get-VM -Id {0} -ComputerName {1} | Get-VMSnapshot -SnapshotType Recovery | Remove-VMSnapshot", QuoteArgument(vmGuid), QuoteArgument(computerName)), out results);
+            return Execute("RemoveVMSnapshot", string.Format("Get-VM -Id {0} -ComputerName {1} | Get-VMSnapshot -SnapshotType Recovery | Remove-VMSnapshot", HypervAdvanceImportRestore.QuotePowerShellArgument(vmGuid), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out results);
         }
 
         /// <summary>
@@ -113,7 +113,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
             state = "null";
             vmName = "null";
             Collection<PSObject> vms;
-            bool isFound = Execute("GetVMbyGuid", string.Format("Get-VM -Id {0} -ComputerName {1}", QuoteArgument(vmGuid), QuoteArgument(computerName)), out vms) && vms.Count > 0;
+            bool isFound = Execute("GetVMbyGuid", string.Format("Get-VM -Id {0} -ComputerName {1}", HypervAdvanceImportRestore.QuotePowerShellArgument(vmGuid), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out vms) && vms.Count > 0;
             if (isFound)
             {
                 state = vms[0].Properties["State"].Value.ToString();
@@ -130,7 +130,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         {
             vmId = string.Empty;
             Collection<PSObject> vms;
-            bool isFound = Execute("GetVM", string.Format("Get-VM -Name {0} -ComputerName {1}", QuoteArgument(vmName), QuoteArgument(computerName)), out vms) && vms.Count > 0;
+            bool isFound = Execute("GetVM", string.Format("Get-VM -Name {0} -ComputerName {1}", HypervAdvanceImportRestore.QuotePowerShellArgument(vmName), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out vms) && vms.Count > 0;
             if (isFound)
             {
                 vmId = vms[0].Properties["Id"].Value.ToString();
@@ -145,7 +145,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool MergeVHD(string computerName, string sourcePath, string destinationPath)
         {
             Collection<PSObject> results;
-            return Execute("MergeVHD", string.Format("Merge-VHD -Path {0} -DestinationPath {1} -ComputerName {2}", QuoteArgument(sourcePath), QuoteArgument(destinationPath), QuoteArgument(computerName)), out results);
+            return Execute("MergeVHD", string.Format("Merge-VHD -Path {0} -DestinationPath {1} -ComputerName {2}", HypervAdvanceImportRestore.QuotePowerShellArgument(sourcePath), HypervAdvanceImportRestore.QuotePowerShellArgument(destinationPath), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out results);
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         {
             parentVhd = string.Empty;
             Collection<PSObject> disks;
-            bool isSuccess = Execute("ParentVHD", string.Format("Get-VHD -Path {0} -ComputerName {1}", QuoteArgument(childVhd), QuoteArgument(computerName)), out disks) && disks.Count > 0;
+            bool isSuccess = Execute("ParentVHD", string.Format("Get-VHD -Path {0} -ComputerName {1}", HypervAdvanceImportRestore.QuotePowerShellArgument(childVhd), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out disks) && disks.Count > 0;
             if (isSuccess)
             {
                 parentVhd = disks[0].Properties["ParentPath"].Value.ToString();
@@ -169,7 +169,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool AddVMToCluster(string vmGuid, string nameInCluster)
         {
             Collection<PSObject> results;
-            return Execute("AddVMToCluster", string.Format("Add-ClusterVirtualMachineRole -VMId {0} -Name {1}", QuoteArgument(vmGuid), QuoteArgument(nameInCluster)), out results);
+            return Execute("AddVMToCluster", string.Format("Add-ClusterVirtualMachineRole -VMId {0} -Name {1}", HypervAdvanceImportRestore.QuotePowerShellArgument(vmGuid), HypervAdvanceImportRestore.QuotePowerShellArgument(nameInCluster)), out results);
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool RemoveVMFromCluster(string vmGuid)
         {
             Collection<PSObject> results;
-            return Execute("RemoveVMFromCluster", string.Format("Remove-ClusterGroup -VMId {0} -RemoveResources -Force", QuoteArgument(vmGuid)), out results);
+            return Execute("RemoveVMFromCluster", string.Format("Remove-ClusterGroup -VMId {0} -RemoveResources -Force", HypervAdvanceImportRestore.QuotePowerShellArgument(vmGuid)), out results);
         }
 
         /// <summary>
@@ -187,7 +187,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool MoveVMtoClusterNode(string nodeName, string vmGuid)
         {
             Collection<PSObject> results;
-            return Execute("MoveVMtoClusterNode", string.Format("Move-ClusterVirtualMachineRole -VMId {0} -Node {1}", QuoteArgument(vmGuid), QuoteArgument(nodeName)), out results);
+            return Execute("MoveVMtoClusterNode", string.Format("Move-ClusterVirtualMachineRole -VMId {0} -Node {1}", HypervAdvanceImportRestore.QuotePowerShellArgument(vmGuid), HypervAdvanceImportRestore.QuotePowerShellArgument(nodeName)), out results);
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool FixVMNetworkAdapter(string computerName, HypervVm vm)
         {
             Collection<PSObject> results;
-            return Execute("FixVMNetworkAdapter", string.Format("Disconnect-VMNetworkAdapter -VMName {0} -ComputerName {1}", QuoteArgument(vm.VmName), QuoteArgument(computerName)), out results);
+            return Execute("FixVMNetworkAdapter", string.Format("Disconnect-VMNetworkAdapter -VMName {0} -ComputerName {1}", HypervAdvanceImportRestore.QuotePowerShellArgument(vm.VmName), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out results);
         }
 
         /// <summary>
@@ -206,7 +206,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         /// </summary>
         public bool GetVMHardDiskDrive(string computerName, HypervVm vm, out Collection<PSObject> drives)
         {
-            return Execute("GetVMHardDiskDrive", string.Format("Get-VM -Id {0} -ComputerName {1} | Get-VMHardDiskDrive", QuoteArgument(vm.VmGuidName), QuoteArgument(computerName)), out drives);
+            return Execute("GetVMHardDiskDrive", string.Format("Get-VM -Id {0} -ComputerName {1} | Get-VMHardDiskDrive", HypervAdvanceImportRestore.QuotePowerShellArgument(vm.VmGuidName), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out drives);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         {
             Collection<PSObject> results;
             return Execute("SetVMHardDiskDrive", string.Format("Set-VMHardDiskDrive -VMName {0} -ControllerNumber {1} -ControllerLocation {2} -Path {3} -ComputerName {4}",
-                QuoteArgument(vmName), controllerNumber, controllerLocation, QuoteArgument(path), QuoteArgument(computerName)), out results);
+                HypervAdvanceImportRestore.QuotePowerShellArgument(vmName), controllerNumber, controllerLocation, HypervAdvanceImportRestore.QuotePowerShellArgument(path), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out results);
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         {
             Collection<PSObject> results;
             return Execute("RemoveVHD", string.Format("Remove-VMHardDiskDrive -VMName {0} -ControllerType {1} -ControllerNumber {2} -ControllerLocation {3} -ComputerName {4}",
-                QuoteArgument(vmName), QuoteArgument(controllerType), QuoteArgument(controllerNumber), QuoteArgument(controllerLocation), QuoteArgument(computerName)), out results);
+                HypervAdvanceImportRestore.QuotePowerShellArgument(vmName), HypervAdvanceImportRestore.QuotePowerShellArgument(controllerType), HypervAdvanceImportRestore.QuotePowerShellArgument(controllerNumber), HypervAdvanceImportRestore.QuotePowerShellArgument(controllerLocation), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out results);
         }
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool StopVM(string computerName, HypervVm vm)
         {
             Collection<PSObject> results;
-            return Execute("StopVM", string.Format("Get-VM -Id {0} -ComputerName {1} | Stop-VM -TurnOff -Force", QuoteArgument(vm.VmGuidName), QuoteArgument(computerName)), out results);
+            return Execute("StopVM", string.Format("Get-VM -Id {0} -ComputerName {1} | Stop-VM -TurnOff -Force", HypervAdvanceImportRestore.QuotePowerShellArgument(vm.VmGuidName), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out results);
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
         public bool RemoveVM(string computerName, HypervVm vm)
         {
             Collection<PSObject> results;
-            return Execute("RemoveVM", string.Format("Get-VM -Id {0} -ComputerName {1} | Remove-VM -Force", QuoteArgument(vm.VmGuidName), QuoteArgument(computerName)), out results);
+            return Execute("RemoveVM", string.Format("Get-VM -Id {0} -ComputerName {1} | Remove-VM -Force", HypervAdvanceImportRestore.QuotePowerShellArgument(vm.VmGuidName), HypervAdvanceImportRestore.QuotePowerShellArgument(computerName)), out results);
         }
 
         /// <summary>
@@ -286,25 +286,6 @@ namespace RENRILIO.FENDABEX.PowerShell.HypervProxy
             }
             Logging.LogCreate().Debug(string.Format("<=== {0}. isSuccess={1}", method, errorText.Length == 0));
             return errorText.Length == 0;
-        }
-
-        /// <summary>
-        /// Wraps a value in single quotes so that it binds as one literal argument. Each single
-        /// quote, including the curly ones (U+2018 to U+201B) that PowerShell reads as quotes, is
-        /// doubled. Null becomes ''.
-        /// </summary>
-        internal static string QuoteArgument(string value)
-        {
-            StringBuilder quoted = new StringBuilder("'");
-            foreach (char c in value ?? string.Empty)
-            {
-                quoted.Append(c);
-                if ("'\u2018\u2019\u201A\u201B".IndexOf(c) >= 0)
-                {
-                    quoted.Append(c);
-                }
-            }
-            return quoted.Append('\'').ToString();
         }
     }
 }

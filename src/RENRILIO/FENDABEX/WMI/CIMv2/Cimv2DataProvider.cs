@@ -28,7 +28,7 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
         /// <summary>
         /// Escape a value so it can be placed inside a quoted WQL string or object path.
         /// </summary>
-        private static String EscapeWqlString(String value) {
+        internal static String EscapeWqlString(String value) {
             if (value == null)
                 return value;
             // Backslashes are doubled before quotes are escaped. Reversing the order would double

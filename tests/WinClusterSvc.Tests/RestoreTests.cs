@@ -23,7 +23,6 @@ namespace WinClusterSvc.Tests
             VMY = "C0FFEE05-1D2E-4F30-8A41-5B6C7D8E9F10";
         private readonly Repository repository = new Repository();
         private readonly ObjHypervProxy proxy = new ObjHypervProxy();
-        private readonly ManagementScope node1 = new ManagementScope(@"\\NODE1\root\virtualization\v2");
         private readonly string log, folder;
 
         public RestoreTests()
@@ -105,7 +104,7 @@ namespace WinClusterSvc.Tests
 
         private List<ManagementObject> Query(string wql)
         {
-            return new ManagementObjectSearcher(node1, new ObjectQuery(wql)).Get().Cast<ManagementObject>().ToList();
+            return RctBackupTests.Query(wql);
         }
 
         private ManagementObject Vm(string guid)
@@ -216,7 +215,7 @@ namespace WinClusterSvc.Tests
             Assert.Equal(new[] { F(@"VMR\Virtual Hard Disks\VMR.vhdx") }, Disks(VMR));
             Assert.Equal(new[] { "Microsoft:Hyper-V:Snapshot:Realized" }, Snapshots(Vm(VMR)).ConvertAll(v => (string)v["VirtualSystemType"]));
             Assert.Equal(new[] { false, true, false }, new[] { renamed, F(@"VM2\VM2.vhdx"), failedRenamed }.Select(File.Exists));
-            Assert.Single(new ManagementObjectSearcher(@"\\NODE1\root\MSCluster", "SELECT * FROM MSCluster_ResourceGroup WHERE Name = 'VMR'").Get().Cast<ManagementObject>());
+            Assert.Single(RctBackupTests.Query("SELECT * FROM MSCluster_ResourceGroup WHERE Name = 'VMR'", @"\\NODE1\root\MSCluster"));
             Assert.Null(Vm(VMX));
             Assert.Empty(Query("SELECT * FROM Msvm_PlannedComputerSystem"));
 

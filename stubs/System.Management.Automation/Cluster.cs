@@ -19,7 +19,7 @@ namespace System.Management.Automation
             {
                 ManagementScope cluster = ClusterScope(null);
                 ManagementObject group = FindGroup(cluster, c);
-                List<ManagementObject> resources = Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource");
+                List<ManagementObject> resources = Methods.Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource");
                 if (resources.Count > 0 && !c.Has("RemoveResources"))
                 {
                     throw new InvalidOperationException(string.Format("The group '{0}' holds resources; use -RemoveResources to remove them with it.", group["Name"]));
@@ -40,12 +40,12 @@ namespace System.Management.Automation
                 ManagementObject group = FindGroup(cluster, c), node = FindNode(cluster, c["Node"]);
                 if (!Same(group["OwnerNode"], c["Node"]))
                 {
-                    foreach (ManagementObject resource in Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource").Where(r => Same(r["Type"], "Virtual Machine")))
+                    foreach (ManagementObject resource in Methods.Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource").Where(r => Same(r["Type"], "Virtual Machine")))
                     {
                         string vmId = (string)((ManagementBaseObject)resource["PrivateProperties"])["VmID"];
                         MoveVM(Query(Connect((string)group["OwnerNode"], VirtualizationNamespace), "SELECT * FROM Msvm_ComputerSystem").First(m => Same(m["Name"], vmId)), (string)node["Name"]);
                     }
-                    foreach (ManagementObject owned in Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource").Concat(new[] { group }))
+                    foreach (ManagementObject owned in Methods.Related(group, "MSCluster_Resource", "MSCluster_ResourceGroupToResource").Concat(new[] { group }))
                     {
                         SetOwner(cluster, owned, node);
                     }
@@ -84,7 +84,7 @@ namespace System.Management.Automation
         private static void SetOwner(ManagementScope cluster, ManagementObject owned, ManagementObject node)
         {
             List<ManagementObject> nodes = Query(cluster, "SELECT * FROM MSCluster_Node");
-            Func<object, bool> namesNode = path => nodes.Any(n => IsPathOf(path, n));
+            Func<object, bool> namesNode = path => nodes.Any(n => Methods.IsPath(path, n));
             if (Methods.Value(owned, "OwnerNode") != null)
             {
                 owned["OwnerNode"] = node["Name"];
@@ -93,7 +93,7 @@ namespace System.Management.Automation
             foreach (ManagementObject link in Query(cluster, "REFERENCES OF {" + owned.Path.Path + "}"))
             {
                 List<PropertyData> properties = link.Properties.Cast<PropertyData>().ToList();
-                if (properties.Any(p => p.Type == CimType.Reference && namesNode(p.Value) && !IsPathOf(p.Value, node)))
+                if (properties.Any(p => p.Type == CimType.Reference && namesNode(p.Value) && !Methods.IsPath(p.Value, node)))
                 {
                     Create(cluster, (string)link["__CLASS"], properties.SelectMany(p => new object[] { p.Name, p.Type != CimType.Reference ? p.Value
                         : new ManagementPath(namesNode(p.Value) ? node.Path.Path : (string)p.Value) }).ToArray());
@@ -141,7 +141,7 @@ namespace System.Management.Automation
         private static ManagementObject FindGroup(ManagementScope cluster, CommandCall c)
         {
             ManagementObject resource = VMResource(cluster, c["VMId"]);
-            ManagementObject group = resource == null ? null : Related(resource, "MSCluster_ResourceGroup", "MSCluster_ResourceGroupToResource").FirstOrDefault();
+            ManagementObject group = resource == null ? null : Methods.Related(resource, "MSCluster_ResourceGroup", "MSCluster_ResourceGroupToResource").FirstOrDefault();
             if (group == null)
             {
                 throw new ArgumentException(string.Format("The cluster group of the virtual machine '{0}' was not found.", c["VMId"]));

@@ -171,18 +171,18 @@ namespace System.Management.Automation
         /// <summary>The system's own settings (Msvm_SettingsDefineState).</summary>
         private static ManagementObject Settings(ManagementObject system)
         {
-            return Related(system, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState").First();
+            return Methods.Related(system, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState").First();
         }
 
         private static List<ManagementObject> Components(ManagementObject settings, string resultClass)
         {
-            return Related(settings, resultClass, "Msvm_VirtualSystemSettingDataComponent");
+            return Methods.Related(settings, resultClass, "Msvm_VirtualSystemSettingDataComponent");
         }
 
         /// <summary>The VM's checkpoints (Msvm_SnapshotOfVirtualSystem); the type is the last part of VirtualSystemType.</summary>
         private static IEnumerable<PSObject> Snapshots(ManagementObject vm)
         {
-            return Related(vm, "Msvm_VirtualSystemSettingData", "Msvm_SnapshotOfVirtualSystem").Select(s =>
+            return Methods.Related(vm, "Msvm_VirtualSystemSettingData", "Msvm_SnapshotOfVirtualSystem").Select(s =>
                 new PSObject(s, "VMId", new Guid((string)vm["Name"]), "SnapshotType", ((string)s["VirtualSystemType"]).Split(':').Last()));
         }
 
@@ -198,9 +198,9 @@ namespace System.Management.Automation
             List<ManagementObject> disks = Components(settings, "Msvm_StorageAllocationSettingData");
             foreach (ManagementObject resource in resources.Where(r => Same(r["ResourceSubType"], "Microsoft:Hyper-V:Synthetic Disk Drive")))
             {
-                ManagementObject controller = resources.First(r => IsPathOf(resource["Parent"], r));
+                ManagementObject controller = resources.First(r => Methods.IsPath(resource["Parent"], r));
                 int number = resources.Where(r => Same(Methods.Value(r, "ResourceType"), controller["ResourceType"].ToString())).ToList().IndexOf(controller);
-                ManagementObject disk = disks.FirstOrDefault(d => IsPathOf(d["Parent"], resource));
+                ManagementObject disk = disks.FirstOrDefault(d => Methods.IsPath(d["Parent"], resource));
                 string type = Convert.ToInt32(controller["ResourceType"]) == 5 ? "IDE" : "SCSI";
                 int location = int.Parse((string)resource["AddressOnParent"]);
                 yield return new Drive

@@ -36,12 +36,6 @@ namespace System.Management.Automation
             }
         }
 
-        /// <summary>The objects associated with mo through assocClass.</summary>
-        private static List<ManagementObject> Related(ManagementObject mo, string resultClass, string assocClass)
-        {
-            return mo.GetRelated(resultClass, assocClass, null, null, null, null, false, null).Cast<ManagementObject>().ToList();
-        }
-
         /// <summary>The first instance of a service class in the namespace that holds mo.</summary>
         private static ManagementObject Service(ManagementObject mo, string serviceClass)
         {
@@ -83,7 +77,7 @@ namespace System.Management.Automation
             {
                 return new ManagementObject((string)outParams[outName]);
             }
-            return Related(new ManagementObject((string)outParams["Job"]), resultClass, "Msvm_AffectedJobElement").First();
+            return Methods.Related(new ManagementObject((string)outParams["Job"]), resultClass, "Msvm_AffectedJobElement").First();
         }
 
         /// <summary>Deletes mo and its links of the association class.</summary>
@@ -94,12 +88,6 @@ namespace System.Management.Automation
                 link.Delete();
             }
             mo.Delete();
-        }
-
-        /// <summary>Whether an object path (full or relative) names mo.</summary>
-        private static bool IsPathOf(object path, ManagementBaseObject mo)
-        {
-            return path != null && path.ToString().EndsWith((string)mo["__RELPATH"], StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool Same(object a, string b)

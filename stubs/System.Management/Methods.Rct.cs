@@ -222,7 +222,7 @@ namespace System.Management
             call.Delete(o);
         }
 
-        static List<ManagementObject> Related(ManagementObject o, string className, string assocClass)
+        internal static List<ManagementObject> Related(ManagementObject o, string className, string assocClass)
         {
             return o.GetRelated(className, assocClass, null, null, null, null, false, null).Cast<ManagementObject>().ToList();
         }

@@ -430,7 +430,7 @@ namespace System.Management
         }
 
         /// <summary>Whether the path (full or relative) names the object.</summary>
-        static bool IsPath(object path, object o)
+        internal static bool IsPath(object path, object o)
         {
             return path != null && Cim.Same(ObjectPath.Parse(path.ToString()).Rel(), ObjectPath.Parse(o.ToString()).Rel());
         }

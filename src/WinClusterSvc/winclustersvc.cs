@@ -40,8 +40,10 @@ namespace WinClusterSvc
             catch (System.Exception ex)
             {
                 Logging.LogCreate().Error(String.Format("Failed to start the service: {0}", ex.Message));
-                // Throwing out of OnStart makes the service fail to start. The status and version
-                // lines below are logged only after a successful start.
+                // Throwing out of OnStart makes the service fail to start, and OnStop is not called
+                // then, so the class objects registered so far are revoked here. The status and
+                // version lines below are logged only after a successful start.
+                OnStop();
                 throw new System.Exception(ex.Message);
             }
 

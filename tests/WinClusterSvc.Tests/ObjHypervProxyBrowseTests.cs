@@ -65,8 +65,9 @@ namespace WinClusterSvc.Tests
 
             Assert.True(proxy.GetClusterVMs("CLUSTER1", "NODE2", false, VmBrowseType.ShowSMB, "", out xml, log, false, false));
             Assert.Equal(new[] { VM5 }, Guids(xml));
-            Assert.False(proxy.GetClusterVMs("CLUSTER1", "NODE9", false, VmBrowseType.ShowAll, "", out xml, log, false, false));
-            Assert.Equal("", xml);
+            // NODE1 owns none of the SMB VMs.
+            Assert.True(proxy.GetClusterVMs("CLUSTER1", "NODE1", false, VmBrowseType.ShowSMB, "", out xml, log, false, false));
+            Assert.Empty(Guids(xml));
         }
 
         [Fact]

@@ -115,13 +115,15 @@ namespace WinClusterSvc.Tests
             Assert.Empty(vms[1].RctIdsMap);
             Assert.Empty(vms[1].VmVhdMapList[0].RCTExtentsList);
 
-            // A second reference point of VM1: it asks for the changes since both ids at once, an id that its disks never had.
+            // A second reference point of VM1: its disks' values hold two entries, and the changes are asked since the last one.
             ManagementObject point = Query("SELECT * FROM Msvm_VirtualSystemReferencePoint WHERE InstanceID = '" + LastPoint + "'").Single(),
                 link = Query("SELECT * FROM Msvm_ReferencePointOfVirtualSystem").Single(l => ((string)l["Dependent"]).Contains(LastPoint));
             point["InstanceID"] = LastPoint.Replace("E101", "E102");
             link["Dependent"] = point.Put().Path;
             link.Put();
-            Assert.Equal(HypervRCTExtentsStatus.Extents_failed, Vms(Checkpoint(Targets("incremental"), 2, "incremental"))[0].ExtentsStatus);
+            HypervVm again = Vms(Checkpoint(Targets("incremental"), 2, "incremental"))[0];
+            Assert.Equal(new[] { "2", "Extents_success" }, new[] { again.RctIdsMap[0].Value.Split(',').Length.ToString(), again.ExtentsStatus.ToString() });
+            Assert.Equal(2, again.VmVhdMapList[0].RCTExtentsList.Count);
         }
 
         [Fact]

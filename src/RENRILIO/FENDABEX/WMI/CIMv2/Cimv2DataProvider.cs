@@ -280,8 +280,9 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
         /// <param name="displayName">friendly name of the service.</param>
         /// <param name="username">username to run the service.</param>
         /// <param name="password">password of the username</param>
-        public void AddWindowsServiceOnNode(String nodename, String svcname, String binpath,
+        public bool AddWindowsServiceOnNode(String nodename, String svcname, String binpath,
                 String displayName, String username, String password, String startMode = "Manual") {
+            bool res = true;
             try {
                 ManagementScope mgmtScope = GetWmiConnection(nodename, wmi_cimv2_name_space);
 
@@ -303,11 +304,20 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 inParams["StartPassword"] = password;
 
                 // The credentials are sent in the WMI call's input parameters to the target node.
-                classInstance.InvokeMethod("create", inParams, null);
+                ManagementBaseObject outparams = classInstance.InvokeMethod("create", inParams, null);
+                uint returnType = (uint)outparams.Properties["ReturnValue"].Value;
+                if (returnType != 0) {
+                    Logging.LogCreate().Error(String.Format(
+                            "Failed to add the windows service '{0}' on node '{1}' : error code '{2}'",
+                            svcname, nodename, returnType));
+                    res = false;
+                }
             } catch (Exception exp) {
                 Logging.LogCreate().Error(String
                         .Format("Failed to Add windows service {0}  on node {1} Message from Windows was : {2}", svcname, nodename, exp.Message));
+                res = false;
             }
+            return res;
         }
 
         /// <summary>
@@ -317,7 +327,8 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
         /// <param name="svcname">name of the service.</param>
         /// <param name="username">username to run the service.</param>
         /// <param name="password">password of the username</param>
-        public void ChangeServiceCredentials(String nodename, String svcname, String username, String password) {
+        public bool ChangeServiceCredentials(String nodename, String svcname, String username, String password) {
+            bool res = true;
             try {
                 ManagementScope mgmtScope = GetWmiConnection(nodename, wmi_cimv2_name_space);
 
@@ -333,15 +344,22 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 ManagementBaseObject inParams = classInstance.GetMethodParameters("Change");
                 inParams["StartName"] = username;
                 inParams["StartPassword"] = password;
-                // The ReturnValue of Change is not inspected. Only exceptions are logged, and they
-                // are not rethrown.
-                classInstance.InvokeMethod("Change", inParams, null);
+                // A nonzero ReturnValue of Change, or an exception, gives false.
+                ManagementBaseObject outparams = classInstance.InvokeMethod("Change", inParams, null);
+                uint returnType = (uint)outparams.Properties["ReturnValue"].Value;
+                if (returnType != 0) {
+                    Logging.LogCreate().Error(String.Format(
+                            "Failed to change credentials for windows service '{0}' on node '{1}' : error code '{2}'",
+                            svcname, nodename, returnType));
+                    res = false;
+                }
             } catch (Exception exp) {
                 Logging.LogCreate().Error(
                         String.Format("Failed to change credentials for  windows service {0}  on node {1} Message from Windows was : {2}",
                                             svcname, nodename, exp.Message));
+                res = false;
             }
-
+            return res;
         }
 
         /// <summary>
@@ -415,8 +433,8 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 // property name supplied by the code.
                 String queryString = "select " + propertyName + " from win32_computerSystem";
                 ObjectQuery oq = new ObjectQuery(queryString);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq);
-                ManagementObjectCollection col = searcher.Get();
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq))
+                using (ManagementObjectCollection col = searcher.Get())
                 // Only the first instance is read, since a node reports a single
                 // Win32_ComputerSystem. A null property value makes ToString throw, and the catch
                 // then returns string.Empty.
@@ -448,9 +466,8 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 String queryString = "select Name from win32_product where Name='" + EscapeWqlString(productname) + "'";
 
                 ObjectQuery oq = new ObjectQuery(queryString);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq);
-                ManagementObjectCollection col = searcher.Get();
-
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq))
+                using (ManagementObjectCollection col = searcher.Get())
                 foreach (ManagementObject obj in col) {
                     Logging.LogCreate().Info(String.Format("{0}: {1} ", nodename, obj["Name"].ToString()));
                     if (productname.Equals(obj["Name"].ToString())) {
@@ -472,8 +489,8 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 ManagementScope mgmtScope = GetWmiConnection(nodename, wmi_cimv2_name_space);
                 String queryString = "select Name,installlocation  from win32_product where Name='" + EscapeWqlString(productname) + "'";
                 ObjectQuery oq = new ObjectQuery(queryString);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq);
-                ManagementObjectCollection col = searcher.Get();
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq))
+                using (ManagementObjectCollection col = searcher.Get())
                 foreach (ManagementObject obj in col) {
                     if (productname.Equals(obj["Name"].ToString())) {
                         // A null installlocation throws here and is caught, leaving the result as
@@ -498,8 +515,8 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 ManagementScope mgmtScope = GetWmiConnection(nodename, wmi_cimv2_name_space);
                 String queryString = "select Name  from win32_operatingsystem";
                 ObjectQuery oq = new ObjectQuery(queryString);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq);
-                ManagementObjectCollection col = searcher.Get();
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq))
+                using (ManagementObjectCollection col = searcher.Get())
                 foreach (ManagementObject obj in col) {
                     Logging.LogCreate().Info(String.Format("GetOSVersion {0}: {1} ", nodename, obj["Name"].ToString()));
                     osName = obj["Name"].ToString();
@@ -518,8 +535,8 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 ManagementScope mgmtScope = GetWmiConnection(nodename, wmi_cimv2_name_space);
                 String queryString = "select Version  from win32_operatingsystem";
                 ObjectQuery oq = new ObjectQuery(queryString);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq);
-                ManagementObjectCollection col = searcher.Get();
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq))
+                using (ManagementObjectCollection col = searcher.Get())
                 foreach (ManagementObject obj in col) {
                     Logging.LogCreate().Info(String.Format("GetOSVersion {0}: {1} ", nodename, obj["Version"].ToString()));
                     osVersion = obj["Version"].ToString();
@@ -539,9 +556,8 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
 
                 String queryString = "select Name  from win32_serverFeature";
                 ObjectQuery oq = new ObjectQuery(queryString);
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq);
-                ManagementObjectCollection col = searcher.Get();
-
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(mgmtScope, oq))
+                using (ManagementObjectCollection col = searcher.Get())
                 foreach (ManagementObject obj in col) {
                     // Role names are matched exactly and case-sensitively against every
                     // Win32_ServerFeature Name. A null rolename throws, and the catch turns that

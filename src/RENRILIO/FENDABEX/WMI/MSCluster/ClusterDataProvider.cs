@@ -1599,9 +1599,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 Logging.LogCreate().Debug(string.Format("Start executing the query {0}", queryStr));
 
                 //Get the result as query collection
-                ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(mwiScope, mmgtObjSrcQuery);
-                ManagementObjectCollection mmgtCollection = mmgtObjSrcSearcher.Get();
-              
+                using (ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(mwiScope, mmgtObjSrcQuery))
+                using (ManagementObjectCollection mmgtCollection = mmgtObjSrcSearcher.Get())
                 foreach (ManagementObject mgmtObjTemp in mmgtCollection)
                 {                  
                     mountPoint = mgmtObjTemp.GetPropertyValue("Name").ToString();
@@ -2269,8 +2268,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 
                 ObjectQuery mmgtObjSrcQuery = new ObjectQuery("SELECT * FROM MSCluster_ResourceGroup");
                 
-                ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery);
-                ManagementObjectCollection clusterServiceCollection = mmgtObjSrcSearcher.Get();
+                using (ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery))
+                using (ManagementObjectCollection clusterServiceCollection = mmgtObjSrcSearcher.Get())
                 if (clusterServiceCollection != null)
                 {
                     MSClusterGroupService clusterServiceTemp;
@@ -2402,8 +2401,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 ObjectQuery mmgtObjSrcQuery = new ObjectQuery("SELECT * FROM MSCluster_logicalelement");
                 Logging.LogCreate().Debug(string.Format("Query: {0}",mmgtObjSrcQuery.ToString()));
 
-                ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery);
-                ManagementObjectCollection clusterServiceCollection = mmgtObjSrcSearcher.Get();
+                using (ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery))
+                using (ManagementObjectCollection clusterServiceCollection = mmgtObjSrcSearcher.Get())
                 if (clusterServiceCollection != null)
                 {
                     foreach (ManagementObject clusterService in clusterServiceCollection)
@@ -2722,8 +2721,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 ObjectQuery mmgtObjSrcQuery = new ObjectQuery(string.Format("ASSOCIATORS OF {{{0}}}", manageobject.ToString()));
                 Logging.LogCreate().Debug(string.Format("Query: {0}", mmgtObjSrcQuery.QueryString));
 
-                ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery);
-                ManagementObjectCollection clusterResourceCollection = mmgtObjSrcSearcher.Get();
+                using (ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery))
+                using (ManagementObjectCollection clusterResourceCollection = mmgtObjSrcSearcher.Get())
                 if (clusterResourceCollection != null)
                 {
                     foreach (ManagementObject clusterResource in clusterResourceCollection)
@@ -2763,8 +2762,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 ObjectQuery mmgtObjSrcQuery = new ObjectQuery(string.Format("ASSOCIATORS OF {{{0}}}", manageobject));
                 Logging.LogCreate().Debug(string.Format("Query: {0}", mmgtObjSrcQuery.QueryString));
 
-                ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery);
-                ManagementObjectCollection clusterResourceCollection = mmgtObjSrcSearcher.Get();
+                using (ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery))
+                using (ManagementObjectCollection clusterResourceCollection = mmgtObjSrcSearcher.Get())
                 if (clusterResourceCollection != null)
                 {
                     foreach (ManagementBaseObject clusterResource_tmp in clusterResourceCollection)
@@ -3069,8 +3068,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
             try
             {
                 ObjectQuery mmgtObjSrcQuery = new ObjectQuery(queryString);
-                ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery);
-                resultCollection = mmgtObjSrcSearcher.Get();
+                using (ManagementObjectSearcher mmgtObjSrcSearcher = new ManagementObjectSearcher(scope, mmgtObjSrcQuery))
+                    resultCollection = mmgtObjSrcSearcher.Get();
             }
             catch (Exception e)
             {

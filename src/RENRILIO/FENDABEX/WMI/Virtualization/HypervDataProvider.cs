@@ -1056,8 +1056,10 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
 
                 q = new ObjectQuery(kvpVerString);
 
-                // The first searcher and collection are replaced here without being disposed. The
-                // finally block disposes only the second pair.
+                // The first searcher and collection are disposed before they are replaced. The
+                // finally block disposes the second pair.
+                VMSettings.Dispose();
+                searcher.Dispose();
                 searcher = new ManagementObjectSearcher(scope, q);
                 VMSettings = searcher.Get();
 
@@ -1311,6 +1313,8 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
 
                 q = new ObjectQuery(kvpVerString);
 
+                VMSettings.Dispose();
+                searcher.Dispose();
                 searcher = new ManagementObjectSearcher(scope, q);
                 VMSettings = searcher.Get();
 
@@ -1621,9 +1625,9 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                 {
                     string verString = "select * from win32_operatingsystem";
                     ObjectQuery q = new ObjectQuery(verString);
-                    ManagementObjectSearcher s = new ManagementObjectSearcher(scopeOs, q);
-                    ManagementObjectCollection os = s.Get();
                     string osVersion = string.Empty;
+                    using (ManagementObjectSearcher s = new ManagementObjectSearcher(scopeOs, q))
+                    using (ManagementObjectCollection os = s.Get())
                     foreach (ManagementObject image in os)
                     {
                         osVersion = image["Version"].ToString();
@@ -1683,8 +1687,8 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
             getWindowsVersion(out major, out minor, out ret);
             if (ret)
             {
-                // Any major version 10 passes. 2016 and 2019 hosts both report 10.0, so both
-                // checks give the same answer.
+                // Any major version 10 passes. 2016 and 2019 hosts both report 10.0; only the
+                // 2019 check also compares the build number.
                 if ((major == 10) && (minor >= 0))
                 {
                     Logging.LogCreate().Info("OS is Windows 2016.");
@@ -1706,7 +1710,8 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
             getWindowsVersion(out major, out minor, out ret);
             if (ret)
             {
-                if ((major == 10) && (minor >= 0))
+                // Windows Server 2019 is build 17763 of version 10.0.
+                if ((major == 10) && (minor >= 0) && (OS.Version.Build >= 17763))
                 {
                     Logging.LogCreate().Info("OS is Windows 2019.");
                 }
@@ -1891,11 +1896,13 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                 if (!string.IsNullOrEmpty(nodeName))
                 {
                     // The new dictionary uses the default, case-sensitive comparer. It holds only
-                    // the single requested node.
+                    // the single requested node, or nothing when that node owns none of the
+                    // listed VMs.
                     Dictionary<string, List<HypervVm>> newVms = new Dictionary<string, List<HypervVm>>();
-                    // Vms[nodeName] throws KeyNotFoundException when that node owns none of the
-                    // listed VMs. The exception is rethrown to the caller as a plain Exception.
-                    newVms[nodeName] = Vms[nodeName];
+                    if (Vms.ContainsKey(nodeName))
+                    {
+                        newVms[nodeName] = Vms[nodeName];
+                    }
                     Vms = newVms;
                 }
                 foreach (string nodeOwner in Vms.Keys)
@@ -1979,7 +1986,10 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                 if (!string.IsNullOrEmpty(nodeName))
                 {
                     Dictionary<string, List<HypervVm>> newVms = new Dictionary<string, List<HypervVm>>();
-                    newVms[nodeName] = Vms[nodeName];
+                    if (Vms.ContainsKey(nodeName))
+                    {
+                        newVms[nodeName] = Vms[nodeName];
+                    }
                     Vms = newVms;
                 }
                 foreach (string nodeOwner in Vms.Keys)
@@ -2513,10 +2523,10 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                                     string filterRctId = rctId.Value;
                                     // The value comes from GetRctIds as "<rct id>#<reference point
                                     // instance id>", with several entries joined by commas.
-                                    // Cutting at the last '#' keeps everything before it. For
-                                    // "A#R1,B#R2" this yields "A#R1,B", so only a single-entry
-                                    // value gives a clean identifier. A value without '#' skips
+                                    // The last entry is taken and cut at its '#'. For
+                                    // "A#R1,B#R2" this yields "B". A value without '#' skips
                                     // this disk and logs the exit message.
+                                    filterRctId = filterRctId.Substring(filterRctId.LastIndexOf(",") + 1);
                                     var idx = filterRctId.LastIndexOf("#");
                                     if (idx != -1)
                                     {

@@ -424,7 +424,10 @@ namespace WinClusterSvc
 
                 Logging.LogCreate().Debug(string.Format("==================> Com Enter {0}.", methodName));
 
-                Security.IsCallerValid();
+                if (!Security.IsCallerValid())
+                {
+                    throw new UnauthorizedAccessException("The caller is not valid.");
+                }
             }
             catch (Exception excp)
             {

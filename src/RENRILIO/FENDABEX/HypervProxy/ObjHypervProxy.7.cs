@@ -506,9 +506,11 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 Logging.LogCreate().Info("--------------------Start [" +
                     RENRILIO.FENDABEX.Common.ClusterConstants.winClusterSvcDisplayName + "] log ------------------");
                 Logging.LogCreate().Debug("==================> Com Enter " + methodName + ".");
-                // The return value is not read, so a rejected caller only leads to false if this
-                // call throws.
-                WinClusterSvc.Security.IsCallerValid();
+                // A rejected caller, whether the check throws or returns false, leads to false.
+                if (!WinClusterSvc.Security.IsCallerValid())
+                {
+                    throw new UnauthorizedAccessException("The caller is not valid.");
+                }
             }
             catch (Exception ex)
             {

@@ -52,10 +52,10 @@ namespace WinClusterSvc.Tests
         }
 
         // A job's result as the client passes it on: with the owner node and, when the result lacks it, the VM group of its own list.
-        private static string Client(string xml, string group = null)
+        private static string Client(string xml, string group = null, string node = "NODE1")
         {
             List<HypervVm> vms = Vms(xml);
-            vms.ForEach(vm => { vm.OwnerNodeName = "NODE1"; vm.VmGroupName = group ?? vm.VmGroupName; });
+            vms.ForEach(vm => { vm.OwnerNodeName = node; vm.VmGroupName = group ?? vm.VmGroupName; });
             return XMLSerialization.SerializeHypervVMList(vms);
         }
 
@@ -171,18 +171,21 @@ namespace WinClusterSvc.Tests
             Assert.True(proxy.RctVMGroupCleanup(log, true, Client(xml, group)));
             Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemCollection WHERE ElementName = '" + group + "'"));
             Assert.Empty(Query("SELECT * FROM Msvm_CollectedVirtualSystems WHERE Member = 'Msvm_ComputerSystem.CreationClassName=\"Msvm_ComputerSystem\",Name=\"" + VM1 + "\"'"));
+            // A group on a node that cannot be reached is not removed.
+            Assert.False(proxy.RctVMGroupCleanup(log, true, Client(xml, group, "NODE9")));
         }
 
         [Fact]
         public void CleanupStaleSnapshotEntriesRemovesTheBackupGroupsLeftOnAHostOrTheCluster()
         {
             Assert.True(proxy.RCTCleanupStaleSnapshotEntries("NODE1", false, log, true));
+            Assert.False(proxy.RCTCleanupStaleSnapshotEntries("NODE9", false, log, true));
             Assert.Equal(new[] { "Web Farm" }, Query("SELECT * FROM Msvm_VirtualSystemCollection").Select(g => (string)g["ElementName"]));
             Assert.Single(Query("SELECT * FROM Msvm_CollectedVirtualSystems"));
             Assert.Empty(Query("SELECT * FROM Msvm_SnapshotCollection"));
             Assert.Null(Snapshot("3C2B1A09-8F7E-4D6C-9B5A-0F1E2D3C4B03"));
 
-            // On the cluster both nodes work on the cluster's namespace (GetWMINameSpace) at once; the result is that of the last to end.
+            // On the cluster both nodes work on the cluster's namespace (GetWMINameSpace) at once; one may fail on what the other removed.
             proxy.RCTCleanupStaleSnapshotEntries("CLUSTER1", true, log, true);
             foreach (string cls in new[] { "Msvm_VirtualSystemCollection", "Msvm_CollectedVirtualSystems", "Msvm_SnapshotCollection", "Msvm_VirtualSystemSettingData" })
                 Assert.Empty(Query("SELECT * FROM " + cls, @"\\CLUSTER1\root\HyperVCluster\v2"));
@@ -196,6 +199,8 @@ namespace WinClusterSvc.Tests
             Assert.Equal(input, xml);
             Assert.Empty(Query("SELECT * FROM Msvm_VirtualSystemReferencePoint"));
             Assert.Empty(Query("SELECT * FROM Msvm_ReferencePointOfVirtualSystem"));
+            // On a node that cannot be reached the reference points cannot be looked up.
+            Assert.False(proxy.RCTDestroyRctIds(Client(input, null, "NODE9"), log, true, out xml));
         }
     }
 }

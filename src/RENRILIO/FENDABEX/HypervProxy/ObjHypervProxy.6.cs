@@ -157,9 +157,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     Boolean debug,
                     String inputXmlVms)
         {
-            // ret is shared by all parallel iterations without synchronization. Its final value is
-            // whichever iteration wrote last, so a failure on one node can be overwritten by a
-            // later success on another.
+            // ret is shared by all parallel iterations, which only ever set it to false, so a
+            // failure on one node is kept whatever the other nodes do.
             var ret = true;
 
             // If entry fails, the method returns false before any work and ExitComMethod is never
@@ -197,6 +196,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     if (!GetVmGroupList(currentListOfVM, out vmGroupNameList))
                     {
                         Logging.LogCreate().Error(string.Format("Failed in getting vmgroup list for node {0}. Cleanup may be required before next backup.", groupOwnerNode));
+                        ret = false;
                         return;
                     }
 
@@ -208,18 +208,19 @@ namespace RENRILIO.FENDABEX.HypervProxy
                         HashSet<string> vmList1 = new HashSet<string>();
 
                         // Members are removed before the group itself. If member removal fails,
-                        // the group is left in place and ret is not changed for it.
+                        // the group is left in place and ret is set to false.
                         if (!RctRemoveVMGroupMember(scope, groupName, ref vmList1))
                         {
                             Logging.LogCreate().Error(string.Format("Failed to RemoveVMGroupMember for groupname {0}. Cleanup may be required before next backup.", groupName));
+                            ret = false;
                             continue;
                         }
                         else
                         {
                             Logging.LogCreate().Debug(string.Format("Removing vmgroup {0}", groupName.ToString()));
-                            ret = RctRemoveVMGroup(scope, groupName);
-                            if (!ret)
+                            if (!RctRemoveVMGroup(scope, groupName))
                             {
+                                ret = false;
                                 Logging.LogCreate().Error(string.Format("Failed to RemoveVMGroup for groupname {0}. Cleanup may be required before next backup.", groupName));
                             }
                         } // else 
@@ -394,9 +395,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
             {
                 ownerList.Add(hostName);
             }
-            // Each host runs in parallel. ret is shared without synchronization and only
-            // RctRemoveVMGroup results write to it, so exceptions and connect failures on a host
-            // never set it to false.
+            // Each host runs in parallel. ret is shared and only ever set to false: by a failed
+            // group lookup (as when the host cannot be connected), removal or exception on any host.
             Parallel.ForEach(ownerList, ConfigData.ParallelOps, (OwnerNode) =>
             {
                 const string targetVmGroup = "GarladexBackup";
@@ -419,6 +419,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     if (!GetVMGroup(currentOwnerNode, targetVmGroup, out vmGroups, logFileName, debug))
                     {
                         Logging.LogCreate().Debug(string.Format("Failed to get groups on host '{0}'", currentOwnerNode.ToString()));
+                        ret = false;
                         return;
                     }
 
@@ -452,18 +453,19 @@ namespace RENRILIO.FENDABEX.HypervProxy
                         Logging.LogCreate().Info(String.Format("Removing vmgroup members for vmgroup '{0}'", vmGroupName.ToString()));
                         HashSet<string> vmList = new HashSet<string>();
 
-                        // If member removal fails, the group is skipped and left in place. The
-                        // loop continues with the next group.
+                        // If member removal fails, the group is skipped and left in place, and
+                        // ret is set to false. The loop continues with the next group.
                         if (!RctRemoveVMGroupMember(scope, vmGroupName, ref vmList))
                         {
                             Logging.LogCreate().Error(string.Format("Failed to RemoveVMGroupMember for groupname {0}.", vmGroupName));
+                            ret = false;
                             continue;
                         }
 
                         Logging.LogCreate().Info(string.Format("Removing vmgroup '{0}'", vmGroupName.ToString()));
-                        ret = this.RctRemoveVMGroup(scope, vmGroupName);
-                        if (!ret)
+                        if (!this.RctRemoveVMGroup(scope, vmGroupName))
                         {
+                            ret = false;
                             Logging.LogCreate().Error(string.Format("Failed to RemoveVMGroup for groupname {0}.", vmGroupName));
                         }
                     }
@@ -471,6 +473,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 catch (Exception e)
                 {
                     Logging.LogCreate().Error(string.Format("Failed to clean up stale snapshot for host '{0}'. Exception: '{1}'", currentOwnerNode.ToString(), e.Message));
+                    ret = false;
                 }
             });
             
@@ -522,8 +525,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     }
 
                     // VMs on one node are processed in parallel inside the per-node parallel loop.
-                    // ret is overwritten by each reference point destruction without
-                    // synchronization, so the final result reflects only the last one to finish.
+                    // ret is only ever set to false, by a failed reference point lookup or
+                    // destruction, so one failure is kept whatever the others do.
                     Parallel.ForEach(vmList1, ConfigData.ParallelOps, targetVm =>
                         {
                             HypervVm vm = targetVm;
@@ -532,12 +535,16 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                 var referencePointObjects = GetReferencPointForDeletion(scope, vm);
                                 foreach (var refPtObj in referencePointObjects.Values)
                                 {
-                                    ret = HypervAdvanceBackup.RCTDestroyReferencePoint(scope, refPtObj);
+                                    if (!HypervAdvanceBackup.RCTDestroyReferencePoint(scope, refPtObj))
+                                    {
+                                        ret = false;
+                                    }
                                 }
                             }
                             catch(Exception e)
                             {
                                 Logging.LogCreate().Error(string.Format("Exception in ReferencePoints deletion for virtual machine {0} : {1}.", vm.VmName, e.Message));
+                                ret = false;
                             }
                         });
                 });
@@ -545,6 +552,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
             catch (Exception e)
             {                
                 Logging.LogCreate().Error(string.Format("Exception in ReferencePoints deletion : {0}", e.Message));
+                ret = false;
             }
 
             // The RctIds of the VMs are not cleared, so the output holds the same VM data as the
@@ -559,8 +567,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
         /// <summary>
         /// Returns the reference point objects of the VM whose InstanceID is listed in
-        /// vm.RctIdsMap, keyed by InstanceID. On any exception, it returns whatever was collected
-        /// so far, possibly an empty dictionary.
+        /// vm.RctIdsMap, keyed by InstanceID. Any exception is logged and rethrown, so the caller
+        /// does not take a failed lookup for a VM without reference points.
         /// </summary>
         private Dictionary<string, ManagementObject> GetReferencPointForDeletion(ManagementScope scope, HypervVm vm)
         {
@@ -621,6 +629,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
            catch (Exception e)
             {
                 Logging.LogCreate().Error(string.Format("Failed to get the Rct Ids for the VM {0} : Exception {1}", vm.VmName, e.Message));
+                throw;
             }
             return referencePointObjects;
        }

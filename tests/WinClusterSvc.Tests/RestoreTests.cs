@@ -270,10 +270,24 @@ namespace WinClusterSvc.Tests
             Assert.False(File.Exists(child));
             Assert.Equal(@"VM1\VM1.vhdxVM1\VM1_1.avhdx", File.ReadAllText(baseDisk));
 
-            proxy.MergeVHDs("NODE1", Vms(vm2), log, out failed, true);
+            Assert.False(proxy.MergeVHDs("NODE1", Vms(vm2), log, out failed, true));
             Assert.Equal(new[] { VM2 }, XMLSerialization.DeserializeHyperVVms(failed).ConvertAll(vm => vm.VmGuidName).Distinct());
             // Merge-VHD itself fails for the missing disk.
             Assert.Contains("MergeVHDs failed for VM VM2", File.ReadAllText(log));
+
+            // VM9, on no host, merges its child disk (VM2's and the template's disk entries made into its chain) but cannot take it into its configuration.
+            foreach (ManagementObject vhd in Query("SELECT * FROM Msvm_VirtualHardDiskSettingData WHERE Path LIKE '%VM2.vhdx' OR Path LIKE '%base.vhdx'"))
+            {
+                bool isChild = ((string)vhd["Path"]).EndsWith("VM2.vhdx");
+                vhd["Path"] = Touch(isChild ? @"VM9\VM9_1.avhdx" : @"VM9\VM9.vhdx");
+                vhd["ParentPath"] = isChild ? F(@"VM9\VM9.vhdx") : "";
+                vhd.Put();
+            }
+            HypervVm vm9 = new HypervVm { VmName = "VM9", VmGuidName = VM9 };
+            vm9.VmIncrInfo.AvhdFileList.Add(new ChildVhdFile { File = F(@"VM9\VM9_1.avhdx") });
+            Assert.False(proxy.MergeVHDs("NODE1", Vms(vm9), log, out failed, true));
+            Assert.False(File.Exists(F(@"VM9\VM9_1.avhdx")));
+            Assert.Equal(new[] { VM9 }, XMLSerialization.DeserializeHyperVVms(failed).ConvertAll(vm => vm.VmGuidName));
         }
 
         [Fact]

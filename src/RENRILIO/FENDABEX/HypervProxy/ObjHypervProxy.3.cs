@@ -83,12 +83,19 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                         // The config update runs even when the merge for this disk failed.
                         ret = UpdateConfigXmlForVM(computerName, vm, avhdFile.File, grandParentVhdPath);
+                        if (false == ret)
+                        {
+                            Logging.LogCreate().Error(String.Format("UpdateConfigXmlForVM failed for VM {0}.", vm.VmName));
+                            vmsFailed.Add(vm);
+                        }
                     }
                 }
 
                 //returning the list of VMs that caused the failure in MergeVHDs method.
+                // Any failure above fails the method, whatever the later steps returned.
                 if (vmsFailed.Count > 0)
                 {
+                    ret = false;
                     outputXmlVMs = XMLSerialization.SerializeHypervVMList(vmsFailed);
                 }
             }
@@ -561,7 +568,10 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     if (getdetails) targetEntries = dataProvider.QueryVmsFullEx(scopePath, targetEntries, skipSavedStateData, false);
                     foreach (HypervVm v in targetEntries)
                     {
-                        targetVmList.Add(v);
+                        lock (targetVmList)
+                        {
+                            targetVmList.Add(v);
+                        }
                     }
                 });
 

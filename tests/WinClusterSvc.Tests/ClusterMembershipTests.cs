@@ -131,7 +131,9 @@ namespace WinClusterSvc.Tests
             Assert.True(proxy.RemoveVMfromHyperV(Xml(Vm("VM1", VM1), Vm("VM2", VM2)), log, false));
             Assert.Equal(new[] { "VM3" }, HostVms("NODE1"));
             Assert.True(Disks.Select(Disk).All(File.Exists));
-            Assert.False(proxy.RemoveVMfromHyperV(Xml(Vm("VM9", VM9)), log, false));
+            // VM9's failure is not hidden by VM3's removal after it.
+            Assert.False(proxy.RemoveVMfromHyperV(Xml(Vm("VM9", VM9), Vm("VM3", VM3)), log, false));
+            Assert.Empty(HostVms("NODE1"));
         }
 
         [Fact]
@@ -167,14 +169,16 @@ namespace WinClusterSvc.Tests
             HypervPSRestore drives = new HypervPSRestore();
             drives.HypervPSInterface();
             Assert.True(drives.RemoveVHD("NODE1", "VM1", "SCSI", "0", "0") && drives.RemoveVHD("NODE1", "VM1", "SCSI", "0", "1"));
-            Assert.True(proxy.PurgeVMFromClusterEx(Xml(Vm("VM9", VM9), Vm("VM1", VM1), Vm("VM2", VM2)), log, out purged, out status, false, out renamed, true));
-            Assert.Equal(new[] { "VM9", "VM1", "VM2" }, Names(purged));
+            Assert.True(proxy.PurgeVMFromClusterEx(Xml(Vm("VM9", VM9), Vm("VM2", VM2), Vm("VM1", VM1)), log, out purged, out status, false, out renamed, true));
+            Assert.Equal(new[] { "VM9", "VM2", "VM1" }, Names(purged));
             Assert.Equal(0, StatusCode(status));
             Assert.Equal(new[] { "VM3" }, HostVms("NODE1"));
-            // One entry, named after the last VM, maps VM2's disk; its parent disk and VM1's disks keep their names.
-            PreReleaseVhdInfo vhds = Assert.Single(XMLSerialization.DeserializeHyperVInteropInfo(renamed).RenamedVhdList);
-            Assert.Equal(new[] { "VM2", VM2 }, new[] { vhds.VmName, vhds.VmGuid });
+            // An entry per VM: VM2's maps its disk; its parent disk and VM1's disks keep their names.
+            HypervSvcInterop interop = XMLSerialization.DeserializeHyperVInteropInfo(renamed);
+            Assert.Equal(new[] { VM9, VM2, VM1 }, interop.RenamedVhdList.Select(v => v.VmGuid));
+            PreReleaseVhdInfo vhds = interop.GetVhdList(VM2);
             Assert.Equal(new[] { Disk(Disks[2]) }, vhds.PrerestoreMapping.Select(m => m.OriginalVhdFilePath));
+            Assert.Empty(interop.GetVhdList(VM1).PrerestoreMapping);
             Assert.True(File.Exists(Disk(Disks[0])));
             Assert.True(vhds.PrerestoreMapping.TrueForAll(m => File.Exists(m.RenamedVhdFilePath) && !File.Exists(m.OriginalVhdFilePath)));
             Assert.True(File.Exists(Disk(Disks[3])));

@@ -47,8 +47,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     preReleaseVhd.VmName = vm.VmName;
                     preReleaseVhd.VmGuid = vm.VmGuidName;
                     bVal = false;
-                    // Each VM gets its own PreReleaseVhdInfo here, unlike the Ex overload, which
-                    // shares a single instance across VMs.
+                    // Each VM gets its own PreReleaseVhdInfo here, as in the Ex overload.
                     bStatus = this.PurgeVM(vm, true, out bVal, preReleaseVhd, false, true);
                     if (!bStatus)
                     {
@@ -131,13 +130,15 @@ namespace RENRILIO.FENDABEX.HypervProxy
             {
                 FENDABEX.Common.Logging.LogCreate().Debug(string.Format("deserialize the VM."));
                 List<WMI.Virtualization.HypervVm> inputVms = XMLSerialization.DeserializeHyperVVms(xmlVMs);
-                // A single PreReleaseVhdInfo is shared by all VMs and overwritten on each pass, so
-                // only the last VM's rename data reaches outputRenamedVhds.
-                FENDABEX.Common.PreReleaseVhdInfo preReleaseVhd = new FENDABEX.Common.PreReleaseVhdInfo();
+                // Each VM gets its own PreReleaseVhdInfo, and the rename data of each VM whose
+                // purge succeeded reaches outputRenamedVhds.
+                FENDABEX.Common.PreReleaseVhdInfo preReleaseVhd;
+                List<FENDABEX.Common.PreReleaseVhdInfo> renamedVhds = new List<FENDABEX.Common.PreReleaseVhdInfo>();
                 foreach (WMI.Virtualization.HypervVm vm in inputVms)
                 {
                     try
                     {
+                        preReleaseVhd = new FENDABEX.Common.PreReleaseVhdInfo();
                         preReleaseVhd.VmName = vm.VmName;
                         preReleaseVhd.VmGuid = vm.VmGuidName;
                         bVal = false;
@@ -152,10 +153,12 @@ namespace RENRILIO.FENDABEX.HypervProxy
                         else
                         {
                             outputVms.Add(vm);
+                            renamedVhds.Add(preReleaseVhd);
                         }
                     }
                     catch(Exception ex)
                     {
+                        bStatus = false;
                         FENDABEX.Common.Logging.LogCreate().Error(string.Format("Failed to Purge VM. Exception: {0}",ex.Message));
                     }
                 }
@@ -167,9 +170,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     {
                         hyperVSvcInterop.RenamedVhdList = new List<FENDABEX.Common.PreReleaseVhdInfo>();
                     }
-                    // This is added even when no VM was purged, so the caller may get an entry
-                    // naming the last input VM.
-                    hyperVSvcInterop.RenamedVhdList.Add(preReleaseVhd);
+                    hyperVSvcInterop.RenamedVhdList.AddRange(renamedVhds);
                     outputRenamedVhds = XMLSerialization.SerializeHypervInterop(hyperVSvcInterop);
                 }
                 {
@@ -315,8 +316,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
         }
 
         /// <summary>
-        /// The result is taken from the last RemoveVM call, so an earlier VM's failure can be
-        /// masked by a later success.
+        /// The result is false if the RemoveVM call of any VM failed.
         /// </summary>
         public Boolean RemoveVMfromHyperV(string xmlVMs, string logFileName, bool debug)
         {
@@ -336,15 +336,16 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 {
                     FENDABEX.Common.Logging.LogCreate().Debug(string.Format("RemoveVMfromHyperV: calling StopVM.", vm.VmName));
                     // A stop failure does not prevent the removal attempt.
-                    bStatus = localHypervPSInterface.StopVM(vm.OwnerNodeName, vm);
-                    if (!bStatus)
+                    Boolean bVal = localHypervPSInterface.StopVM(vm.OwnerNodeName, vm);
+                    if (!bVal)
                     {
                         string msg = string.Format("Could not stop VM {0}.", vm.VmName);
                     }
                     FENDABEX.Common.Logging.LogCreate().Debug(string.Format("RemoveVMfromHyperV: calling RemoveVM.", vm.VmName));
-                    bStatus = localHypervPSInterface.RemoveVM(vm.OwnerNodeName, vm);
-                    if (!bStatus)
+                    bVal = localHypervPSInterface.RemoveVM(vm.OwnerNodeName, vm);
+                    if (!bVal)
                     {
+                        bStatus = false;
                         FENDABEX.Common.Logging.LogCreate().Error(string.Format("RemoveVMfromHyperV failed for VM {0}.", vm.VmName));
                     }
                 }
@@ -718,6 +719,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     if (!HypervVmConfigModification.DeleteReferencePointsOfVM(mgmtScope, realizedVM, targetVM.VmName))
                     {
                         workString = string.Format("Failed to delete the Reference Points for the realized VM");
+                        FENDABEX.Common.Logging.LogCreate().Error(workString);
                     }
 
                     if (groupCreated)

@@ -292,8 +292,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
         }
 
         /// <summary>
-        /// The outputs start as one-element arrays, so when the call fails the caller gets arrays
-        /// of length 1 and not null. The error text is built but never logged or returned.
+        /// When the call fails, the error is logged and both outputs are null, so the caller
+        /// cannot take them for changed ranges.
         /// </summary>
         void getvirtualdiskchanges(string ownerName, string vmvhdpath, string rctid, ulong b_bytesoffset, ulong b_byteslength, out ulong[] b_ChangedByteOffsets, out ulong[] b_ChangedByteLengths)
         {
@@ -313,6 +313,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
             catch (Exception e)
             {
                 errMsg = string.Format("Failed to getvirtualdiskchanges for vmcollection '{0}'. Exception", e.Message);
+                Logging.LogCreate().Error(errMsg);
+                b_ChangedByteOffsets = null;
+                b_ChangedByteLengths = null;
             }
         }
 

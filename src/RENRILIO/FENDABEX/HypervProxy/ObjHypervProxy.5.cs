@@ -251,11 +251,18 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                                         guestBackupLevel, consistentyLevel, out failedVms,
                                                         out vmSnapshotIdMap, out snapshotId, logFileName, debug);
                                 // A retry that still returns failedVms with a non-null collection
-                                // is not retried again; those targets keep their failed status
-                                // from the loop above.
+                                // is not retried again; the targets that failed in it are marked
+                                // failed here, as are those from the loop above.
                                 if (vmCollectionSnapshots == null)
                                 {
                                     throw new Exception(string.Format("Retry failed to create checkpoint for vmcollection for groupname {0}.", groupName));
+                                }
+                                foreach (HypervVm t in tmpList)
+                                {
+                                    if (failedVms != null && failedVms.Contains(t.VmGuidName))
+                                    {
+                                        t.ChkPointStatus = HypervVmCheckpointStatus.Failed_chkpoint;
+                                    }
                                 }
                             }
                             else if (!savePartialBackup)

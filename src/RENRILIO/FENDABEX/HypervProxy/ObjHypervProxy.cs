@@ -189,9 +189,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                 {
                                     if (WmiUtilities.ValidateOutput(scope, realizeSystemOutput, true, true))
                                     {
-                                        // The affected VM is read through the job path from
-                                        // validateSettingsOutput, not from realizeSystemOutput.
-                                        using (ManagementObject realizeJob = new ManagementObject((string)validateSettingsOutput["Job"]))
+                                        // The affected VM is read through the realize job's path.
+                                        using (ManagementObject realizeJob = new ManagementObject((string)realizeSystemOutput["Job"]))
                                         {
                                             using (ManagementObjectCollection vmResults = realizeJob.GetRelated("Msvm_ComputerSystem", "Msvm_AffectedJobElement", null, null, null, null, false, null))
                                             {

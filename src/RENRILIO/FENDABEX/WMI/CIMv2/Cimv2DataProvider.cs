@@ -304,12 +304,9 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 inParams["StartPassword"] = password;
 
                 // The credentials are sent in the WMI call's input parameters to the target node.
-                ManagementBaseObject outparams = classInstance.InvokeMethod("create", inParams, null);
-                uint returnType = (uint)outparams.Properties["ReturnValue"].Value;
+                uint returnType = (uint)classInstance.InvokeMethod("create", inParams, null).Properties["ReturnValue"].Value;
                 if (returnType != 0) {
-                    Logging.LogCreate().Error(String.Format(
-                            "Failed to add the windows service '{0}' on node '{1}' : error code '{2}'",
-                            svcname, nodename, returnType));
+                    Logging.LogCreate().Error(String.Format("Failed to add the windows service '{0}' with its account on node '{1}' : error code '{2}'", svcname, nodename, returnType));
                     res = false;
                 }
             } catch (Exception exp) {
@@ -345,12 +342,9 @@ namespace RENRILIO.FENDABEX.WMI.CIMv2 {
                 inParams["StartName"] = username;
                 inParams["StartPassword"] = password;
                 // A nonzero ReturnValue of Change, or an exception, gives false.
-                ManagementBaseObject outparams = classInstance.InvokeMethod("Change", inParams, null);
-                uint returnType = (uint)outparams.Properties["ReturnValue"].Value;
+                uint returnType = (uint)classInstance.InvokeMethod("Change", inParams, null).Properties["ReturnValue"].Value;
                 if (returnType != 0) {
-                    Logging.LogCreate().Error(String.Format(
-                            "Failed to change credentials for windows service '{0}' on node '{1}' : error code '{2}'",
-                            svcname, nodename, returnType));
+                    Logging.LogCreate().Error(String.Format("Failed to change credentials for windows service '{0}' on node '{1}' : error code '{2}'", svcname, nodename, returnType));
                     res = false;
                 }
             } catch (Exception exp) {

@@ -189,13 +189,20 @@ namespace System.Management
             return 0;
         }
 
-        /// <summary>Writes each resource setting of ResourceSettings (CIM-XML texts); ResultingResourceSettings. 32773 for one that does not exist.</summary>
+        /// <summary>
+        /// Writes each resource setting of ResourceSettings (CIM-XML texts); ResultingResourceSettings. 32773 for one that
+        /// does not exist; a failed job when a virtual hard disk's file is missing (it cannot be opened).
+        /// </summary>
         [WmiMethod(Vsms, "ModifyResourceSettings")]
         static uint ModifyResourceSettings(MethodCall call)
         {
             List<ManagementObject> settings = ((string[])call["ResourceSettings"] ?? new string[0]).Select(call.Parse).ToList();
             if (settings.Count == 0 || !settings.All(s => Exists(call, s)))
                 return 32773;
+            List<ManagementBaseObject> missing = settings.Where(s => Cim.Same((string)Value(s, "ResourceSubType"), VhdSubType)).SelectMany(s => ((string[])Value(s, "HostResource") ?? new string[0])
+                .Where(f => !File.Exists(f)).Select(f => Error("32768", string.Format("Failed to open attachment '{0}'. The system cannot find the file specified.", f), s))).ToList();
+            if (missing.Count > 0)
+                return Job(call, missing, true);
             settings.ForEach(s => s.Put());
             call.Out["ResultingResourceSettings"] = settings.Select(s => s.ToString()).ToArray();
             return 0;

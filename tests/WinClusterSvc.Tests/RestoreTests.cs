@@ -165,7 +165,7 @@ namespace WinClusterSvc.Tests
         {
             string file = RestoredVm(VMR + ".xml");
             Assert.True(proxy.ModifyConfigFile(log, "NODE1", file, F(@"plan\Virtual Machines"), F(@"VMR\Snapshots"), F("export"),
-                Map(F(@"VMR\Virtual Hard Disks\VMR.vhdx"), F(@"restored\VMR.vhdx")), Map(F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx"), F(@"restored\VMR-S1.avhdx")),
+                Map(F(@"VMR\Virtual Hard Disks\VMR.vhdx"), Touch(@"restored\VMR.vhdx")), Map(F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx"), Touch(@"restored\VMR-S1.avhdx")),
                 Vms("VMR", VMR), false, true, "", ""));
             Assert.Equal(new[] { F("plan"), F("VMR"), F(@"restored\VMR.vhdx"), UserSnapshot }, Names(F(@"export\VMR\Virtual Machines\" + VMR + ".xml")));
             Assert.Equal(F(@"restored\VMR-S1.avhdx"), Names(F(@"export\VMR\Snapshots\" + UserSnapshot + ".xml"))[2]);
@@ -298,7 +298,7 @@ namespace WinClusterSvc.Tests
 
             config = RestoredVm("exported.vmcx", "Virtual Machines");
             Assert.True(proxy.ImportVmForRCTRestore(log, "NODE1", config, F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"), disks, Vms("VMR-copy", VMR), "RestoreGroup", group, true,
-                Map(F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx"), F(@"restored\VMR-S1.avhdx")), UserSnapshot, true));
+                Map(F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx"), Touch(@"restored\VMR-S1.avhdx")), UserSnapshot, true));
             ManagementObject snapshot = Snapshots(Query("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = 'VMR-copy'").Single()).Single();
             Assert.Equal(F(@"restored\VMR-S1.avhdx"), ((string[])Resources(null, "Msvm_StorageAllocationSettingData", snapshot).Single()["HostResource"])[0]);
             Assert.True(File.Exists(config));

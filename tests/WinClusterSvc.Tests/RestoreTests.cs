@@ -71,6 +71,15 @@ namespace WinClusterSvc.Tests
             return file;
         }
 
+        // Gives the configuration file a second disk, VMR\Virtual Hard Disks\VMR-data.vhdx, at location 1 of its controller.
+        private string WithDataDisk(string file)
+        {
+            XDocument config = XDocument.Load(file);
+            config.Root.Element("controller").Add(new XElement("drive", new XAttribute("location", "1"), new XAttribute("path", Touch(@"VMR\Virtual Hard Disks\VMR-data.vhdx"))));
+            config.Save(file);
+            return file;
+        }
+
         private static string Vms(string name, string guid)
         {
             return Vms(new HypervVm { VmName = name, VmGuidName = guid });
@@ -174,6 +183,11 @@ namespace WinClusterSvc.Tests
             Assert.False(proxy.ModifyConfigFile(log, "NODE1", F(@"VMR\Virtual Machines\missing.xml"), F(@"plan\Virtual Machines"), F(@"VMR\Snapshots"), F("export2"),
                 Map(F(@"VMR\Virtual Hard Disks\VMR.vhdx"), F(@"restored\VMR.vhdx")), "", Vms("VMR", VMR), false, true, "", ""));
             Assert.False(Directory.Exists(F("export2")));
+
+            // A disk whose restored file is missing fails it, also when a later disk is changed.
+            file = WithDataDisk(RestoredVm(VMR + ".xml"));
+            Assert.False(proxy.ModifyConfigFile(log, "NODE1", file, F(@"plan\Virtual Machines"), F(@"VMR\Snapshots"), F("export3"),
+                Map(F(@"VMR\Virtual Hard Disks\VMR.vhdx"), F(@"restored\missing.vhdx"), F(@"VMR\Virtual Hard Disks\VMR-data.vhdx"), Touch(@"restored\VMR-data.vhdx")), "", Vms("VMR", VMR), false, true, "", ""));
         }
 
         [Fact]
@@ -302,6 +316,13 @@ namespace WinClusterSvc.Tests
             ManagementObject snapshot = Snapshots(Query("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = 'VMR-copy'").Single()).Single();
             Assert.Equal(F(@"restored\VMR-S1.avhdx"), ((string[])Resources(null, "Msvm_StorageAllocationSettingData", snapshot).Single()["HostResource"])[0]);
             Assert.True(File.Exists(config));
+
+            // A disk whose restored file is missing fails the import, also when a later disk is changed; so does a user snapshot's.
+            Func<string, string, VhdInfo> disk = (address, file) => new VhdInfo { VhdControllerNumber = "0", VhdControllerType = "SCSI Controller", VhdControllerAddress = address, VhdFilePath = file };
+            Assert.False(proxy.ImportVmForRCTRestore(log, "NODE1", WithDataDisk(RestoredVm("exported.vmcx", "Virtual Machines")), F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"),
+                Xml(new List<VhdInfo> { disk("0", F(@"restored\missing.vhdx")), disk("1", Touch(@"restored\VMR-data.vhdx")) }), Vms("VMR-two", VMR), "RestoreGroup", group, true, "", "", true));
+            Assert.False(proxy.ImportVmForRCTRestore(log, "NODE1", RestoredVm("exported.vmcx", "Virtual Machines"), F(@"VMR\Virtual Machines"), F(@"VMR\Snapshots"), disks, Vms("VMR-lost", VMR), "RestoreGroup", group, true,
+                Map(F(@"VMR\Virtual Hard Disks\VMR-S1.avhdx"), F(@"restored\missing.avhdx")), UserSnapshot, true));
         }
     }
 }

@@ -120,8 +120,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
         }
 
         /// <summary>
-        /// Destroys every snapshot tied to the planned VM. Returns false only when an exception is
-        /// thrown; a DestroySnapshot result that fails ValidateOutput does not change the result.
+        /// Destroys every snapshot tied to the planned VM. Returns false when an exception is
+        /// thrown or a DestroySnapshot result fails ValidateOutput; the other snapshots are still
+        /// destroyed.
         /// </summary>
         internal static bool RemovePlannedSnapshots( ManagementScope scope , string pvmName )
         {
@@ -145,14 +146,17 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                         // Msvm_SnapshotOfVirtualSystem link.
                                         inParams["AffectedSnapshot"] = objectRelated["Dependent"];
                                         ManagementBaseObject outParams = snapShotService.InvokeMethod( "DestroySnapshot" , inParams , null );
-                                        WmiUtilities.ValidateOutput( scope , outParams );
+                                        if( !WmiUtilities.ValidateOutput( scope , outParams ) )
+                                        {
+                                            result = false;
+                                        }
                                     }
                                 }
                             }
                         }
                     }
                 }
-                return true;
+                return result;
             }
             catch(Exception exc)
             {
@@ -166,8 +170,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
         /// <summary>
         /// Points each virtual hard disk of the planned VM at its restored file. The match is by
         /// controller type, number and address, not by file name, so the restored layout must keep
-        /// the same controller numbering as GetVhdInfo builds. result reflects only the last
-        /// ModifyResourceSettings call.
+        /// the same controller numbering as GetVhdInfo builds. Every disk is tried; result is false
+        /// when any ModifyResourceSettings call fails or a disk is missing from that numbering.
         /// </summary>
         internal static bool ModifyVmDiskPath( ManagementScope scope , ManagementObject pvm , HypervVm vm , List<VhdInfo> vhdInfoList )
         {
@@ -195,6 +199,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     pvmPath = queryObj["__PATH"].ToString();
                     break;
                 }
+                querySearcherCollection.Dispose();
+                querySearcher.Dispose();
 
                 //Get the hard disk device items
                 query_str = "ASSOCIATORS OF {" + pvmPath + "}"
@@ -214,13 +220,21 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                     foreach( ManagementObject hardDisk in hdCollection )
                     {
-                        if( hardDisk["ResourceSubType"].ToString( ).Contains( "Microsoft:Hyper-V:Virtual Hard Disk" ) )
+                        // Some storage devices return a null resource sub type; they are no virtual hard disks.
+                        if( hardDisk["ResourceSubType"] != null && hardDisk["ResourceSubType"].ToString( ).Contains( "Microsoft:Hyper-V:Virtual Hard Disk" ) )
                         {
                             string oldPath = ( (string[]) hardDisk["HostResource"] )[0];
                             VhdMap vhdMap = vm.VmVhdMapList.Find( delegate( VhdMap vhdInfo )
                             {
                                 return vhdInfo.Child.ToLower( ) == oldPath.ToLower( );
                             } );
+                            // A disk that GetVhdInfo did not list has no controller slot to match;
+                            // it fails and the other disks are still changed.
+                            if( vhdMap == null )
+                            {
+                                result = false;
+                                continue;
+                            }
 
                             string newPath = string.Empty;
                             foreach( VhdInfo v in vhdInfoList )
@@ -251,15 +265,20 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                         methodParams["ResourceSettings"] = resourceSettings;
                                         using( ManagementBaseObject outParams = vmms.InvokeMethod( "ModifyResourceSettings" , methodParams , null ) )
                                         {
-                                            result = WmiUtilities.ValidateOutput( scope , outParams );
+                                            // A failed disk keeps result false; a later success does not clear it.
+                                            if( !WmiUtilities.ValidateOutput( scope , outParams ) )
+                                            {
+                                                result = false;
+                                            }
                                         }
                                     }
                                 }
                             }
                         }
                     }
-
+                    hdCollection.Dispose();
                 }
+                querySearcher.Dispose();
                 
             }
             catch( Exception exc )
@@ -275,11 +294,13 @@ namespace RENRILIO.FENDABEX.HypervProxy
         /// Sets snapshot, configuration and swap roots to the folder above "Virtual Machines" in
         /// the config path. Example: D:\R\VM1\Virtual Machines\x.vmcx gives D:\R\VM1. The path must
         /// contain "Virtual Machines" preceded by a separator; if it is missing, LastIndexOf gives
-        /// -1 and Substring throws. Always returns true, and exceptions reach the caller.
+        /// -1 and Substring throws. Returns whether ModifySystemSettings succeeded, and exceptions
+        /// reach the caller.
         /// </summary>
         internal static bool FixVirtualSystemSettingData( ManagementScope scope , ManagementObject pvm , string configFile )
         {
             Logging.LogCreate().Debug( string.Format( "FixVirtualSystemSettingData ===>" ) );
+            bool result = false;
 
             using( ManagementObject vmSettings = WmiUtilities.GetVirtualMachineSettings( pvm ) )
             {
@@ -297,13 +318,13 @@ namespace RENRILIO.FENDABEX.HypervProxy
                         inParams["SystemSettings"] = vmSettings.GetText( TextFormat.CimDtd20 );
                         using( ManagementBaseObject outParams = vmms.InvokeMethod( "ModifySystemSettings" , inParams , null ) )
                         {
-                            WmiUtilities.ValidateOutput( scope , outParams );
+                            result = WmiUtilities.ValidateOutput( scope , outParams );
                         }
                     }
                 }
             }
             Logging.LogCreate().Debug( string.Format( "<=== FixVirtualSystemSettingData" ) );
-            return true;
+            return result;
         }
 
         /// <summary>
@@ -535,9 +556,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
         }
 
         /// <summary>
-        /// Removes the folder named like the config file without ".xml" and then the file itself.
-        /// Directory.Delete without recursion fails on a non-empty folder; that error is only
-        /// logged, and the file is then left in place because both deletes share one try.
+        /// Removes the folder named like the config file without ".xml", with what it holds, and
+        /// then the file itself. An error is only logged, and the file is then left in place
+        /// because both deletes share one try.
         /// </summary>
         public static  void cleanupConfigInfo(string configFile)
         {
@@ -548,7 +569,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                 if (Directory.Exists(configDataRoot))
                 {
-                    Directory.Delete(configDataRoot);
+                    Directory.Delete(configDataRoot, true);
                 }
 
                 if (File.Exists(configFile))

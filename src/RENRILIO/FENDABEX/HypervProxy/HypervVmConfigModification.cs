@@ -135,10 +135,13 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                 methodParams["AffectedSnapshot"] = snap["Dependent"];
                                 ManagementBaseObject outParams =
                                            vmSnapshotService.InvokeMethod("DestroySnapshot", methodParams, null);
-                                // Each destroyed snapshot overwrites retVal, so the value returned
-                                // is the outcome of the last DestroySnapshot call. If nothing
-                                // matches, the method returns true.
-                                retVal = WmiUtilities.ValidateOutput(scope, outParams);
+                                // A failed DestroySnapshot makes the method return false, and the
+                                // other snapshots are still destroyed. If nothing matches, the
+                                // method returns true.
+                                if (!WmiUtilities.ValidateOutput(scope, outParams))
+                                {
+                                    retVal = false;
+                                }
                             }
                         }
                     }
@@ -201,8 +204,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
                         foreach (ManagementObject related in collection)
                         {
                             // This is a substring match on the subtype, while
-                            // UpdateSnapshotDiskPath requires an exact match.
-                            if (related["ResourceSubType"].ToString().
+                            // UpdateSnapshotDiskPath requires an exact match. A null subtype
+                            // (some storage devices) is no virtual hard disk.
+                            if (related["ResourceSubType"] != null && related["ResourceSubType"].ToString().
                                 Contains("Microsoft:Hyper-V:Virtual Hard Disk"))
                             {
                                 // Only the first HostResource entry is read and replaced. The new
@@ -246,9 +250,12 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                             using (ManagementBaseObject outParams = 
                                                             vmMgmt.InvokeMethod("ModifyResourceSettings", methodParams, null))
                                             {
-                                                // retVal is overwritten per disk, so the returned
-                                                // value reflects the last disk submitted.
-                                                retVal = WmiUtilities.ValidateOutput(scope, outParams);
+                                                // A failed disk makes the method return false;
+                                                // a later disk's success does not clear it.
+                                                if (!WmiUtilities.ValidateOutput(scope, outParams))
+                                                {
+                                                    retVal = false;
+                                                }
                                             }
                                         }
                                     }
@@ -376,10 +383,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                                             List<StringToStringMapEntry> snapshotVhdPathsMap,
                                                             List<StringToStringMapEntry> alternateVhdPathMap)
         {
-            // The final result is set to true after the loop. Only an exception makes this method
-            // return false; individual UpdateSnapshotDiskPath failures are logged inside that
-            // method but not returned.
-            Boolean retVal = false;
+            // A failed UpdateSnapshotDiskPath or an exception makes this method return false; the
+            // other snapshots are still updated.
+            Boolean retVal = true;
             Logging.LogCreate().Debug(String.Format("===> ModifyUserSnapshotDiskPaths"));
             try
             {
@@ -403,10 +409,12 @@ namespace RENRILIO.FENDABEX.HypervProxy
                         // A local copy is needed because a foreach iteration variable cannot be
                         // passed by ref.
                         ManagementObject snapshotObj = snapshot;
-                        retVal = UpdateSnapshotDiskPath(scope, ref snapshotObj, pvmName, snapshotVhdPathsMap, alternateVhdPathMap);
+                        if (!UpdateSnapshotDiskPath(scope, ref snapshotObj, pvmName, snapshotVhdPathsMap, alternateVhdPathMap))
+                        {
+                            retVal = false;
+                        }
                     }
                 }
-                retVal = true;
             }
             catch (Exception ex)
             {
@@ -501,9 +509,12 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                 methodParams["ResourceSettings"] = resourceSettings;
                                 using (ManagementBaseObject outParams = vmMgmt.InvokeMethod("ModifyResourceSettings", methodParams, null))
                                 {
-                                    // retVal holds the result for the last disk modified, or true
-                                    // if no disk was modified.
-                                    retVal = WmiUtilities.ValidateOutput(scope, outParams);
+                                    // retVal is false if any disk failed, or true if every disk
+                                    // modified succeeded (or none was modified).
+                                    if (!WmiUtilities.ValidateOutput(scope, outParams))
+                                    {
+                                        retVal = false;
+                                    }
                                 }
                             }
                         }
@@ -532,9 +543,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                                           ManagementObject pvm,                                                        
                                                           String pvmName)
         {
-            // retVal starts as false, so a VM with no reference points reports false even though
-            // nothing failed.
-            Boolean retVal = false;
+            // A VM with no reference points reports true: nothing failed.
+            Boolean retVal = true;
             Logging.LogCreate().Debug(String.Format("===> DeleteReferencePointsOfVM"));           
             try
             {

@@ -143,6 +143,21 @@ namespace WinClusterSvc.Tests
         }
 
         [Fact]
+        public void CreateRefPointOnAClusterTakesTheRctIdsOfTheCheckpointThatTheListNames()
+        {
+            // The group holds an older checkpoint too; the list names the newer one.
+            HypervAdvanceBackup.isClustered = true;
+            List<HypervVm> named = Vms(Client(Checkpoint(Targets("full"), 1, "full")));
+            ManagementObject service = Query("SELECT * FROM Msvm_CollectionSnapshotService").Single();
+            ManagementBaseObject inParams = service.GetMethodParameters("CreateSnapshot");
+            inParams["Collection"] = Query("SELECT * FROM Msvm_VirtualSystemCollection WHERE ElementName = '" + named[0].VmGroupName + "'").Single().Path.Path;
+            string newer = (string)service.InvokeMethod("CreateSnapshot", inParams, null)["ResultingSnapshotCollection"], xml;
+            named.ForEach(vm => vm.SnapshotCollectionPath = newer);
+            Assert.True(proxy.RCTAdvanceCreateRefPoint(XMLSerialization.SerializeHypervVMList(named), log, out xml, true, true));
+            Assert.Equal(new[] { Disk3 + "=rctX:" + Disk3 + ":00000001" }, Vms(xml)[1].RctIdsMap.Select(r => r.Key + "=" + r.Value));
+        }
+
+        [Fact]
         public void DestroyRefPointAndBackupCleanupRemoveTheReferencePointCollectionAndTheGroup()
         {
             string checkpoint = Checkpoint(Targets("full"), 1, "full"), group = Vms(checkpoint)[0].VmGroupName, refPoint, xml;

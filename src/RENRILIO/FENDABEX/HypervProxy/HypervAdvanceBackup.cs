@@ -474,7 +474,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                                 Logging.LogCreate().Info(e.ToString());
                                             }
                                             displayLogOnce = true;
-                                            Logging.LogCreate().Error(string.Format("Exception in Removing VM '{0}' from group '{1}' with error '{2}'.", VM_ToRemove["ElementName"].ToString(), groupName, e.Message));
+                                            Logging.LogCreate().Error(string.Format("Exception in Removing VM '{0}' from group '{1}' with error '{2}'.", vmPath, groupName, e.Message));
                                         }
 
                                     }
@@ -692,6 +692,11 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                 //Retry 3 times incase if another opeation is pending on the hyper-v status.
                                 for (int retryCount = 0; retryCount < 3; retryCount++)
                                 {
+                                    // The out parameters of a failed attempt are not needed any more.
+                                    if (outParams != null)
+                                    {
+                                        outParams.Dispose();
+                                    }
                                     outParams = CollectionSnapshotService.InvokeMethod("CreateSnapshot", inParams, options1);
 
                                     //Validating return status of CreateSnapshot
@@ -838,6 +843,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                     throw new ManagementException(message);
                                 }
                             }
+                            outParams.Dispose();
                         }
                     }
                 }
@@ -906,9 +912,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     //Input parameters which are passed to 'ConvertToReferencePoint' method.
                     foreach (ManagementObject CollectionSnapshotService in CollectionSnapshotServices)
                     {
-                        // Clustered path: the per-VM setting data is taken from the first snapshot
-                        // collection associated with the group, read before conversion. It is
-                        // later used to locate each VM's reference point by InstanceID.
+                        // Clustered path: the per-VM setting data is taken from the snapshot
+                        // collection of the group that snapshotPath names, read before conversion.
+                        // It is later used to locate each VM's reference point by InstanceID.
                         if (isClustered)
                         {
                             //Getting the snapshot collection from vm collection
@@ -917,10 +923,16 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                 snapshotCollection = vmCollection.GetRelated("Msvm_SnapshotCollection");
                             }
 
-                            //first element is getting the setting of the collection and get the vm referencepoint property from that.
-                            ManagementObject job = WmiUtilities.GetFirstObjectFromCollection(snapshotCollection);
-                            // Only the first snapshot collection of the group is used. This
-                            // assumes the group holds just the checkpoint being converted.
+                            //the element that snapshotPath names gives the setting of the collection; the vm referencepoint property is read from that.
+                            // The group may still hold older checkpoints, e.g. of an earlier failed backup.
+                            ManagementObject job = null;
+                            foreach (ManagementObject candidate in snapshotCollection)
+                            {
+                                if (string.Equals(candidate.Path.Path, snapshotPath.Path, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    job = candidate;
+                                }
+                            }
                             settingsCollection = job.GetRelated("Msvm_VirtualSystemSettingData");
                         }
                         //Loading the input parameters in an object and use it to modify the parameters before 
@@ -1520,14 +1532,16 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     {
                         foreach (ManagementObject snapshotAssocation in virtualsystemsnapshotAssociation)
                         {
-                            using (snapshotAssocation)
+                            // Matching is by substring of the dependent path, which is how
+                            // recovery checkpoints are told apart from standard ones. Only the
+                            // associations not returned are disposed here.
+                            if (snapshotAssocation["Dependent"].ToString().Contains("Microsoft:Hyper-V:Snapshot:Recovery"))
                             {
-                                // Matching is by substring of the dependent path, which is how
-                                // recovery checkpoints are told apart from standard ones.
-                                if (snapshotAssocation["Dependent"].ToString().Contains("Microsoft:Hyper-V:Snapshot:Recovery"))
-                                {
-                                    snapshotAssociationscollection.Add(snapshotAssocation);
-                                }
+                                snapshotAssociationscollection.Add(snapshotAssocation);
+                            }
+                            else
+                            {
+                                snapshotAssocation.Dispose();
                             }
                         }
                     }

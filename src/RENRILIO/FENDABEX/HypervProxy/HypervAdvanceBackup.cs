@@ -1466,8 +1466,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
         /// <param name="b_byteslength">byte length</param>      
         internal static void GetVirtualDiskChanges(ManagementScope scope, string vmvhdpath, string rctid, UInt64 b_bytesoffset, UInt64 b_byteslength, out UInt64[] b_ChangedByteOffsets, out UInt64[] b_ChangedByteLengths)
         { 
-            // Placeholder one-element arrays (value 0) are returned if validation fails without
-            // throwing, so callers always get non-null arrays of length at least 1.
+            // A failed call or job (e.g. a stale change-tracking id) throws, so the placeholder
+            // one-element arrays below are never returned as changed ranges.
             b_ChangedByteOffsets = new UInt64[1];
             b_ChangedByteLengths = new UInt64[1];
 
@@ -1497,7 +1497,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 throw new Exception("GetVirtualDiskChanges returned null");
             }
 
-            if (WmiUtilities.ValidateOutput(scope, outParams))
+            if (WmiUtilities.ValidateOutput(scope, outParams, true))
             {
                 using (ManagementObject job = new ManagementObject((string)outParams["Job"]))
                 {

@@ -173,9 +173,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
             // task with its own WMI scope.
             GetUniqueTargetOwnerList(vmList, out vmGroupOwnerList);
 
-            Parallel.ForEach(vmGroupOwnerList, ConfigData.ParallelOps, (grpOwnrNode) =>
+            Parallel.ForEach(vmGroupOwnerList, ConfigData.ParallelOps, (groupOwnerNode) =>
             {
-                var groupOwnerNode = grpOwnrNode;
                 Logging.LogCreate().Debug(string.Format("Getting all vm groups on node '{0}'", groupOwnerNode.ToString()));
                 try
                 {
@@ -231,7 +230,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     Logging.LogCreate().Error(string.Format("Failed to perform vmgroup cleanup on node '{0}'. Exception: {1}", groupOwnerNode.ToString(), e.Message));
                     ret = false;
                 }
-            }); // Parallel.ForEach(vmGroupOwnerList, ConfigData.ParallelOps, (grpOwnrNode) =>}
+            }); // Parallel.ForEach(vmGroupOwnerList, ConfigData.ParallelOps, (groupOwnerNode) =>}
 
             Logging.LogCreate().Debug(string.Format("<=== RctVMGroupCleanup"));
             return ret;
@@ -397,11 +396,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
             }
             // Each host runs in parallel. ret is shared and only ever set to false: by a failed
             // group lookup (as when the host cannot be connected), removal or exception on any host.
-            Parallel.ForEach(ownerList, ConfigData.ParallelOps, (OwnerNode) =>
+            Parallel.ForEach(ownerList, ConfigData.ParallelOps, (currentOwnerNode) =>
             {
                 const string targetVmGroup = "GarladexBackup";
-
-                var currentOwnerNode = OwnerNode;
 
                 List<string> vmGroups = new List<string>();
                 
@@ -510,14 +507,13 @@ namespace RENRILIO.FENDABEX.HypervProxy
             {
                 Parallel.ForEach(vmOwnerList, ConfigData.ParallelOps, ownerNode =>
                 {
-                    String currentOwer = ownerNode;
                     // Unlike the other methods, the scope is built directly from the node name
                     // rather than through GetManagementScopeObject. The object is never null, so
                     // the check below cannot fire. Connection errors surface later, during
                     // queries.
-                    ManagementScope scope = new System.Management.ManagementScope("\\\\" + currentOwer + "\\root\\virtualization\\v2");
+                    ManagementScope scope = new System.Management.ManagementScope("\\\\" + ownerNode + "\\root\\virtualization\\v2");
 
-                    List<HypervVm> vmList1 = vmList.FindAll(delegate(HypervVm vm) { return vm.OwnerNodeName == currentOwer; });
+                    List<HypervVm> ownerVms = vmList.FindAll(delegate(HypervVm vm) { return vm.OwnerNodeName == ownerNode; });
 
                     if (scope == null)
                     {
@@ -527,9 +523,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     // VMs on one node are processed in parallel inside the per-node parallel loop.
                     // ret is only ever set to false, by a failed reference point lookup or
                     // destruction, so one failure is kept whatever the others do.
-                    Parallel.ForEach(vmList1, ConfigData.ParallelOps, targetVm =>
+                    Parallel.ForEach(ownerVms, ConfigData.ParallelOps, vm =>
                         {
-                            HypervVm vm = targetVm;
                             try
                             {
                                 var referencePointObjects = GetReferencPointForDeletion(scope, vm);

@@ -527,7 +527,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                         {
                             try
                             {
-                                var referencePointObjects = GetReferencPointForDeletion(scope, vm);
+                                var referencePointObjects = GetReferencePointForDeletion(scope, vm);
                                 foreach (var refPtObj in referencePointObjects.Values)
                                 {
                                     if (!HypervAdvanceBackup.RCTDestroyReferencePoint(scope, refPtObj))
@@ -565,7 +565,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
         /// vm.RctIdsMap, keyed by InstanceID. Any exception is logged and rethrown, so the caller
         /// does not take a failed lookup for a VM without reference points.
         /// </summary>
-        private Dictionary<string, ManagementObject> GetReferencPointForDeletion(ManagementScope scope, HypervVm vm)
+        private Dictionary<string, ManagementObject> GetReferencePointForDeletion(ManagementScope scope, HypervVm vm)
         {
             Dictionary<string, ManagementObject> referencePointObjects = new Dictionary<string, ManagementObject>();
 

@@ -196,9 +196,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
                             // CreateCheckpoint failed for a few targets. Set the status for those targets to fail and remove those targets from the cluster.
                             var failedTargets = new HashSet<string>();
                             Logging.LogCreate().Error(string.Format("Failed to create checkpoint for some vms in vmcollection for groupname {0}.", groupName.ToString()));
-                            foreach (var testVm in failedVms)
+                            foreach (var guid in failedVms)
                             {
-                                var guid = testVm;
                                 var failedTargetIndex = tmpList.FindIndex(vm => vm.VmGuidName == guid);
                                 if (failedTargetIndex > -1)
                                 {
@@ -507,9 +506,8 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
             try
             {
-                Parallel.ForEach(vmGroupList, WinClusterSvc.ConfigData.ParallelOps, (grp) =>
+                Parallel.ForEach(vmGroupList, WinClusterSvc.ConfigData.ParallelOps, (groupName) =>
                 {
-                    var groupName = grp;
                     ManagementPath snapshotPath = null;
                     ManagementPath refPath = null;
                     ManagementObjectCollection refConObject = null;

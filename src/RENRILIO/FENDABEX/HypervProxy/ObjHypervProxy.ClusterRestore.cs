@@ -26,7 +26,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
             bool bVal;
             outputSvcInterop = "";
             statusMessage = "";
-            StatusInfo o1OwnerStatus = new StatusInfo();
+            StatusInfo statusInfo = new StatusInfo();
             List<WMI.Virtualization.HypervVm> outputVms = new List<WMI.Virtualization.HypervVm>();
 
             HypervSvcInterop hyperVSvcInterop = new HypervSvcInterop();
@@ -99,12 +99,12 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 FENDABEX.Common.Logging.LogCreate().Error(string.Format("Exception in PurgeFromCluster {0}.", e.Message));
                 // The status code goes out only on an exception. Per-VM failures leave the default
                 // status.
-                o1OwnerStatus.StatusCode = 32768;
-                o1OwnerStatus.StatusMessage = e.Message;
+                statusInfo.StatusCode = 32768;
+                statusInfo.StatusMessage = e.Message;
             }
             // The status is always serialized, even on success, so the caller always receives a
             // status message.
-            statusMessage = SerializeStatusInfo(o1OwnerStatus);
+            statusMessage = SerializeStatusInfo(statusInfo);
             ExitComMethod("PurgeFromCluster");
             return bStatus;
         }
@@ -118,7 +118,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
             outputSvcInterop = "";
             statusMessage = "";
             outputRenamedVhds = "";
-            StatusInfo o1OwnerStatus = new StatusInfo();
+            StatusInfo statusInfo = new StatusInfo();
             List<WMI.Virtualization.HypervVm> outputVms = new List<WMI.Virtualization.HypervVm>();
             HypervSvcInterop hyperVSvcInterop = new HypervSvcInterop();
 
@@ -213,10 +213,10 @@ namespace RENRILIO.FENDABEX.HypervProxy
             {
                 bStatus = false;
                 FENDABEX.Common.Logging.LogCreate().Error(string.Format("Exception in PurgeVMFromClusterEx {0}.", e.Message));
-                o1OwnerStatus.StatusCode = 32768;
-                o1OwnerStatus.StatusMessage = e.Message;
+                statusInfo.StatusCode = 32768;
+                statusInfo.StatusMessage = e.Message;
             }
-            statusMessage = SerializeStatusInfo(o1OwnerStatus);
+            statusMessage = SerializeStatusInfo(statusInfo);
             ExitComMethod("PurgeVMFromClusterEx");
             return bStatus;
         }

@@ -524,13 +524,13 @@ namespace RENRILIO.FENDABEX.HypervProxy
                     // Modify user snapshot disk paths for the planned VM.
                     if(snapshotIdList.Length != 0)
                     {
-                        List<StringToStringMapEntry> childEntryList = null;
-                        List<StringToStringMapEntry> childChidEntryList = XMLSerialization.DeserializeStringToStringMap(snapshotIdList);
+                        List<StringToStringMapEntry> alternateVhdPathMap = null;
+                        List<StringToStringMapEntry> snapshotVhdPathsMap = XMLSerialization.DeserializeStringToStringMap(snapshotIdList);
                         if (alternateVhdPath.Length != 0)
                         {
-                             childEntryList = XMLSerialization.DeserializeStringToStringMap(alternateVhdPath);
+                             alternateVhdPathMap = XMLSerialization.DeserializeStringToStringMap(alternateVhdPath);
                         }
-                        if (!HypervVmConfigModification.ModifyUserSnapshotDiskPaths(mgmtScope, plannedVM, targetVM.VmName, childChidEntryList, childEntryList))
+                        if (!HypervVmConfigModification.ModifyUserSnapshotDiskPaths(mgmtScope, plannedVM, targetVM.VmName, snapshotVhdPathsMap, alternateVhdPathMap))
                         {
                             workString = string.Format("Failed to modify the User Snapshot disk paths for the planned VM");
                             throw new Exception(workString);

@@ -342,9 +342,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
             try
             {
                 string ownerNode;
-                string vmId;
+                string currentVmName;
                 string vmState;
-                bool found = GetVMbyGuidOnCluster(ref vm, out vmState, out ownerNode, out vmId);
+                bool found = GetVMbyGuidOnCluster(ref vm, out vmState, out ownerNode, out currentVmName);
 
                 if (found)
                 {
@@ -376,18 +376,18 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                 string vmState = string.Empty;
                 string ownerNode = string.Empty;
-                string vmId = string.Empty;
+                string currentVmName = string.Empty;
                 List<string> vhdList = new List<string>();
 
                 // Cluster setups with isRCTCluster use the extended lookup. Both lookups fill
                 // ownerNode, which the later PowerShell calls run against.
                 if (isRCTCluster)
                 {
-                    vmExists = GetVMbyGuidOnClusterEx(ref vm, out vmState, out ownerNode, out vmId);
+                    vmExists = GetVMbyGuidOnClusterEx(ref vm, out vmState, out ownerNode, out currentVmName);
                 }
                 else
                 {
-                    vmExists = GetVMbyGuidOnCluster(ref vm, out vmState, out ownerNode, out vmId);
+                    vmExists = GetVMbyGuidOnCluster(ref vm, out vmState, out ownerNode, out currentVmName);
                 }
 
                 if (vmExists)

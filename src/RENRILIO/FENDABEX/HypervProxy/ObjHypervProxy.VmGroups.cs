@@ -399,12 +399,12 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 string strOwnerNodeName;
                 // A node whose Name cannot be read is logged and skipped, and the rest are still
                 // collected. An empty result still returns true.
-                foreach (PSObject vmGroup in getClusterNode)
+                foreach (PSObject clusterNode in getClusterNode)
                 {
                     try
                     {
 
-                        strOwnerNodeName = vmGroup.Properties["Name"].Value.ToString();
+                        strOwnerNodeName = clusterNode.Properties["Name"].Value.ToString();
                         // Duplicate node names are dropped, so each node appears once.
                         if (!NodeNames.Contains(strOwnerNodeName))
                         {

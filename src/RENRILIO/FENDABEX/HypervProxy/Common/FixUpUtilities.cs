@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Management;
-using RENRILIO.FENDABEX.Common;
 using RENRILIO.FENDABEX.WMI.Virtualization;
 
 namespace RENRILIO.FENDABEX.HypervProxy.Common

@@ -98,13 +98,13 @@ namespace RENRILIO.FENDABEX.HypervProxy
             {
                 // Zero means the import finished synchronously and ImportedSystem holds the
                 // planned VM path.
-                if((uint) outputParameters["ReturnValue"] == 0)
+                if((uint) outputParameters["ReturnValue"] == (uint) WmiReturnCode.completedWithNoError)
                 {
                     pvm = new ManagementObject( (string) outputParameters["ImportedSystem"] );
                 }
                 // 4096 means a job was started; the planned VM is then found through the job's
                 // affected element instead of ImportedSystem. Any other code leaves pvm null.
-                if((uint) outputParameters["ReturnValue"] == 4096)
+                if((uint) outputParameters["ReturnValue"] == (uint) WmiReturnCode.started)
                 {
                     using( ManagementObject job = new ManagementObject( (string) outputParameters["Job"] ) )
                     {

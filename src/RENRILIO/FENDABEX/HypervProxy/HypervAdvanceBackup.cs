@@ -1012,21 +1012,21 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                                             string vmid = reference.Properties["VirtualSystemIdentifier"].Value.ToString();
                                             string[] rctids = (string[])reference.Properties["ResilientChangeTrackingIdentifiers"].Value;
-                                            string[] vmids = (string[])reference.Properties["VirtualDiskIdentifiers"].Value;
+                                            string[] diskIds = (string[])reference.Properties["VirtualDiskIdentifiers"].Value;
                                             HypervVm vm = new HypervVm();
                                             vm.VmGuidName = vmid;
                                             changedVms.Add(vm);
 
-                                            // rctids and vmids are paired by index: the disk
+                                            // rctids and diskIds are paired by index: the disk
                                             // identifier at position i is tracked by the
                                             // change-tracking id at position i. A shorter disk-id
                                             // array throws IndexOutOfRangeException.
                                             for (int i = 0; i < rctids.Length; i++)
                                             {
                                                 Logging.LogCreate().Debug(string.Format("ResilientChangeTrackingIdentifiers rctid :{0}", rctids[i]));
-                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", vmids[i]));
+                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", diskIds[i]));
                                                 StringToStringMapEntry entry = new StringToStringMapEntry();
-                                                entry.Key = vmids[i];
+                                                entry.Key = diskIds[i];
                                                 entry.Value = rctids[i];
 
                                                 // Repeated disk/RCT pairs for the same VM are logged
@@ -1086,7 +1086,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                                             string vmid = setting.Properties["VirtualSystemIdentifier"].Value.ToString();
                                             string[] rctids = (string[])setting.Properties["ResilientChangeTrackingIdentifiers"].Value;
-                                            string[] vmids = (string[])setting.Properties["VirtualDiskIdentifiers"].Value;
+                                            string[] diskIds = (string[])setting.Properties["VirtualDiskIdentifiers"].Value;
                                             HypervVm vm = new HypervVm();
                                             vm.VmGuidName = vmid;
                                             changedVms.Add(vm);
@@ -1094,9 +1094,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                             for (int i = 0; i < rctids.Length; i++)
                                             {
                                                 Logging.LogCreate().Debug(string.Format("ResilientChangeTrackingIdentifiers rctid :{0}", rctids[i]));
-                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", vmids[i]));
+                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", diskIds[i]));
                                                 StringToStringMapEntry entry = new StringToStringMapEntry();
-                                                entry.Key = vmids[i];
+                                                entry.Key = diskIds[i];
                                                 entry.Value = rctids[i];
 
                                                 if (!IdPair.Contains(entry))

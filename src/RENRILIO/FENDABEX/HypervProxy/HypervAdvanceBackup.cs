@@ -925,15 +925,15 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                             //the element that snapshotPath names gives the setting of the collection; the vm referencepoint property is read from that.
                             // The group may still hold older checkpoints, e.g. of an earlier failed backup.
-                            ManagementObject job = null;
+                            ManagementObject groupSnapshot = null;
                             foreach (ManagementObject candidate in snapshotCollection)
                             {
                                 if (string.Equals(candidate.Path.Path, snapshotPath.Path, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    job = candidate;
+                                    groupSnapshot = candidate;
                                 }
                             }
-                            settingsCollection = job.GetRelated("Msvm_VirtualSystemSettingData");
+                            settingsCollection = groupSnapshot.GetRelated("Msvm_VirtualSystemSettingData");
                         }
                         //Loading the input parameters in an object and use it to modify the parameters before 
                         using (ManagementBaseObject inParams = CollectionSnapshotService.GetMethodParameters("ConvertToReferencePoint"))

@@ -619,7 +619,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
         /// Reads the disk drive's parent controller and its address on it. Exceptions are logged
         /// and rethrown, so GetVhdInfo stops at the first disk that fails.
         /// </summary>
-        internal static void GetVhdControllerInfo( ManagementScope scope , string disk_path , out string controller_path , out ushort controller_type , out string controller_desc , out string addr_con_controller )
+        internal static void GetVhdControllerInfo( ManagementScope scope , string disk_path , out string controller_path , out ushort controller_type , out string controller_desc , out string addr_on_controller )
         {
             try
             {
@@ -627,7 +627,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 {
                     summary_info.Get( );
                     string controller_slot = summary_info["Parent"].ToString( );
-                    addr_con_controller = summary_info["AddressOnParent"].ToString( );
+                    addr_on_controller = summary_info["AddressOnParent"].ToString( );
 
                     using( ManagementObject controller = new ManagementObject( scope , new ManagementPath( controller_slot ) , null ) )
                     {

@@ -1173,10 +1173,10 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 {
                     //Input parameters which are passed to 'DestroyReferencePoint' method.
 
-                    foreach (ManagementObject CollectionReferencePointService1 in CollectionReferencePointServices)
+                    foreach (ManagementObject CollectionReferencePointService in CollectionReferencePointServices)
                     {
                         //Loading the input parameters in an object and use it to modify the parameters before 
-                        using (ManagementBaseObject inParams = CollectionReferencePointService1.GetMethodParameters("DestroyReferencePoint"))
+                        using (ManagementBaseObject inParams = CollectionReferencePointService.GetMethodParameters("DestroyReferencePoint"))
                         {
                             if (inParams == null)
                             {
@@ -1193,7 +1193,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                             //Invoke method and grab return value
                             try
                             {
-                                using (ManagementBaseObject outParams = CollectionReferencePointService1.InvokeMethod("DestroyReferencePoint", inParams, options))
+                                using (ManagementBaseObject outParams = CollectionReferencePointService.InvokeMethod("DestroyReferencePoint", inParams, options))
                                 {
                                     if (outParams == null)
                                     {
@@ -1374,14 +1374,14 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
             try
             {
-                using (ManagementObjectCollection CollectionReferencePointServices = WmiUtilities.GetCollectionReferencePointService("Msvm_VirtualSystemReferencePointService", scope))
+                using (ManagementObjectCollection VirtualSystemReferencePointServices = WmiUtilities.GetCollectionReferencePointService("Msvm_VirtualSystemReferencePointService", scope))
                 {
                     //Input parameters which are passed to 'DestroyReferencePoint' method.
 
-                    foreach (ManagementObject CollectionReferencePointService1 in CollectionReferencePointServices)
+                    foreach (ManagementObject VirtualSystemReferencePointService in VirtualSystemReferencePointServices)
                     {
                         //Loading the input parameters in an object and use it to modify the parameters before 
-                        using (ManagementBaseObject inParams = CollectionReferencePointService1.GetMethodParameters("DestroyReferencePoint"))
+                        using (ManagementBaseObject inParams = VirtualSystemReferencePointService.GetMethodParameters("DestroyReferencePoint"))
                         {
                             if (inParams == null)
                             {
@@ -1400,7 +1400,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                             {
                                 // Unlike the other calls here, no invoke options are passed, so
                                 // the default timeout applies.
-                                using (ManagementBaseObject outParams = CollectionReferencePointService1.InvokeMethod("DestroyReferencePoint", inParams, null))
+                                using (ManagementBaseObject outParams = VirtualSystemReferencePointService.InvokeMethod("DestroyReferencePoint", inParams, null))
                                 {
                                     if (outParams == null)
                                     {

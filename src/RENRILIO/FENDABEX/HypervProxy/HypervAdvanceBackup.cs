@@ -925,15 +925,15 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                             //the element that snapshotPath names gives the setting of the collection; the vm referencepoint property is read from that.
                             // The group may still hold older checkpoints, e.g. of an earlier failed backup.
-                            ManagementObject job = null;
+                            ManagementObject groupSnapshot = null;
                             foreach (ManagementObject candidate in snapshotCollection)
                             {
                                 if (string.Equals(candidate.Path.Path, snapshotPath.Path, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    job = candidate;
+                                    groupSnapshot = candidate;
                                 }
                             }
-                            settingsCollection = job.GetRelated("Msvm_VirtualSystemSettingData");
+                            settingsCollection = groupSnapshot.GetRelated("Msvm_VirtualSystemSettingData");
                         }
                         //Loading the input parameters in an object and use it to modify the parameters before 
                         using (ManagementBaseObject inParams = CollectionSnapshotService.GetMethodParameters("ConvertToReferencePoint"))
@@ -1012,21 +1012,21 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                                             string vmid = reference.Properties["VirtualSystemIdentifier"].Value.ToString();
                                             string[] rctids = (string[])reference.Properties["ResilientChangeTrackingIdentifiers"].Value;
-                                            string[] vmids = (string[])reference.Properties["VirtualDiskIdentifiers"].Value;
+                                            string[] diskIds = (string[])reference.Properties["VirtualDiskIdentifiers"].Value;
                                             HypervVm vm = new HypervVm();
                                             vm.VmGuidName = vmid;
                                             changedVms.Add(vm);
 
-                                            // rctids and vmids are paired by index: the disk
+                                            // rctids and diskIds are paired by index: the disk
                                             // identifier at position i is tracked by the
                                             // change-tracking id at position i. A shorter disk-id
                                             // array throws IndexOutOfRangeException.
                                             for (int i = 0; i < rctids.Length; i++)
                                             {
                                                 Logging.LogCreate().Debug(string.Format("ResilientChangeTrackingIdentifiers rctid :{0}", rctids[i]));
-                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", vmids[i]));
+                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", diskIds[i]));
                                                 StringToStringMapEntry entry = new StringToStringMapEntry();
-                                                entry.Key = vmids[i];
+                                                entry.Key = diskIds[i];
                                                 entry.Value = rctids[i];
 
                                                 // Repeated disk/RCT pairs for the same VM are logged
@@ -1086,7 +1086,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
                                             string vmid = setting.Properties["VirtualSystemIdentifier"].Value.ToString();
                                             string[] rctids = (string[])setting.Properties["ResilientChangeTrackingIdentifiers"].Value;
-                                            string[] vmids = (string[])setting.Properties["VirtualDiskIdentifiers"].Value;
+                                            string[] diskIds = (string[])setting.Properties["VirtualDiskIdentifiers"].Value;
                                             HypervVm vm = new HypervVm();
                                             vm.VmGuidName = vmid;
                                             changedVms.Add(vm);
@@ -1094,9 +1094,9 @@ namespace RENRILIO.FENDABEX.HypervProxy
                                             for (int i = 0; i < rctids.Length; i++)
                                             {
                                                 Logging.LogCreate().Debug(string.Format("ResilientChangeTrackingIdentifiers rctid :{0}", rctids[i]));
-                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", vmids[i]));
+                                                Logging.LogCreate().Debug(string.Format("VirtualDiskIdentifiers vmid :{0}", diskIds[i]));
                                                 StringToStringMapEntry entry = new StringToStringMapEntry();
-                                                entry.Key = vmids[i];
+                                                entry.Key = diskIds[i];
                                                 entry.Value = rctids[i];
 
                                                 if (!IdPair.Contains(entry))
@@ -1173,10 +1173,10 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 {
                     //Input parameters which are passed to 'DestroyReferencePoint' method.
 
-                    foreach (ManagementObject CollectionReferencePointService1 in CollectionReferencePointServices)
+                    foreach (ManagementObject CollectionReferencePointService in CollectionReferencePointServices)
                     {
                         //Loading the input parameters in an object and use it to modify the parameters before 
-                        using (ManagementBaseObject inParams = CollectionReferencePointService1.GetMethodParameters("DestroyReferencePoint"))
+                        using (ManagementBaseObject inParams = CollectionReferencePointService.GetMethodParameters("DestroyReferencePoint"))
                         {
                             if (inParams == null)
                             {
@@ -1193,7 +1193,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                             //Invoke method and grab return value
                             try
                             {
-                                using (ManagementBaseObject outParams = CollectionReferencePointService1.InvokeMethod("DestroyReferencePoint", inParams, options))
+                                using (ManagementBaseObject outParams = CollectionReferencePointService.InvokeMethod("DestroyReferencePoint", inParams, options))
                                 {
                                     if (outParams == null)
                                     {
@@ -1374,14 +1374,14 @@ namespace RENRILIO.FENDABEX.HypervProxy
 
             try
             {
-                using (ManagementObjectCollection CollectionReferencePointServices = WmiUtilities.GetCollectionReferencePointService("Msvm_VirtualSystemReferencePointService", scope))
+                using (ManagementObjectCollection VirtualSystemReferencePointServices = WmiUtilities.GetCollectionReferencePointService("Msvm_VirtualSystemReferencePointService", scope))
                 {
                     //Input parameters which are passed to 'DestroyReferencePoint' method.
 
-                    foreach (ManagementObject CollectionReferencePointService1 in CollectionReferencePointServices)
+                    foreach (ManagementObject VirtualSystemReferencePointService in VirtualSystemReferencePointServices)
                     {
                         //Loading the input parameters in an object and use it to modify the parameters before 
-                        using (ManagementBaseObject inParams = CollectionReferencePointService1.GetMethodParameters("DestroyReferencePoint"))
+                        using (ManagementBaseObject inParams = VirtualSystemReferencePointService.GetMethodParameters("DestroyReferencePoint"))
                         {
                             if (inParams == null)
                             {
@@ -1400,7 +1400,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                             {
                                 // Unlike the other calls here, no invoke options are passed, so
                                 // the default timeout applies.
-                                using (ManagementBaseObject outParams = CollectionReferencePointService1.InvokeMethod("DestroyReferencePoint", inParams, null))
+                                using (ManagementBaseObject outParams = VirtualSystemReferencePointService.InvokeMethod("DestroyReferencePoint", inParams, null))
                                 {
                                     if (outParams == null)
                                     {

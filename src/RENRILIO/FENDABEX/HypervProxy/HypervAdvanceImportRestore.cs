@@ -98,13 +98,13 @@ namespace RENRILIO.FENDABEX.HypervProxy
             {
                 // Zero means the import finished synchronously and ImportedSystem holds the
                 // planned VM path.
-                if((uint) outputParameters["ReturnValue"] == 0)
+                if((uint) outputParameters["ReturnValue"] == (uint) WmiReturnCode.completedWithNoError)
                 {
                     pvm = new ManagementObject( (string) outputParameters["ImportedSystem"] );
                 }
                 // 4096 means a job was started; the planned VM is then found through the job's
                 // affected element instead of ImportedSystem. Any other code leaves pvm null.
-                if((uint) outputParameters["ReturnValue"] == 4096)
+                if((uint) outputParameters["ReturnValue"] == (uint) WmiReturnCode.started)
                 {
                     using( ManagementObject job = new ManagementObject( (string) outputParameters["Job"] ) )
                     {
@@ -619,7 +619,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
         /// Reads the disk drive's parent controller and its address on it. Exceptions are logged
         /// and rethrown, so GetVhdInfo stops at the first disk that fails.
         /// </summary>
-        internal static void GetVhdControllerInfo( ManagementScope scope , string disk_path , out string controller_path , out ushort controller_type , out string controller_desc , out string addr_con_controller )
+        internal static void GetVhdControllerInfo( ManagementScope scope , string disk_path , out string controller_path , out ushort controller_type , out string controller_desc , out string addr_on_controller )
         {
             try
             {
@@ -627,7 +627,7 @@ namespace RENRILIO.FENDABEX.HypervProxy
                 {
                     summary_info.Get( );
                     string controller_slot = summary_info["Parent"].ToString( );
-                    addr_con_controller = summary_info["AddressOnParent"].ToString( );
+                    addr_on_controller = summary_info["AddressOnParent"].ToString( );
 
                     using( ManagementObject controller = new ManagementObject( scope , new ManagementPath( controller_slot ) , null ) )
                     {

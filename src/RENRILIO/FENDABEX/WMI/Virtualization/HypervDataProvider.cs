@@ -468,9 +468,8 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string errMsg = MethodBase.GetCurrentMethod().Name + " : " + e.Message;
                 Logging.LogCreate().Error(String.Format("Error in getting the OS and FQDN for the VM {0}",
                     vm.VmName));
             }
@@ -1453,7 +1452,6 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                             }
                             catch (Exception e)
                             {
-                                string er = MethodBase.GetCurrentMethod().Name + " : " + e.Message;
                                 Logging.LogCreate().Error(String.Format("Failed to get the VM info: Excpetion '{0}'", e.Message));
                             }
                         }
@@ -2130,7 +2128,6 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                             }
                             catch (Exception e)
                             {
-                                string er = MethodBase.GetCurrentMethod().Name + " : " + e.Message;
                                 Logging.LogCreate().Error(String.Format("Failed to get the VM info: Excpetion '{0}'", e.Message));
                             }
                         }

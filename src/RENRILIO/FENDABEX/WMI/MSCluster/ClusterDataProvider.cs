@@ -322,7 +322,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                     {
                         HypervVm hypervVm = new HypervVm();
                         string resourceType = (mgmtObj["Type"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Type"].ToString();
-                        hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString().ToString();
+                        hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString();
                         hypervVm.CsvResourceName = (mgmtObj["Name"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Name"].ToString();
                         hypervVm.OwnerNodeName = (mgmtObj["OwnerNode"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerNode"].ToString();
 
@@ -638,7 +638,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                                     hypervVm.VmGuidName = (string)fsrObj["VmID"];
 
                                 }
-                                hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString().ToString();
+                                hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString();
                                 hypervVm.CsvResourceName = (mgmtObj["Name"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Name"].ToString();
                                 hypervVm.OwnerNodeName = (mgmtObj["OwnerNode"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerNode"].ToString();
                                 
@@ -1470,7 +1470,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
             {                
 
                 share.DriveLetter = PropertyContains(partitoniProperties.Properties, "Path") ? (string)partitoniProperties["Path"] : string.Empty;
-                Logging.LogCreate().Debug(string.Format("Partition detected: '{0}' rawDiskId '{1}'", share.DriveLetter, rawDiskId.ToString()));
+                Logging.LogCreate().Debug(string.Format("Partition detected: '{0}' rawDiskId '{1}'", share.DriveLetter, rawDiskId));
 
                 if (!share.DriveLetter.Contains(@"\\?\Volume"))
                 {

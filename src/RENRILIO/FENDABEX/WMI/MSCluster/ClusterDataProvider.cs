@@ -2702,7 +2702,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
 
         private List<ManagementObject> GetAssociatorsOf(ManagementObject manageobject)
         {
-            List<ManagementObject> resources_eminum = new List<ManagementObject>();
+            List<ManagementObject> associators = new List<ManagementObject>();
             try
             {
                 ConnectionOptions connOpt = new ConnectionOptions();
@@ -2722,7 +2722,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 {
                     foreach (ManagementObject clusterResource in clusterResourceCollection)
                     {
-                        resources_eminum.Add(clusterResource);
+                        associators.Add(clusterResource);
                     }
                 }
             }
@@ -2731,7 +2731,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 Logging.LogCreate().Debug(string.Format("{0} failed with next error {1}",MethodBase.GetCurrentMethod().Name ,e.Message));
             }
 
-            return resources_eminum;
+            return associators;
         }
 
         private string GetDNSNameFromClusterResource(ManagementObject mgmtObj)
@@ -2745,7 +2745,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
 
         private List<string> GetAssociatorsOf(string manageobject)
         {
-            List<string> resources_eminum = new List<string>();
+            List<string> associatorNames = new List<string>();
             try
             {
                 ConnectionOptions connOpt = new ConnectionOptions();
@@ -2765,7 +2765,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                     {
                         // Every associated object must have a Name. One without a Name throws, and
                         // the names collected up to that point are returned.
-                        resources_eminum.Add(clusterResource_tmp["Name"].ToString());
+                        associatorNames.Add(clusterResource_tmp["Name"].ToString());
                     }
                 }
             }
@@ -2774,7 +2774,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 Logging.LogCreate().Debug(string.Format("{0} failed with next error {1}", MethodBase.GetCurrentMethod().Name, e.Message));
             }
 
-            return resources_eminum;
+            return associatorNames;
         }
 
         /// <summary>

@@ -1412,11 +1412,11 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
 
                 }
             }
-            catch (Exception existing)
+            catch (Exception e)
             {
                 // Any error here is logged at info level and swallowed. The groups collected
                 // before the error stay in the list.
-                Logging.LogCreate().Info("Query for sql group failed with error: " + existing.Message);
+                Logging.LogCreate().Info("Query for sql group failed with error: " + e.Message);
             }
         }
 
@@ -1791,9 +1791,9 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                     availabilityGroupList.Add(availabilityGroupTemp);
                 }
             }
-            catch (Exception existing)
+            catch (Exception e)
             {
-                Logging.LogCreate().Info("Query for sql availability group failed with error: " + existing.Message);
+                Logging.LogCreate().Info("Query for sql availability group failed with error: " + e.Message);
             }
         }
 
@@ -2884,9 +2884,9 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                                     }
                                 }
                             }
-                            catch (Exception existing)
+                            catch (Exception e)
                             {
-                                Logging.LogCreate().Debug(string.Format("Get cluster resource failed with error {0}", existing.Message));
+                                Logging.LogCreate().Debug(string.Format("Get cluster resource failed with error {0}", e.Message));
                             }
                         }
                     }

@@ -801,8 +801,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                         }
                         catch
                         {
-                            string infomsg = "AdminAcessPoint Property is not supported in MSCluster_Cluster for OS below 2012r2";
-                            Logging.LogCreate().Warn(infomsg);
+                            Logging.LogCreate().Warn("AdminAcessPoint Property is not supported in MSCluster_Cluster for OS below 2012r2");
                             cluster.AccessPointSupported = false;
                         }
                         clusterList.Add(cluster);
@@ -952,8 +951,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                                 }
                                 else if (wmiClusterParams.Type.Equals("int"))
                                 {
-                                    int temp = int.Parse(wmiClusterParams.Value);
-                                    baseObject.Properties[wmiClusterParams.Name].Value = temp;
+                                    baseObject.Properties[wmiClusterParams.Name].Value = int.Parse(wmiClusterParams.Value);
                                 }
                             }
                             // The caller's list is emptied once the first matching resource is
@@ -3024,9 +3022,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 mmgtCollection = mmgtObjSrcSearcher.Get();
                 foreach (ManagementObject mgmtObj in mmgtCollection)
                 {
-                    string clusterOwner = mgmtObj["__SERVER"].ToString();
-
-                    return clusterOwner;
+                    return mgmtObj["__SERVER"].ToString();
                     
                 }
             }

@@ -1591,14 +1591,14 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                 // The first map entry whose DiskInstanceId contains the trimmed key wins.
                 // Parent-chain entries are created with an empty DiskInstanceId, and Contains on
                 // an empty string is false for a non-empty key, so only attached disks match.
-                var disk = vm.VmVhdMapList.FindIndex((disk1) => { return disk1.DiskInstanceId.Contains(temp); });
-                if (disk > -1)
+                var diskIndex = vm.VmVhdMapList.FindIndex((diskMap) => { return diskMap.DiskInstanceId.Contains(temp); });
+                if (diskIndex > -1)
                 {
-                    Logging.LogCreate().Info(String.Format("Disk corresponding to RCT Identifier {0} found: {1}", diskInstanceRctIdMap[i].Key, vm.VmVhdMapList[disk].Child));
+                    Logging.LogCreate().Info(String.Format("Disk corresponding to RCT Identifier {0} found: {1}", diskInstanceRctIdMap[i].Key, vm.VmVhdMapList[diskIndex].Child));
                     // The key is rewritten from the controller identifier to the disk unique ID,
                     // which is what GetRCTExtents looks up. Keys that find no disk keep their
                     // original value and will not match later.
-                    diskInstanceRctIdMap[i].Key = vm.VmVhdMapList[disk].UniqueID;
+                    diskInstanceRctIdMap[i].Key = vm.VmVhdMapList[diskIndex].UniqueID;
                 }
                 else
                 {

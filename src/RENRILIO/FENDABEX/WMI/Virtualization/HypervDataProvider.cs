@@ -1489,15 +1489,15 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                     string diskPath = tempDiskInfo.VhdFilePath;
                     // Matching is on lower-cased path. When a path appears several times,
                     // FindIndex returns the first hit.
-                    int t = vm.VmVhdMapList.FindIndex(diskMap => diskMap.Child.ToLower() == diskPath.ToLower());
-                    if (t > -1)
+                    int mapIndex = vm.VmVhdMapList.FindIndex(diskMap => diskMap.Child.ToLower() == diskPath.ToLower());
+                    if (mapIndex > -1)
                     {
                         VhdMap diskMapItem = new VhdMap();
                         diskMapItem.Child = diskPath.ToLower();
-                        diskMapItem.VhdControllerAddress = vm.VmVhdMapList[t].VhdControllerAddress;
-                        diskMapItem.VhdControllerNumber = vm.VmVhdMapList[t].VhdControllerNumber;
-                        diskMapItem.VhdControllerType = vm.VmVhdMapList[t].VhdControllerType;
-                        diskMapItem.DiskInstanceId = vm.VmVhdMapList[t].DiskInstanceId;
+                        diskMapItem.VhdControllerAddress = vm.VmVhdMapList[mapIndex].VhdControllerAddress;
+                        diskMapItem.VhdControllerNumber = vm.VmVhdMapList[mapIndex].VhdControllerNumber;
+                        diskMapItem.VhdControllerType = vm.VmVhdMapList[mapIndex].VhdControllerType;
+                        diskMapItem.DiskInstanceId = vm.VmVhdMapList[mapIndex].DiskInstanceId;
                         tempList.Add(diskMapItem);
                     }
                 }

@@ -77,5 +77,13 @@ namespace RENRILIO.FENDABEX.WMI
             }
             return null;
         }
+
+        /// <summary>
+        /// The separator of a cluster name: '/' when the name holds one, '\' otherwise.
+        /// </summary>
+        protected static char GetSeparator(string name)
+        {
+            return name != null && name.IndexOf('/') >= 0 ? '/' : '\\';
+        }
     }
 }

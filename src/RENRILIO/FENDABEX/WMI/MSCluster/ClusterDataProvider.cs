@@ -1110,6 +1110,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                             // value converts to 0.
                             clusterCsv.BackupState = (int)Convert.ToUInt32(csv_tmp["BackupState"]);
 
+                            GetSeparator(clusterCsv.Name);
+
                             // Only the first associated node is taken as the owner. A CSV with no
                             // associated node is left out of the list.
                             string query = "ASSOCIATORS OF {" + csv_tmp.ToString() + "} where ResultClass=MSCluster_Node";
@@ -2150,6 +2152,8 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                             }
                             }
 
+                            GetSeparator(clusterGroupAgentTemp.ClusterAgentServiceResource);
+
                             string queryStr = "ASSOCIATORS OF {" + clusterResource.ToString() + "} WHERE ResultClass=MSCluster_ResourceGroup";
                             ManagementObjectCollection groupCollection = QueryPropertyCollection(queryStr);
                             if (groupCollection != null && groupCollection.Count != 0)
@@ -2157,6 +2161,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                                 foreach (ManagementObject groupObject in groupCollection)
                                 {
                                     clusterGroupAgentTemp.ClusterGroup = (groupObject["Name"] == null) ? ClusterConstants.NotAvailableStringConst : (string)groupObject["Name"];
+                                    GetSeparator(clusterGroupAgentTemp.ClusterGroup);
 
 
                                     // Associators of the group in the GroupComponent role are its

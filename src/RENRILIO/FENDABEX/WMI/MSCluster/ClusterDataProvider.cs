@@ -322,7 +322,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                     {
                         HypervVm hypervVm = new HypervVm();
                         string resourceType = (mgmtObj["Type"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Type"].ToString();
-                        hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString().ToString();
+                        hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString();
                         hypervVm.CsvResourceName = (mgmtObj["Name"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Name"].ToString();
                         hypervVm.OwnerNodeName = (mgmtObj["OwnerNode"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerNode"].ToString();
 
@@ -638,7 +638,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                                     hypervVm.VmGuidName = (string)fsrObj["VmID"];
 
                                 }
-                                hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString().ToString();
+                                hypervVm.CsvGroupName = (mgmtObj["OwnerGroup"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerGroup"].ToString();
                                 hypervVm.CsvResourceName = (mgmtObj["Name"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["Name"].ToString();
                                 hypervVm.OwnerNodeName = (mgmtObj["OwnerNode"] == null) ? ClusterConstants.NotAvailableStringConst : mgmtObj["OwnerNode"].ToString();
                                 
@@ -801,8 +801,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                         }
                         catch
                         {
-                            string infomsg = "AdminAcessPoint Property is not supported in MSCluster_Cluster for OS below 2012r2";
-                            Logging.LogCreate().Warn(infomsg);
+                            Logging.LogCreate().Warn("AdminAcessPoint Property is not supported in MSCluster_Cluster for OS below 2012r2");
                             cluster.AccessPointSupported = false;
                         }
                         clusterList.Add(cluster);
@@ -952,8 +951,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                                 }
                                 else if (wmiClusterParams.Type.Equals("int"))
                                 {
-                                    int temp = int.Parse(wmiClusterParams.Value);
-                                    baseObject.Properties[wmiClusterParams.Name].Value = temp;
+                                    baseObject.Properties[wmiClusterParams.Name].Value = int.Parse(wmiClusterParams.Value);
                                 }
                             }
                             // The caller's list is emptied once the first matching resource is
@@ -1414,11 +1412,11 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
 
                 }
             }
-            catch (Exception existing)
+            catch (Exception e)
             {
                 // Any error here is logged at info level and swallowed. The groups collected
                 // before the error stay in the list.
-                Logging.LogCreate().Info("Query for sql group failed with error: " + existing.Message);
+                Logging.LogCreate().Info("Query for sql group failed with error: " + e.Message);
             }
         }
 
@@ -1472,7 +1470,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
             {                
 
                 share.DriveLetter = PropertyContains(partitoniProperties.Properties, "Path") ? (string)partitoniProperties["Path"] : string.Empty;
-                Logging.LogCreate().Debug(string.Format("Partition detected: '{0}' rawDiskId '{1}'", share.DriveLetter, rawDiskId.ToString()));
+                Logging.LogCreate().Debug(string.Format("Partition detected: '{0}' rawDiskId '{1}'", share.DriveLetter, rawDiskId));
 
                 if (!share.DriveLetter.Contains(@"\\?\Volume"))
                 {
@@ -1793,9 +1791,9 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                     availabilityGroupList.Add(availabilityGroupTemp);
                 }
             }
-            catch (Exception existing)
+            catch (Exception e)
             {
-                Logging.LogCreate().Info("Query for sql availability group failed with error: " + existing.Message);
+                Logging.LogCreate().Info("Query for sql availability group failed with error: " + e.Message);
             }
         }
 
@@ -2707,7 +2705,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
 
         private List<ManagementObject> GetAssociatorsOf(ManagementObject manageobject)
         {
-            List<ManagementObject> resources_eminum = new List<ManagementObject>();
+            List<ManagementObject> associators = new List<ManagementObject>();
             try
             {
                 ConnectionOptions connOpt = new ConnectionOptions();
@@ -2727,7 +2725,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 {
                     foreach (ManagementObject clusterResource in clusterResourceCollection)
                     {
-                        resources_eminum.Add(clusterResource);
+                        associators.Add(clusterResource);
                     }
                 }
             }
@@ -2736,7 +2734,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 Logging.LogCreate().Debug(string.Format("{0} failed with next error {1}",MethodBase.GetCurrentMethod().Name ,e.Message));
             }
 
-            return resources_eminum;
+            return associators;
         }
 
         private string GetDNSNameFromClusterResource(ManagementObject mgmtObj)
@@ -2750,7 +2748,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
 
         private List<string> GetAssociatorsOf(string manageobject)
         {
-            List<string> resources_eminum = new List<string>();
+            List<string> associatorNames = new List<string>();
             try
             {
                 ConnectionOptions connOpt = new ConnectionOptions();
@@ -2770,7 +2768,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                     {
                         // Every associated object must have a Name. One without a Name throws, and
                         // the names collected up to that point are returned.
-                        resources_eminum.Add(clusterResource_tmp["Name"].ToString());
+                        associatorNames.Add(clusterResource_tmp["Name"].ToString());
                     }
                 }
             }
@@ -2779,7 +2777,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 Logging.LogCreate().Debug(string.Format("{0} failed with next error {1}", MethodBase.GetCurrentMethod().Name, e.Message));
             }
 
-            return resources_eminum;
+            return associatorNames;
         }
 
         /// <summary>
@@ -2889,9 +2887,9 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                                     }
                                 }
                             }
-                            catch (Exception existing)
+                            catch (Exception e)
                             {
-                                Logging.LogCreate().Debug(string.Format("Get cluster resource failed with error {0}", existing.Message));
+                                Logging.LogCreate().Debug(string.Format("Get cluster resource failed with error {0}", e.Message));
                             }
                         }
                     }
@@ -3029,9 +3027,7 @@ namespace RENRILIO.FENDABEX.WMI.MSCluster
                 mmgtCollection = mmgtObjSrcSearcher.Get();
                 foreach (ManagementObject mgmtObj in mmgtCollection)
                 {
-                    string clusterOwner = mgmtObj["__SERVER"].ToString();
-
-                    return clusterOwner;
+                    return mgmtObj["__SERVER"].ToString();
                     
                 }
             }

@@ -468,9 +468,8 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string errMsg = MethodBase.GetCurrentMethod().Name + " : " + e.Message;
                 Logging.LogCreate().Error(String.Format("Error in getting the OS and FQDN for the VM {0}",
                     vm.VmName));
             }
@@ -1453,7 +1452,6 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                             }
                             catch (Exception e)
                             {
-                                string er = MethodBase.GetCurrentMethod().Name + " : " + e.Message;
                                 Logging.LogCreate().Error(String.Format("Failed to get the VM info: Excpetion '{0}'", e.Message));
                             }
                         }
@@ -1491,15 +1489,15 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                     string diskPath = tempDiskInfo.VhdFilePath;
                     // Matching is on lower-cased path. When a path appears several times,
                     // FindIndex returns the first hit.
-                    int t = vm.VmVhdMapList.FindIndex(diskMap => diskMap.Child.ToLower() == diskPath.ToLower());
-                    if (t > -1)
+                    int mapIndex = vm.VmVhdMapList.FindIndex(diskMap => diskMap.Child.ToLower() == diskPath.ToLower());
+                    if (mapIndex > -1)
                     {
                         VhdMap diskMapItem = new VhdMap();
                         diskMapItem.Child = diskPath.ToLower();
-                        diskMapItem.VhdControllerAddress = vm.VmVhdMapList[t].VhdControllerAddress;
-                        diskMapItem.VhdControllerNumber = vm.VmVhdMapList[t].VhdControllerNumber;
-                        diskMapItem.VhdControllerType = vm.VmVhdMapList[t].VhdControllerType;
-                        diskMapItem.DiskInstanceId = vm.VmVhdMapList[t].DiskInstanceId;
+                        diskMapItem.VhdControllerAddress = vm.VmVhdMapList[mapIndex].VhdControllerAddress;
+                        diskMapItem.VhdControllerNumber = vm.VmVhdMapList[mapIndex].VhdControllerNumber;
+                        diskMapItem.VhdControllerType = vm.VmVhdMapList[mapIndex].VhdControllerType;
+                        diskMapItem.DiskInstanceId = vm.VmVhdMapList[mapIndex].DiskInstanceId;
                         tempList.Add(diskMapItem);
                     }
                 }
@@ -1593,14 +1591,14 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                 // The first map entry whose DiskInstanceId contains the trimmed key wins.
                 // Parent-chain entries are created with an empty DiskInstanceId, and Contains on
                 // an empty string is false for a non-empty key, so only attached disks match.
-                var disk = vm.VmVhdMapList.FindIndex((disk1) => { return disk1.DiskInstanceId.Contains(temp); });
-                if (disk > -1)
+                var diskIndex = vm.VmVhdMapList.FindIndex((diskMap) => { return diskMap.DiskInstanceId.Contains(temp); });
+                if (diskIndex > -1)
                 {
-                    Logging.LogCreate().Info(String.Format("Disk corresponding to RCT Identifier {0} found: {1}", diskInstanceRctIdMap[i].Key, vm.VmVhdMapList[disk].Child));
+                    Logging.LogCreate().Info(String.Format("Disk corresponding to RCT Identifier {0} found: {1}", diskInstanceRctIdMap[i].Key, vm.VmVhdMapList[diskIndex].Child));
                     // The key is rewritten from the controller identifier to the disk unique ID,
                     // which is what GetRCTExtents looks up. Keys that find no disk keep their
                     // original value and will not match later.
-                    diskInstanceRctIdMap[i].Key = vm.VmVhdMapList[disk].UniqueID;
+                    diskInstanceRctIdMap[i].Key = vm.VmVhdMapList[diskIndex].UniqueID;
                 }
                 else
                 {
@@ -2130,7 +2128,6 @@ namespace RENRILIO.FENDABEX.WMI.Virtualization
                             }
                             catch (Exception e)
                             {
-                                string er = MethodBase.GetCurrentMethod().Name + " : " + e.Message;
                                 Logging.LogCreate().Error(String.Format("Failed to get the VM info: Excpetion '{0}'", e.Message));
                             }
                         }

@@ -61,7 +61,7 @@ namespace WinClusterSvc
             Guid clsid;
 
             // One-time registration of class objects
-            clsid = new Guid("AAAEE876-296D-4B92-85E5-02481A5864AC");
+            clsid = new Guid(ObjTest.ClassId);
             // Every class object is registered SUSPENDED, so no client can activate any of them
             // until CoResumeClassObjects runs after all four are registered. New registrations
             // must go before that call.
@@ -76,7 +76,7 @@ namespace WinClusterSvc
             if (0 != hr)
                 throw new ApplicationException("CoRegisterClassObject ObjTest failed w/err 0x" + hr.ToString("X"));
 
-            clsid = new Guid("A6AEE876-296D-4B92-85E5-02481A586481");
+            clsid = new Guid(ObjFileServerBrowse.ClassId);
             hr = WinClusterSvcComNative.CoRegisterClassObject(
                 ref clsid,
                 new ObjFileServerBrowseClassFactory(),
@@ -86,7 +86,7 @@ namespace WinClusterSvc
             if (0 != hr)
                 throw new ApplicationException("CoRegisterClassObject ObjFileServerBrowse failed w/err 0x" + hr.ToString("X"));
 
-            clsid = new Guid("421ACE8F-5EB6-4AE9-AEC3-2F500FE31AA1");
+            clsid = new Guid(RENRILIO.FENDABEX.HypervProxy.ObjHypervProxy.ClassId);
             hr = WinClusterSvcComNative.CoRegisterClassObject(
                 ref clsid,
                 new RENRILIO.FENDABEX.HypervProxy.ObjHypervProxyClassFactory(),
@@ -96,7 +96,7 @@ namespace WinClusterSvc
             if (0 != hr)
                 throw new ApplicationException("CoRegisterClassObject ObjHypervProxy failed w/err 0x" + hr.ToString("X"));
 
-            clsid = new Guid("F678F363-C5A9-3612-A934-367AC966CDDC");
+            clsid = new Guid(ObjHypervBrowse.ClassId);
             hr = WinClusterSvcComNative.CoRegisterClassObject(
                 ref clsid,
                 new ObjHypervBrowseClassFactory(),

@@ -331,9 +331,9 @@ namespace WinClusterSvc
         }
 
         /// <summary>
-        /// cunrrentnode becomes the owner of every VM listed here.
+        /// currentNode becomes the owner of every VM listed here.
         /// </summary>
-        private void PopulateNonClusterVMProperties(Collection<PSObject> results, string cunrrentnode, HashSet<string> clusteredVmIds, ref List<HypervVm> vmList)
+        private void PopulateNonClusterVMProperties(Collection<PSObject> results, string currentNode, HashSet<string> clusteredVmIds, ref List<HypervVm> vmList)
         {
             Logging.LogCreate().Debug(string.Format("===> PopulateNonClusterVMProperties."));
             foreach (PSObject result in results)
@@ -351,7 +351,7 @@ namespace WinClusterSvc
                     hvVM.VmGuidName = vmGuidPropName;
                     Logging.LogCreate().Debug(string.Format("VmGuidName: {0}", hvVM.VmGuidName));
 
-                    hvVM.OwnerNodeName = cunrrentnode;
+                    hvVM.OwnerNodeName = currentNode;
                     Logging.LogCreate().Debug(string.Format("OwnerNodeName: {0}", hvVM.OwnerNodeName));
 
                     if (result.Properties["Version"].Value != null)

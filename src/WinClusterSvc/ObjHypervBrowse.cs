@@ -303,8 +303,7 @@ namespace WinClusterSvc
                 hvVM.ExternalDataRoot = resource["VmStoreRootPath"].ToString();
                 Logging.LogCreate().Debug(string.Format("ExternalDataRoot: {0}", hvVM.ExternalDataRoot));
 
-                string path = hvVM.ExternalDataRoot;
-                string lower_path = path.ToLower();
+                string lower_path = hvVM.ExternalDataRoot.ToLower();
                 
                 // The storage type comes from the data root. A path containing the cluster-storage
                 // marker on a drive is CSV, a leading backslash without the marker is SMB, and
@@ -382,8 +381,7 @@ namespace WinClusterSvc
                     hvVM.SnapshotDataRoot = result.Properties["SnapshotDataRoot"].Value.ToString();
                     Logging.LogCreate().Debug(string.Format("SnapshotDataRoot: {0}", hvVM.SnapshotDataRoot));
 
-                    string path = hvVM.ExternalDataRoot;
-                    string lower_path = path.ToLower();
+                    string lower_path = hvVM.ExternalDataRoot.ToLower();
 
                     if(lower_path.Contains(ClusterConstants.ClusterStorage) && lower_path[0] != '\\')
                     {

@@ -45,13 +45,13 @@ namespace RENRILIO.FENDABEX.FileServer
         }
 
         /// <summary>
-        /// ld is the file length in bytes.
+        /// size is the file length in bytes.
         /// </summary>
-        public FileOrFolder(String name, Boolean isFolder, long ld)
+        public FileOrFolder(String name, Boolean isFolder, long size)
         {
             Name = name;
             IsFolder = isFolder;
-            Size = ld;
+            Size = size;
         }
     }
 

@@ -197,8 +197,7 @@ namespace RENRILIO.FENDABEX.FileServer
                         Logging.LogCreate().Debug(String.Format("Got the file {0}", filename));
                         // Reads the length of each file separately, so a file removed between
                         // listing and this call raises an exception and fails the whole listing.
-                        FileInfo fi = new FileInfo(s);
-                        retValue.Add(new FileOrFolder(file[file.Length - 1], false, fi.Length));
+                        retValue.Add(new FileOrFolder(file[file.Length - 1], false, new FileInfo(s).Length));
                     }
                 }
             }
@@ -297,8 +296,7 @@ namespace RENRILIO.FENDABEX.FileServer
                         // One WMI share query per owner node, shared by all type 100 servers owned
                         // by that node.
                         Dictionary<String, List<FileShare>> shares = cimv2.GetFileShares(node);
-                        List<String> nsNames = generalNameServers[node];
-                        foreach (String ns in nsNames)
+                        foreach (String ns in generalNameServers[node])
                         {
                             ClusterFileServer fs = new ClusterFileServer();
                             fs.Name = ns;
@@ -313,8 +311,7 @@ namespace RENRILIO.FENDABEX.FileServer
                             String nameTemp = ns.ToUpper();
                             if (shares.ContainsKey(nameTemp))
                             {
-                                List<FileShare> ls = shares[nameTemp];
-                                fs.Shares = ls;
+                                fs.Shares = shares[nameTemp];
                                 retValue.Add(fs);
                             }
                             else
@@ -382,8 +379,7 @@ namespace RENRILIO.FENDABEX.FileServer
                     String fileServerName = csfs.Name.ToUpper();
                     if (shares.ContainsKey(fileServerName))
                     {
-                        List<FileShare> beShares = shares[fileServerName];
-                        csfs.Shares = beShares;
+                        csfs.Shares = shares[fileServerName];
                     }
                     else
                     {

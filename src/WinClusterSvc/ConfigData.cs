@@ -103,8 +103,7 @@ namespace WinClusterSvc
         {
             if (GarladexVirtualClientType == VirtualClientTypes.StandAlone)
             {
-                MSClusterNode local = new MSClusterNode { Name = new Cimv2DataProvider().GetComputerSystemProperty(".", "Name"), State = ClusterNodeState.Up };
-                NodeList = new List<MSClusterNode> { local };
+                NodeList = new List<MSClusterNode> { new MSClusterNode { Name = new Cimv2DataProvider().GetComputerSystemProperty(".", "Name"), State = ClusterNodeState.Up } };
             }
             else
             {

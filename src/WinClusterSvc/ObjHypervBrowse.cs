@@ -303,8 +303,7 @@ namespace WinClusterSvc
                 hvVM.ExternalDataRoot = resource["VmStoreRootPath"].ToString();
                 Logging.LogCreate().Debug(string.Format("ExternalDataRoot: {0}", hvVM.ExternalDataRoot));
 
-                string path = hvVM.ExternalDataRoot;
-                string lower_path = path.ToLower();
+                string lower_path = hvVM.ExternalDataRoot.ToLower();
                 
                 // The storage type comes from the data root. A path containing the cluster-storage
                 // marker on a drive is CSV, a leading backslash without the marker is SMB, and
@@ -331,9 +330,9 @@ namespace WinClusterSvc
         }
 
         /// <summary>
-        /// cunrrentnode becomes the owner of every VM listed here.
+        /// currentNode becomes the owner of every VM listed here.
         /// </summary>
-        private void PopulateNonClusterVMProperties(Collection<PSObject> results, string cunrrentnode, HashSet<string> clusteredVmIds, ref List<HypervVm> vmList)
+        private void PopulateNonClusterVMProperties(Collection<PSObject> results, string currentNode, HashSet<string> clusteredVmIds, ref List<HypervVm> vmList)
         {
             Logging.LogCreate().Debug(string.Format("===> PopulateNonClusterVMProperties."));
             foreach (PSObject result in results)
@@ -351,7 +350,7 @@ namespace WinClusterSvc
                     hvVM.VmGuidName = vmGuidPropName;
                     Logging.LogCreate().Debug(string.Format("VmGuidName: {0}", hvVM.VmGuidName));
 
-                    hvVM.OwnerNodeName = cunrrentnode;
+                    hvVM.OwnerNodeName = currentNode;
                     Logging.LogCreate().Debug(string.Format("OwnerNodeName: {0}", hvVM.OwnerNodeName));
 
                     if (result.Properties["Version"].Value != null)
@@ -382,8 +381,7 @@ namespace WinClusterSvc
                     hvVM.SnapshotDataRoot = result.Properties["SnapshotDataRoot"].Value.ToString();
                     Logging.LogCreate().Debug(string.Format("SnapshotDataRoot: {0}", hvVM.SnapshotDataRoot));
 
-                    string path = hvVM.ExternalDataRoot;
-                    string lower_path = path.ToLower();
+                    string lower_path = hvVM.ExternalDataRoot.ToLower();
 
                     if(lower_path.Contains(ClusterConstants.ClusterStorage) && lower_path[0] != '\\')
                     {
